@@ -1,0 +1,5 @@
+namespace JujutsuValheim.Npc
+{
+    /// <summary>首領對決狀態。</summary>
+    public enum BossState { Idle, Prepare, Fight, Dying }
+}

@@ -1,0 +1,11 @@
+using JujutsuValheim.CursedEnergy;
+using JujutsuValheim.Data;
+using UnityEngine;
+
+namespace JujutsuValheim.Techniques
+{
+    /// <summary>
+    /// The outcome of an attempt to use a technique; Ok is the only success value.
+    /// </summary>
+    public enum CastResult { Ok, NotOwner, Dead, OnCooldown, NotEnoughEnergy, Failed }
+}
