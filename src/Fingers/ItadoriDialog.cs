@@ -248,7 +248,7 @@ namespace JujutsuValheim.Fingers
             {
                 // Closes on Escape, when the NPC is gone, when there is no local player, or beyond
                 // 8 m.
-                if (Input.GetKeyDown(KeyCode.Escape) || !_npc || !Player.m_localPlayer
+                if (UnityEngine.Input.GetKeyDown(KeyCode.Escape) || !_npc || !Player.m_localPlayer
                     || Vector3.Distance(Player.m_localPlayer.transform.position, _npc.position) > 8f) Close();
             }
         }

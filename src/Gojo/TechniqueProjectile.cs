@@ -46,7 +46,7 @@ public class TechniqueProjectile : MonoBehaviour
         // a 1 s hold ends 2.6 s after spawn.
         p._end = Time.time + hold + flight + 0.1f;
         // 演出も判定の遅れに合わせる。発射側の寿命だけ短いと着弾前に消えて見える。
-        TechniqueNetwork.BroadcastVfx(purple ? VfxKind.PurpleCharge : VfxKind.RedCharge, from,
+        TechniqueNetwork.BroadcastVfx(purple ? VfxKind.PurpleOrb : VfxKind.RedOrb, from,
             purple ? JJKConfig.PurpleRadius.Value : Mathf.Sqrt(mult),
             flight + hold, max, caster.GetZDOID(), to);
     }
@@ -187,7 +187,7 @@ public class TechniqueProjectile : MonoBehaviour
             p.ConsumeForFusion();
             // Falls back to the segment direction when the stored direction is near zero.
             Vector3 dir = _direction.sqrMagnitude > 0.01f ? _direction : (b - a).normalized;
-            TechniqueNetwork.BroadcastVfx(VfxKind.FusionBlue, pos, 4f, 1f, true);
+            TechniqueNetwork.BroadcastVfx(VfxKind.Fusion, pos, 4f, 1f, true);
             Spawn(_caster, pos, pos + dir * JJKConfig.PurpleRange.Value, m, true, true);
             Destroy(gameObject); return true;
         }
@@ -199,7 +199,7 @@ public class TechniqueProjectile : MonoBehaviour
         foreach (var ch in Character.GetAllCharacters())
         {
             var boss = ch ? ch.GetComponent<Npc.GojoBoss>() : null;
-            if (boss != null && boss.State != Npc.GojoBoss.Phase.Idle) return true;
+            if (boss != null && boss.State != Npc.BossState.Idle) return true;
         }
         return false;
     }

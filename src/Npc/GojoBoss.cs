@@ -552,7 +552,7 @@ namespace JujutsuValheim.Npc
                     if (!IsAssist && !inCity && d > BossConfig.ArenaRadius.Value * 0.88f && Time.time > _warnT)
                     {
                         _warnT = Time.time + 3f;
-                        JJKHud.Toast(d > BossConfig.ArenaRadius.Value ? L.T("你已離開結界，五條悟不再追擊") : L.T("接近結界邊界"), d > BossConfig.ArenaRadius.Value ? ToastKind.Failure : default(ToastKind));
+                        JJKHud.Toast(d > BossConfig.ArenaRadius.Value ? L.T("你已離開結界，五條悟不再追擊") : L.T("接近結界邊界"), d > BossConfig.ArenaRadius.Value ? ToastKind.Warn : default(ToastKind));
                     }
                 }
             }

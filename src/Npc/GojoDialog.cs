@@ -330,7 +330,7 @@ namespace JujutsuValheim.Npc
                     var boss = _npc ? _npc.GetComponent<GojoBoss>() : null;
                     // Refuses when the NPC has no GojoBoss or the boss is not Idle. This keeps
                     // materials from being spent on a fight that is already running.
-                    if (!boss || boss.State != GojoBoss.Phase.Idle)
+                    if (!boss || boss.State != BossState.Idle)
                     {
                         _note = Core.L.T("<color=#ffdd88>他現在正在戰鬥。</color>");
                     }
@@ -362,7 +362,7 @@ namespace JujutsuValheim.Npc
             // Closes when the player dies, the NPC is gone, the player walks more than 8 units
             // away, or Escape is pressed.
             if (!p || p.IsDead() || !_npc || Vector3.Distance(p.transform.position, _npc.position) > 8f
-                || Input.GetKeyDown(KeyCode.Escape))
+                || UnityEngine.Input.GetKeyDown(KeyCode.Escape))
             { Close(); return; }
 
             // 遊戲每幀會把鼠標鎖回畫面中央，對話框開著時要強制釋放，否則按不到按鈕

@@ -55,7 +55,7 @@ namespace JujutsuValheim.Npc
         // deduped by LastInteract.
         public static void PollE(Player p)
         {
-            if (!(Input.GetKeyDown(KeyCode.E) && !GojoDialog.IsOpen)) return;
+            if (!(UnityEngine.Input.GetKeyDown(KeyCode.E) && !GojoDialog.IsOpen)) return;
             GameObject hovered = p.GetHoverObject();
             var viaRay = hovered ? hovered.GetComponentInParent<GojoInteract>() : null;
             if (!viaRay)
@@ -97,7 +97,7 @@ namespace JujutsuValheim.Npc
             // True is returned so the input is consumed, but no dialog opens for other users.
             if (user != Player.m_localPlayer) return true; // consume E for other users
             var boss = GetComponent<GojoBoss>();
-            if (boss && boss.State != GojoBoss.Phase.Idle) { JJKHud.Toast(L.T("他現在正在戰鬥"), ToastKind.Warn); return true; }
+            if (boss && boss.State != BossState.Idle) { JJKHud.Toast(L.T("他現在正在戰鬥"), ToastKind.Warn); return true; }
             try { GojoDialog.Open(transform); }
             catch (Exception e) { Log.Warn("GojoDialog.Open failed: " + e); JJKHud.Toast("對話面板開啟失敗（見 LogOutput.log）", ToastKind.Warn); }
             return true;

@@ -729,7 +729,7 @@ namespace JujutsuValheim.Sukuna
             var gb = GetComponent<Npc.GojoBoss>();
             // A non-null GojoForce overrides the phase for every instance. Any Gojo state other
             // than Idle selects the final outfit.
-            string v = GojoForce ?? (gb && gb.State != Npc.GojoState.Idle ? "final" : "normal");
+            string v = GojoForce ?? (gb && gb.State != Npc.BossState.Idle ? "final" : "normal");
             if (v == _variant) return;
             Core.Log.Info("Gojo model variant -> " + v);
             // Rebuild runs only when the variant changes, and changes are checked at most every
@@ -811,7 +811,7 @@ namespace JujutsuValheim.Sukuna
             if (_settled && LegsIdle && still)
             {
                 if (Label == "Gojo" && !_gb) _gb = GetComponent<Npc.GojoBoss>();
-                if (!_gb || _gb.State == Npc.GojoState.Idle)
+                if (!_gb || _gb.State == Npc.BossState.Idle)
                 {
                     // Frame-rate independent smoothing with a 0.6 s time constant. Example: at 60
                     // fps, a ≈ 0.027 per frame.

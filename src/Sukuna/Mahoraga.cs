@@ -7,7 +7,6 @@ using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
 using JujutsuValheim.Core;
-using JujutsuValheim.Creatures;
 using JujutsuValheim.Fingers;
 using JujutsuValheim.Networking;
 using JujutsuValheim.UI;

@@ -700,7 +700,7 @@ namespace JujutsuValheim.Sukuna
             Vector3 dir = UnityEngine.Random.value < 0.5f ? perp : (perp + back).normalized;
             Vector3 a = Ground(tp) - dir * 80f;
             Vector3 b = Ground(tp) + dir * 80f;
-            TechniqueNetwork.BroadcastVfx(VfxKind.WorldCut, a, 1.6f, 3.2f, true, t ? t.GetZDOID() : default(ZDOID), b);
+            TechniqueNetwork.BroadcastVfx(VfxKind.TeleLineWorld, a, 1.6f, 3.2f, true, t ? t.GetZDOID() : default(ZDOID), b);
             After(3.2f, () =>
             {
                 TryAnimate();

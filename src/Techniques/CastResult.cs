@@ -1,5 +1,4 @@
 using JujutsuValheim.CursedEnergy;
-using JujutsuValheim.Data;
 using UnityEngine;
 
 namespace JujutsuValheim.Techniques

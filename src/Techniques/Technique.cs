@@ -19,8 +19,6 @@ public abstract class Technique
     public abstract bool Execute(Character caster);
 }
 
-public enum CastResult { Ok, NotOwner, Dead, OnCooldown, NotEnoughEnergy, Failed }
-
 /// <summary>Character component attached to each player. Enforces the CE/cooldown pipeline and triggers the actual technique effect via Execute().</summary>
 public class TechniqueCaster : MonoBehaviour
 {

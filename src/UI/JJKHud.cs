@@ -313,16 +313,16 @@ namespace JujutsuValheim.UI
             r.anchorMin = r.anchorMax = anchor; r.pivot = new Vector2(.5f, .5f); r.sizeDelta = size; r.anchoredPosition = Vector2.zero;
             return r;
         }
-        internal static Image Img(string n, Transform parent, Color c, bool stretch)
+        internal static Image Img(string n, Transform parent, Color c, bool stretch = true, bool raycast = false)
         {
             var go = new GameObject(n, typeof(RectTransform), typeof(Image));
             go.transform.SetParent(parent, false);
-            // Raycasts are off so the overlay never blocks clicks meant for the game UI.
-            var i = go.GetComponent<Image>(); i.color = c; i.raycastTarget = false;
+            // Raycasts are off unless asked for, so the overlay never blocks clicks meant for the game UI.
+            var i = go.GetComponent<Image>(); i.color = c; i.raycastTarget = raycast;
             if (stretch) Stretch(i.rectTransform, 0);
             return i;
         }
-        internal static Image Img(string n, RectTransform parent, Color c, bool stretch) { return Img(n, (Transform)parent, c, stretch); }
+        internal static Image Img(string n, RectTransform parent, Color c, bool stretch = true, bool raycast = false) { return Img(n, (Transform)parent, c, stretch, raycast); }
         internal static Text Label(string n, Transform parent, int size, TextAnchor al, Color c)
         {
             var go = new GameObject(n, typeof(RectTransform), typeof(Text));

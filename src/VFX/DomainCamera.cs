@@ -1,4 +1,3 @@
-using JujutsuValheim.Domain;
 using JujutsuValheim.Npc;
 using JujutsuValheim.Techniques;
 using UnityEngine;

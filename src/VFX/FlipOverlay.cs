@@ -210,12 +210,12 @@ namespace JujutsuValheim.VFX
                     CamShake.KickAt(pos, 0.4f);
                     break;
 
-                case VfxKind.Slash:          // Dismantle "cut": RED cross-slash sprite + needles + ground cracks along the line
+                case VfxKind.Slash: case VfxKind.SlashBlockable: case VfxKind.SlashUnblockable:          // Dismantle "cut": RED cross-slash sprite + needles + ground cracks along the line
                     Slash(pos, target);
                     SfxAt("slice", (pos + target) * 0.5f, 0.9f);
                     break;
 
-                case VfxKind.Sfx:            // one-shot SFX cue
+                case VfxKind.Sfx: case VfxKind.Hit:            // one-shot SFX cue
                 {
                     // The radius argument is used as a switch here, not as a size: above 0.5 it
                     // plays the gore clip, otherwise a random punch1–punch6.

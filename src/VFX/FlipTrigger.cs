@@ -1,7 +1,6 @@
 using JujutsuValheim.Audio;
 using JujutsuValheim.Configuration;
 using JujutsuValheim.Core;
-using JujutsuValheim.Domain;
 using JujutsuValheim.Npc;
 using JujutsuValheim.Techniques;
 using JujutsuValheim.UI;
@@ -23,6 +22,6 @@ namespace JujutsuValheim.VFX
         Blue = 1, BlueOrb, BlueCharge, ChargeStop, RedCharge, RedOrb, RedBurst, PurpleOrb, Fusion,
         Domain, PurpleBlast, BlackFlash, Heal, BlackSpark, Ascend, TeleLine, TeleLineWorld,
         TeleCircle, FireOrb, FireBurst, Slash, Beam, Shadow, Dust, DomainRed, Sfx, FireOrbSfx, Thunder, BloodBeam,
-        Cleave, DuelClash, DuelBeams, DuelRift, MahoSlam, DuelSmash
+        Cleave, DuelClash, DuelBeams, DuelRift, MahoSlam, DuelSmash, SlashBlockable, SlashUnblockable, Hit
     }
 }
