@@ -208,6 +208,6 @@ namespace JujutsuValheim.Core
         /// <summary>
         /// Removes only this plugin's patches when the plugin is destroyed.
         /// </summary>
-        private void OnDestroy() => _harmony?.UnpatchSelf();
+        private void OnDestroy() => _harmony?.UnpatchAll(_harmony.Id);
     }
 }

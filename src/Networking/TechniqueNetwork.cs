@@ -91,7 +91,7 @@ namespace JujutsuValheim.Networking
         /// The read order in OnVfx has to match this write order field for field; adding a field
         /// means changing both.
         /// </summary>
-        public static void BroadcastVfx(VFX.VfxKind k, Vector3 pos, float radius, float dur, bool max = false, ZDOID owner = default, Vector3 target = default)
+        public static void BroadcastVfx(VFX.VfxKind k, Vector3 pos, float radius, float dur = 0f, bool max = false, ZDOID owner = default, Vector3 target = default)
         {
             // Falls back to a local play when the RPC isn't registered yet.
             if (!_registered || ZRoutedRpc.instance == null) { VFX.JJKVfx.Play(k, pos, radius, dur, max, owner, target); return; }

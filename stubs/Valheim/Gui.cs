@@ -1,0 +1,372 @@
+// Stand-in for Valheim's screens and input glue (Console, Chat, Minimap, Hud, EnemyHud, InventoryGui, menus,
+// Localization, ZInput, AudioMan, MusicMan, GameCamera): state and text only, nothing is drawn.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Splatform
+{
+    /// <summary>The platform account that placed a map pin (none here).</summary>
+    public struct PlatformUserID
+    {
+    }
+}
+
+/// <summary>The in-game console: prints lines and runs typed commands by their first word.</summary>
+public class Terminal : MonoBehaviour
+{
+    public delegate void ConsoleEvent(ConsoleEventArgs args);
+
+    public class ConsoleEventArgs
+    {
+        public string[] Args;
+        public string FullLine;
+        public Terminal Context;
+    }
+
+    public class ConsoleCommand
+    {
+        public string Command;
+        public string Description;
+        public ConsoleEvent Action;
+
+        public ConsoleCommand(string command, string description, ConsoleEvent action)
+        {
+            Command = command.ToLowerInvariant();
+            Description = description;
+            Action = action;
+            commands[Command] = this;
+        }
+    }
+
+    public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
+    public List<string> m_chatBuffer = new List<string>();
+
+    /// <summary>Adds a line to the buffer and to standard output.</summary>
+    public void AddString(string text)
+    {
+        m_chatBuffer.Add(text);
+        System.Console.WriteLine(text);
+    }
+
+    /// <summary>Runs the command named by the first word with the words as Args; false when none matches.</summary>
+    public bool TryRunCommand(string text, bool silentFail = false)
+    {
+        string[] words = text.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0) return false;
+        if (!commands.TryGetValue(words[0].ToLowerInvariant(), out ConsoleCommand cmd))
+        {
+            if (!silentFail) AddString("Unknown command: " + words[0]);
+            return false;
+        }
+        cmd.Action?.Invoke(new ConsoleEventArgs { Args = words, FullLine = text, Context = this });
+        return true;
+    }
+}
+
+public class Console : Terminal
+{
+    public static Console instance { get; private set; }
+    private bool m_visible;
+
+    protected virtual void Awake() => instance = this;
+    protected virtual void OnDestroy() { if (instance == this) instance = null; }
+
+    public static bool IsVisible() => instance && instance.m_visible;
+    public void SetVisible(bool visible) => m_visible = visible;
+    public void Print(string text) => AddString(text);
+}
+
+public class Chat : Terminal
+{
+    public static Chat instance { get; private set; }
+    private bool m_focus;
+
+    protected virtual void Awake() => instance = this;
+    protected virtual void OnDestroy() { if (instance == this) instance = null; }
+
+    public bool HasFocus() => m_focus;
+}
+
+public class Minimap : MonoBehaviour
+{
+    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
+
+    public class PinData
+    {
+        public string m_name;
+        public PinType m_type;
+        public Vector3 m_pos;
+        public bool m_save;
+        public bool m_checked;
+        public long m_ownerID;
+        public Splatform.PlatformUserID m_author;
+        public Image m_iconElement;
+        public RectTransform m_uiElement;
+    }
+
+    public static Minimap instance { get; private set; }
+    private readonly List<PinData> m_pins = new List<PinData>();
+    private bool m_largeMap;
+
+    protected virtual void Awake() => instance = this;
+    protected virtual void OnDestroy() { if (instance == this) instance = null; }
+
+    public static bool IsOpen() => instance && instance.m_largeMap;
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L,
+        Splatform.PlatformUserID author = default)
+    {
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID, m_author = author };
+        m_pins.Add(pin);
+        return pin;
+    }
+
+    public void RemovePin(PinData pin) => m_pins.Remove(pin);
+
+    protected virtual void Update() => UpdatePins();
+
+    /// <summary>Pins keep their data only; no map icons are made in the stand-in.</summary>
+    private void UpdatePins()
+    {
+        m_pins.RemoveAll(p => p == null);
+    }
+}
+
+public class Hud : MonoBehaviour
+{
+    public static Hud instance { get; private set; }
+    public GameObject m_rootObject;
+    public RectTransform m_healthPanel;
+
+    protected virtual void Awake() => instance = this;
+    protected virtual void OnDestroy() { if (instance == this) instance = null; }
+}
+
+/// <summary>Health bars over nearby enemies: which characters get one (nothing is drawn).</summary>
+public class EnemyHud : MonoBehaviour
+{
+    public static EnemyHud instance { get; private set; }
+    public float m_maxShowDistance = 30f;
+    private readonly HashSet<Character> m_huds = new HashSet<Character>();
+
+    protected virtual void Awake() => instance = this;
+    protected virtual void OnDestroy() { if (instance == this) instance = null; }
+
+    protected virtual void LateUpdate()
+    {
+        Player player = Player.m_localPlayer;
+        m_huds.RemoveWhere(c => !c || c.IsDead());
+        if (!player) return;
+        foreach (Character c in Character.GetAllCharacters())
+        {
+            if (!c || c == player || m_huds.Contains(c)) continue;
+            bool visible = Vector3.Distance(c.transform.position, player.transform.position) < m_maxShowDistance;
+            if (TestShow(c, visible)) ShowHud(c, false);
+        }
+    }
+
+    private bool TestShow(Character c, bool isVisible) => isVisible && !c.IsDead();
+
+    private void ShowHud(Character c, bool isMount) => m_huds.Add(c);
+}
+
+public class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance { get; private set; }
+    private bool m_visible;
+    private Recipe m_craftRecipe;
+    private ItemDrop.ItemData m_craftUpgradeItem;
+    private Button m_craftButton;
+    private Text m_recipeDecription;
+
+    protected virtual void Awake() => instance = this;
+    protected virtual void OnDestroy() { if (instance == this) instance = null; }
+
+    public static bool IsVisible() => instance && instance.m_visible;
+
+    protected virtual void Update()
+    {
+        if (m_visible) UpdateRecipe(Player.m_localPlayer, Time.deltaTime);
+    }
+
+    private void UpdateRecipe(Player player, float dt)
+    {
+        if (m_craftButton) m_craftButton.interactable = m_craftRecipe && player && HaveRequirements(player, m_craftRecipe);
+        if (m_recipeDecription) m_recipeDecription.text = m_craftRecipe && m_craftRecipe.m_item ? m_craftRecipe.m_item.m_itemData.m_shared.m_description : "";
+    }
+
+    private static bool HaveRequirements(Player player, Recipe recipe)
+    {
+        foreach (Piece.Requirement r in recipe.m_resources)
+            if (r.m_resItem && player.GetInventory().CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount) return false;
+        return true;
+    }
+
+    /// <summary>Takes the recipe's resources and adds its item (or raises the staged upgrade's quality).</summary>
+    private void DoCrafting(Player player)
+    {
+        if (!m_craftRecipe || !m_craftRecipe.m_item || !player || !HaveRequirements(player, m_craftRecipe)) return;
+        Inventory inv = player.GetInventory();
+        foreach (Piece.Requirement r in m_craftRecipe.m_resources)
+            if (r.m_resItem) inv.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
+        if (m_craftUpgradeItem != null) m_craftUpgradeItem.m_quality++;
+        else inv.AddItem(m_craftRecipe.m_item.name, m_craftRecipe.m_amount, 1, 0, player.GetZDOID().UserID, player.GetPlayerName());
+    }
+}
+
+public class StoreGui : MonoBehaviour
+{
+    public static StoreGui instance { get; private set; }
+    private bool m_visible;
+
+    protected virtual void Awake() => instance = this;
+    protected virtual void OnDestroy() { if (instance == this) instance = null; }
+
+    public static bool IsVisible() => instance && instance.m_visible;
+}
+
+public class TextInput : MonoBehaviour
+{
+    public static TextInput instance { get; private set; }
+    private bool m_visible;
+
+    protected virtual void Awake() => instance = this;
+    protected virtual void OnDestroy() { if (instance == this) instance = null; }
+
+    public static bool IsVisible() => instance && instance.m_visible;
+}
+
+public class Menu : MonoBehaviour
+{
+    public static Menu instance { get; private set; }
+    private bool m_visible;
+
+    protected virtual void Awake() => instance = this;
+    protected virtual void OnDestroy() { if (instance == this) instance = null; }
+
+    public static bool IsVisible() => instance && instance.m_visible;
+}
+
+/// <summary>The selected language and the translation of "$token" words in texts.</summary>
+public class Localization
+{
+    private static Localization s_instance;
+    public static Localization instance => s_instance ?? (s_instance = new Localization());
+
+    private string m_language = "English";
+    private readonly Dictionary<string, string> m_words = new Dictionary<string, string>
+    {
+        { "item_wood", "Wood" }, { "item_stone", "Stone" }, { "item_flint", "Flint" },
+        { "item_leatherscraps", "Leather scraps" }, { "item_resin", "Resin" }
+    };
+
+    public string GetSelectedLanguage() => m_language;
+
+    public void SetLanguage(string language) => m_language = language;
+
+    /// <summary>Replaces each $word with its translation; unknown words stay as they are.</summary>
+    public string Localize(string text)
+    {
+        if (string.IsNullOrEmpty(text)) return text;
+        var sb = new System.Text.StringBuilder();
+        int i = 0;
+        while (i < text.Length)
+        {
+            if (text[i] != '$') { sb.Append(text[i++]); continue; }
+            int j = i + 1;
+            while (j < text.Length && (char.IsLetterOrDigit(text[j]) || text[j] == '_')) j++;
+            string word = text.Substring(i + 1, j - i - 1);
+            sb.Append(m_words.TryGetValue(word, out string t) ? t : text.Substring(i, j - i));
+            i = j;
+        }
+        return sb.ToString();
+    }
+}
+
+public static class ZInput
+{
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
+}
+
+public class AudioMan : MonoBehaviour
+{
+    private static float s_sfxVolume = 1f;
+
+    public static float GetSFXVolume() => s_sfxVolume;
+}
+
+public class MusicMan : MonoBehaviour
+{
+    public static MusicMan instance { get; private set; }
+    private AudioSource m_musicSource;
+    private float m_musicVolume = 1f;
+
+    protected virtual void Awake()
+    {
+        instance = this;
+        m_musicSource = gameObject.AddComponent<AudioSource>();
+    }
+
+    protected virtual void OnDestroy() { if (instance == this) instance = null; }
+
+    protected virtual void Update()
+    {
+        if (m_musicSource) m_musicSource.volume = m_musicVolume;
+    }
+}
+
+/// <summary>The view camera: follows the local player from behind and captures the mouse outside menus.</summary>
+public class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance { get; private set; }
+    public float m_distance = 4f;
+    public float m_height = 2f;
+    private Camera m_camera;
+    private Camera m_skyCamera;
+    private float m_shakeIntensity;
+
+    protected virtual void Awake()
+    {
+        instance = this;
+        m_camera = GetComponent<Camera>();
+    }
+
+    protected virtual void OnDestroy() { if (instance == this) instance = null; }
+
+    private void LateUpdate()
+    {
+        UpdateCamera(Time.unscaledDeltaTime);
+        UpdateMouseCapture();
+    }
+
+    private void UpdateCamera(float dt)
+    {
+        Player player = Player.m_localPlayer;
+        if (!player) return;
+        Transform t = player.transform;
+        transform.position = t.position - t.forward * m_distance + Vector3.up * m_height;
+        transform.rotation = Quaternion.LookRotation(t.position + Vector3.up * 1.5f - transform.position);
+        UpdateCameraShake(dt);
+    }
+
+    private void UpdateMouseCapture()
+    {
+        bool free = Console.IsVisible() || Menu.IsVisible() || InventoryGui.IsVisible() || TextInput.IsVisible() || Minimap.IsOpen();
+        if (free) Cursor.lockState = CursorLockMode.None;
+        Cursor.visible = free;
+    }
+
+    public void AddShake(Vector3 point, float range, float strength, bool continous)
+    {
+        if (Vector3.Distance(point, transform.position) < range) m_shakeIntensity = Mathf.Max(m_shakeIntensity, strength);
+    }
+
+    private void UpdateCameraShake(float dt)
+    {
+        if (m_shakeIntensity <= 0f) return;
+        transform.rotation = transform.rotation * Quaternion.Euler(UnityEngine.Random.Range(-1f, 1f) * m_shakeIntensity, UnityEngine.Random.Range(-1f, 1f) * m_shakeIntensity, 0f);
+        m_shakeIntensity = Mathf.Max(0f, m_shakeIntensity - dt);
+    }
+}

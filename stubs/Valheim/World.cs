@@ -1,0 +1,143 @@
+// Stand-in for Valheim's world (ZoneSystem, WorldGenerator, Heightmap biomes, EnvMan, Game): flat ground, biomes
+// in rings around the origin, a StartTemple location near the origin, global keys and the day count.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class Heightmap : MonoBehaviour
+{
+    [Flags]
+    public enum Biome
+    {
+        None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64,
+        Ocean = 256, Mistlands = 512
+    }
+}
+
+/// <summary>The world's shape: land at a flat height out to 10 km, each biome a ring around the origin, ocean beyond.</summary>
+public class WorldGenerator
+{
+    public static WorldGenerator instance { get; private set; }
+    private const float GroundHeight = 40f;
+    private const float WaterLevel = 30f;
+    private const float WorldRadius = 10000f;
+
+    private static readonly (float radius, Heightmap.Biome biome)[] Rings =
+    {
+        (1000f, Heightmap.Biome.Meadows), (2500f, Heightmap.Biome.BlackForest), (3500f, Heightmap.Biome.Swamp),
+        (4500f, Heightmap.Biome.Mountain), (5500f, Heightmap.Biome.Plains), (6500f, Heightmap.Biome.Mistlands),
+        (8000f, Heightmap.Biome.AshLands), (WorldRadius, Heightmap.Biome.DeepNorth)
+    };
+
+    public WorldGenerator() { instance = this; }
+
+    public Heightmap.Biome GetBiome(float wx, float wy)
+    {
+        float d = Mathf.Sqrt(wx * wx + wy * wy);
+        foreach (var ring in Rings)
+            if (d < ring.radius) return ring.biome;
+        return Heightmap.Biome.Ocean;
+    }
+
+    public float GetHeight(float wx, float wy) => GetBiome(wx, wy) == Heightmap.Biome.Ocean ? WaterLevel - 10f : GroundHeight;
+}
+
+public class ZoneSystem : MonoBehaviour
+{
+    public class LocationInstance
+    {
+        public string m_name;
+        public Vector3 m_position;
+    }
+
+    public static ZoneSystem instance { get; private set; }
+    public List<LocationInstance> m_locationInstances = new List<LocationInstance>();
+    private readonly HashSet<string> m_globalKeys = new HashSet<string>();
+
+    protected virtual void Awake()
+    {
+        instance = this;
+        if (WorldGenerator.instance == null) new WorldGenerator();
+        m_locationInstances.Add(new LocationInstance
+        {
+            m_name = "StartTemple",
+            m_position = new Vector3(0f, WorldGenerator.instance.GetHeight(0f, 0f), 0f)
+        });
+    }
+
+    protected virtual void OnDestroy() { if (instance == this) instance = null; }
+
+    public float GetGroundHeight(Vector3 p) => WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
+
+    /// <summary>The ground, or the top of a solid collider standing on it at that point.</summary>
+    public float GetSolidHeight(Vector3 p)
+    {
+        float ground = GetGroundHeight(p);
+        var from = new Vector3(p.x, ground + 1000f, p.z);
+        if (Physics.Raycast(from, Vector3.down, out RaycastHit hit, 1000f) && hit.point.y > ground) return hit.point.y;
+        return ground;
+    }
+
+    public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
+    {
+        closest = null;
+        float best = float.MaxValue;
+        foreach (LocationInstance l in m_locationInstances)
+        {
+            float d = Vector3.Distance(l.m_position, point);
+            if (l.m_name == name && d < best) { best = d; closest = l; }
+        }
+        return closest != null;
+    }
+
+    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
+    public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
+    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
+    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
+}
+
+/// <summary>Days passed (a day lasts m_dayLengthSec seconds of game time) and the forced time of day or weather.</summary>
+public class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance { get; private set; }
+    public long m_dayLengthSec = 1200L;
+    public bool m_debugTimeOfDay;
+    public float m_debugTime = 0.5f;
+    public string m_debugEnv = "";
+
+    protected virtual void Awake() => instance = this;
+    protected virtual void OnDestroy() { if (instance == this) instance = null; }
+
+    private double Now() => ZNet.instance ? ZNet.instance.GetTimeSeconds() : Time.time;
+
+    public int GetDay() => (int)(Now() / m_dayLengthSec);
+}
+
+public static class Version
+{
+    public static string GetVersionString(bool includeMercurialHash = false) => "0.220.5";
+}
+
+/// <summary>The running game session: Start, then the local player is spawned.</summary>
+public class Game : MonoBehaviour
+{
+    public static Game instance { get; private set; }
+
+    protected virtual void Awake() => instance = this;
+    protected virtual void OnDestroy() { if (instance == this) instance = null; }
+
+    protected virtual void Start()
+    {
+        if (ZRoutedRpc.instance == null) new ZRoutedRpc();
+    }
+
+    /// <summary>Instantiates the Player prefab at the point and makes it the local player.</summary>
+    public Player SpawnPlayer(Vector3 spawnPoint)
+    {
+        GameObject prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab("Player") : null;
+        if (!prefab) return null;
+        Player player = Instantiate(prefab, spawnPoint, Quaternion.identity).GetComponent<Player>();
+        if (player) player.SetLocalPlayer();
+        return player;
+    }
+}
