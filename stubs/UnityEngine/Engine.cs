@@ -187,12 +187,12 @@ namespace UnityEngine
         static readonly List<GameObject> _live = new List<GameObject>();
         internal readonly List<Component> comps = new List<Component>();
         internal bool activeSelfFlag = true;
+        bool _dying;
 
         public Transform transform { get; private set; }
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             _name = name ?? "";
@@ -258,6 +258,8 @@ namespace UnityEngine
                 return type.IsInstanceOfType(transform) ? transform : ReplaceTransform(type);
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
+            foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
+                if (!comps.Exists(x => r.type.IsInstanceOfType(x) && !x.destroyed)) AddComponent(r.type);
             if (c is MonoBehaviour mb && activeInHierarchy) mb.Activate();
             return c;
         }
@@ -319,7 +321,8 @@ namespace UnityEngine
 
         internal override void DestroyNow()
         {
-            if (destroyed) return;
+            if (destroyed || _dying) return;
+            _dying = true;
             foreach (var child in transform.children.ToArray()) child.gameObject.DestroyNow();
             foreach (var c in comps.ToArray()) c.DestroyNow();
             var p = transform._parent;
@@ -336,7 +339,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
@@ -353,6 +355,7 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         internal bool enabledFlag = true;
+        public bool isActiveAndEnabled => enabledFlag && !destroyed && gameObject.activeInHierarchy;
         public bool enabled
         {
             get => enabledFlag;
@@ -363,12 +366,11 @@ namespace UnityEngine
                 if (this is MonoBehaviour mb) mb.EnabledChanged();
             }
         }
-        public bool isActiveAndEnabled => enabledFlag && gameObject != null && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
     {
-        internal bool awoken, started, enabledCalled;
+        internal bool awoken, started, enabledCalled, tornDown;
 
         internal void Activate()
         {
@@ -390,6 +392,8 @@ namespace UnityEngine
 
         internal void Teardown()
         {
+            if (tornDown) return;
+            tornDown = true;
             if (enabledCalled) { enabledCalled = false; EngineLoop.Send(this, "OnDisable"); }
             if (awoken) EngineLoop.Send(this, "OnDestroy");
             EngineLoop.StopCoroutines(this);
@@ -413,8 +417,6 @@ namespace UnityEngine
         public Vector3 localEulerAngles { get => _lr.eulerAngles; set => _lr = Quaternion.Euler(value); }
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public Transform root { get { var t = this; while ((object)t._parent != null) t = t._parent; return t; } }
-        public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
@@ -429,7 +431,6 @@ namespace UnityEngine
             set => _lr = (object)_parent != null ? Quaternion.Inverse(_parent.rotation) * value : value;
         }
         public Vector3 lossyScale => (object)_parent != null ? Vector3.Scale(_parent.lossyScale, _ls) : _ls;
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
@@ -463,7 +464,6 @@ namespace UnityEngine
         }
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if ((object)p == this || (p != null && p.IsChildOf(this))) return;
@@ -533,4 +533,15 @@ namespace UnityEngine.SceneManagement
 {
     // The mod imports this namespace but calls nothing in it; there is one scene and it never changes.
     public static class SceneManager { }
+}
+
+namespace UnityEngine
+{
+    /// <summary>AddComponent also adds the components a type requires.</summary>
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public readonly Type type;
+        public RequireComponent(Type type) { this.type = type; }
+    }
 }

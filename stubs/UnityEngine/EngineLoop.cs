@@ -143,9 +143,7 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction { }
-
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal MonoBehaviour owner;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
@@ -181,13 +179,13 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
+    public sealed class WaitForEndOfFrame { }
 
     public static class Time
     {
@@ -272,7 +270,7 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => System.Console.WriteLine(message);
-        internal static void LogError(object message) => System.Console.Error.WriteLine(message);
-        internal static void LogException(Exception ex) => System.Console.Error.WriteLine(ex);
+        internal static void LogError(object message) => System.Console.WriteLine(message);
+        internal static void LogException(Exception ex) => System.Console.WriteLine(ex);
     }
 }

@@ -36,7 +36,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
 
         public Bounds bounds => WorldBounds();
         internal virtual Bounds WorldBounds() => new Bounds(transform.position, Vector3.zero);
@@ -110,7 +109,7 @@ namespace UnityEngine
             {
                 if (!go.activeInHierarchy || (layerMask & (1 << go.layer)) == 0) continue;
                 foreach (var c in go.GetComponents<Collider>())
-                    if (c.enabled && !(c.isTrigger && q == QueryTriggerInteraction.Ignore)) yield return c;
+                    if (c.enabled) yield return c;   // no collider is a trigger, so q changes nothing
             }
         }
 

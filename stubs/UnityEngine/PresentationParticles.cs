@@ -4,6 +4,7 @@
 // system, so a cloned system gets its own copy.
 namespace UnityEngine
 {
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public class ParticleSystem : Component
     {
         internal struct MainData

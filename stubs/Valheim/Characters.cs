@@ -44,6 +44,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     protected bool m_run;
     private Vector3 m_currentVel;
     private Vector3 m_pushForce;
+    private float m_fallSpeed;
     private bool m_dead;
     private int m_level = 1;
     private float m_localHealth = -1f;
@@ -169,7 +170,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
     public virtual string GetHoverName() => m_name;
     public virtual bool Interact(Humanoid user, bool hold, bool alt) => false;
 
-    // --- movement: along the move direction, standing on the ground
+    // --- movement: along the move direction; falling onto the ground or what stands on it unless flying
 
     protected virtual float MoveSpeedFactor() => 1f;
 
@@ -183,7 +184,9 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_currentVel = dir * (m_run ? m_runSpeed : m_speed) * MoveSpeedFactor() + m_pushForce;
         m_pushForce = Vector3.Lerp(m_pushForce, Vector3.zero, dt * 5f);
         Vector3 pos = transform.position + m_currentVel * dt;
-        if (ZoneSystem.instance) pos.y = ZoneSystem.instance.GetGroundHeight(pos);
+        float floor = ZoneSystem.instance ? ZoneSystem.instance.GetSolidHeight(pos) : pos.y;
+        m_fallSpeed = m_flying || pos.y <= floor ? 0f : m_fallSpeed + 20f * dt;
+        if (!m_flying) pos.y = Mathf.Max(floor, pos.y - m_fallSpeed * dt);
         transform.position = pos;
         if (dir.sqrMagnitude > 1e-4f) m_lookDir = dir.normalized;
         Vector3 look = m_lookDir;
@@ -429,10 +432,26 @@ public class Player : Humanoid
 
     protected virtual void Update()
     {
-        if (m_teleporting) { m_teleporting = false; }
+        m_teleporting = false;
         if (this != m_localPlayer || IsDead()) return;
         GetTotalFoodValue(out float hp, out float stamina, out float eitr);
         if (Mathf.Abs(hp - GetMaxHealth()) > 0.01f) SetMaxHealth(hp);
+        UpdateHover();
+        if (TakeInput() && m_hovering && Input.GetKeyDown(KeyCode.E))
+            m_hovering.GetComponentInParent<Interactable>()?.Interact(this, false, false);
+    }
+
+    /// <summary>Hovers the nearest other character within 3 m in front that has something to interact with.</summary>
+    private void UpdateHover()
+    {
+        m_hovering = null;
+        float best = 3f;
+        foreach (Character c in GetAllCharacters())
+        {
+            if (!c || c == this || c.GetComponentInParent<Interactable>() == null) continue;
+            Vector3 to = c.transform.position - transform.position;
+            if (to.magnitude < best && Vector3.Dot(to.normalized, transform.forward) > 0.3f) { best = to.magnitude; m_hovering = c.gameObject; }
+        }
     }
 
     // --- controls, fed by PlayerController every fixed step
@@ -723,4 +742,9 @@ public class CharacterDrop : MonoBehaviour
 public class TombStone : MonoBehaviour
 {
     public string m_ownerName = "";
+}
+
+/// <summary>The player's voice in chat (shouts and whispers); the mod strips it from its Player clones.</summary>
+public class Talker : MonoBehaviour
+{
 }

@@ -43,6 +43,38 @@ public class Terminal : MonoBehaviour
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>();
     public List<string> m_chatBuffer = new List<string>();
 
+    protected virtual void Awake() => InitTerminal();
+
+    /// <summary>The console's own commands (commands added earlier under the same name are kept).</summary>
+    private static void InitTerminal()
+    {
+        if (!commands.ContainsKey("spawn"))
+            new ConsoleCommand("spawn", "[prefab] [amount=1] - places prefab instances in front of you", a => a.Context.SpawnCommand(a.Args));
+    }
+
+    /// <summary>spawn PREFAB [N]: N instances 3 m ahead of the local player, 1.5 m apart sideways, on the ground.</summary>
+    private void SpawnCommand(string[] args)
+    {
+        if (args.Length < 2) { AddString("Usage: spawn [prefab] [amount]"); return; }
+        Player player = Player.m_localPlayer;
+        if (!player) { AddString("No local player"); return; }
+        GameObject prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(args[1]) : null;
+        if (!prefab) { AddString("Missing object " + args[1]); return; }
+        int count = args.Length > 2 && int.TryParse(args[2], out int n) ? Math.Max(1, n) : 1;
+        Transform t = player.transform;
+        Vector3 fwd = t.forward;
+        fwd.y = 0f;
+        fwd = fwd.sqrMagnitude > 1e-4f ? fwd.normalized : Vector3.forward;
+        Vector3 right = Vector3.Cross(Vector3.up, fwd);
+        for (int i = 0; i < count; i++)
+        {
+            Vector3 pos = t.position + fwd * 3f + right * ((i - (count - 1) * 0.5f) * 1.5f);
+            if (ZoneSystem.instance) pos.y = ZoneSystem.instance.GetGroundHeight(pos);
+            Instantiate(prefab, pos, Quaternion.LookRotation(-fwd));
+        }
+        AddString("Spawning object " + prefab.name + (count > 1 ? " x " + count : ""));
+    }
+
     /// <summary>Adds a line to the buffer and to standard output.</summary>
     public void AddString(string text)
     {
@@ -70,7 +102,11 @@ public class Console : Terminal
     public static Console instance { get; private set; }
     private bool m_visible;
 
-    protected virtual void Awake() => instance = this;
+    protected override void Awake()
+    {
+        base.Awake();
+        instance = this;
+    }
     protected virtual void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance && instance.m_visible;
@@ -83,7 +119,11 @@ public class Chat : Terminal
     public static Chat instance { get; private set; }
     private bool m_focus;
 
-    protected virtual void Awake() => instance = this;
+    protected override void Awake()
+    {
+        base.Awake();
+        instance = this;
+    }
     protected virtual void OnDestroy() { if (instance == this) instance = null; }
 
     public bool HasFocus() => m_focus;
@@ -256,13 +296,12 @@ public class Localization
     public static Localization instance => s_instance ?? (s_instance = new Localization());
 
     private string m_language = "English";
-    private readonly Dictionary<string, string> m_words = new Dictionary<string, string>
-    {
-        { "item_wood", "Wood" }, { "item_stone", "Stone" }, { "item_flint", "Flint" },
-        { "item_leatherscraps", "Leather scraps" }, { "item_resin", "Resin" }
-    };
+    private readonly Dictionary<string, string> m_words = new Dictionary<string, string>();
 
     public string GetSelectedLanguage() => m_language;
+
+    /// <summary>Adds the translation of a word (without its $); the vanilla prefab data adds its item names.</summary>
+    internal void AddWord(string word, string text) => m_words[word] = text;
 
     public void SetLanguage(string language) => m_language = language;
 

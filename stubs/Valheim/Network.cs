@@ -144,7 +144,10 @@ internal class ZRpcMethod
         values[0] = sender;
         for (int i = 0; i < m_types.Length; i++) values[i + 1] = ZPackage.ReadArg(p, m_types[i]);
         try { m_action.DynamicInvoke(values); }
-        catch (System.Reflection.TargetInvocationException e) { throw e.InnerException ?? e; }
+        catch (System.Reflection.TargetInvocationException e) when (e.InnerException != null)
+        {
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+        }
     }
 }
 
@@ -156,10 +159,10 @@ public class ZDO
     private Vector3 m_position;
     private readonly Dictionary<(Type, int), object> m_values = new Dictionary<(Type, int), object>();
 
-    public ZDO(ZDOID uid, Vector3 position) { m_uid = uid; m_position = position; }
+    internal ZDO(ZDOID uid, Vector3 position) { m_uid = uid; m_position = position; }
 
     public int GetPrefab() => m_prefab;
-    public void SetPrefab(int prefab) => m_prefab = prefab;
+    internal void SetPrefab(int prefab) => m_prefab = prefab;
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();

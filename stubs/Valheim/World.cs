@@ -69,13 +69,14 @@ public class ZoneSystem : MonoBehaviour
 
     public float GetGroundHeight(Vector3 p) => WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
 
-    /// <summary>The ground, or the top of a solid collider standing on it at that point.</summary>
+    /// <summary>The ground, or the top of the highest solid collider above it at that point (characters do not count).</summary>
     public float GetSolidHeight(Vector3 p)
     {
-        float ground = GetGroundHeight(p);
-        var from = new Vector3(p.x, ground + 1000f, p.z);
-        if (Physics.Raycast(from, Vector3.down, out RaycastHit hit, 1000f) && hit.point.y > ground) return hit.point.y;
-        return ground;
+        float top = GetGroundHeight(p);
+        var from = new Vector3(p.x, top + 1000f, p.z);
+        foreach (RaycastHit hit in Physics.SphereCastAll(from, 0f, Vector3.down, 1000f, -1, QueryTriggerInteraction.Ignore))
+            if (hit.point.y > top && !hit.collider.GetComponentInParent<Character>()) top = hit.point.y;
+        return top;
     }
 
     public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
@@ -94,6 +95,17 @@ public class ZoneSystem : MonoBehaviour
     public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
     public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
+}
+
+/// <summary>A terrain edit (dig, level, raise) placed as a prefab instance. The stand-in's ground stays flat, so
+/// an edit only removes itself again, as the game's does once applied.</summary>
+public class TerrainOp : MonoBehaviour
+{
+    protected virtual void Awake()
+    {
+        if (ZNetScene.instance) ZNetScene.instance.Destroy(gameObject);
+        else Destroy(gameObject);
+    }
 }
 
 /// <summary>Days passed (a day lasts m_dayLengthSec seconds of game time) and the forced time of day or weather.</summary>
