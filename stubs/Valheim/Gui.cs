@@ -180,7 +180,13 @@ public class Hud : MonoBehaviour
     public GameObject m_rootObject;
     public RectTransform m_healthPanel;
 
-    protected virtual void Awake() => instance = this;
+    protected virtual void Awake()
+    {
+        instance = this;
+        // The HUD's root and its health panel, which the game lays out in its scene.
+        if (!m_rootObject) { m_rootObject = new GameObject("hudroot", typeof(RectTransform)); m_rootObject.transform.SetParent(transform, false); }
+        if (!m_healthPanel) { m_healthPanel = (RectTransform)new GameObject("HealthPanel", typeof(RectTransform)).transform; m_healthPanel.SetParent(m_rootObject.transform, false); }
+    }
     protected virtual void OnDestroy() { if (instance == this) instance = null; }
 }
 
