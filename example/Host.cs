@@ -67,9 +67,12 @@ public static class Host
         Frames(1);
     }
 
-    /// <summary>The texts that active HUD elements show.</summary>
+    /// <summary>The texts that active HUD elements show (not those faded out by a CanvasGroup).</summary>
     public static string[] Screen() =>
-        UnityEngine.Object.FindObjectsOfType<Text>().Where(t => t.isActiveAndEnabled && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text.Replace("\n", " | ")).ToArray();
+        UnityEngine.Object.FindObjectsOfType<Text>().Where(t => t.isActiveAndEnabled && !string.IsNullOrWhiteSpace(t.text) && !FadedOut(t.transform))
+            .Select(t => t.text.Replace("\n", " | ")).ToArray();
+
+    static bool FadedOut(Transform t) => t && ((t.GetComponent<CanvasGroup>() is CanvasGroup g && g && g.alpha <= 0f) || FadedOut(t.parent));
 
     /// <summary>Presses the active button whose label contains the text, as a mouse click would.</summary>
     public static bool Click(string label)
@@ -91,5 +94,6 @@ public static class Host
             try { Line(line); }
             catch (Exception e) { System.Console.WriteLine("[host] " + e.Message); }
         }
+        if (Game.instance) Game.instance.SavePlayerProfile(); // the game saves the player on quit
     }
 }

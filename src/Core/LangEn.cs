@@ -190,7 +190,7 @@ namespace JujutsuValheim.Core
     { "五條悟\u3000助戰", "Gojo Satoru joins the fight" },
     { "（{0}/{1} 根手指・強度 {2}%）", "({0}/{1} fingers, strength {2}%)" },
     { "意外地讓我盡興了一番啊。", "You actually managed to entertain me." },
-    { "戰鬥評價\u3000", "Battle rank" },
+    { "戰鬥評價\u3000", "Battle rank " },
     { "用時 {0:0.0} 分鐘\u3000倒下 {1} 次", "Time {0:0.0} min  Deaths {1}" },
     { "測試術式", "Test Technique" },
     { "{0}  -{1:0} 咒力", "{0}  -{1:0} Cursed Energy" },

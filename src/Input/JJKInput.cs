@@ -56,14 +56,18 @@ namespace JujutsuValheim.Input
 
         public static void Poll(Player p)
         {
-            // The charge tick and E-interaction run even with hotkeys off; only the right-click
-            // hotkey is gated.
+            // The charge tick and E-interaction run even with hotkeys off; right click and the
+            // technique keys are gated.
             BlueCharge.Tick(p);
             Npc.GojoInteract.PollE(p);
 
             if (!JJKConfig.EnableHotkeys.Value) return;
             if (UnityEngine.Input.GetMouseButtonDown(1))
                 RightPress(p);
+            if (BlockReason() != null) return;
+            if (KeyDown(JJKConfig.TestTechniqueKey.Value)) DoCast(p);
+            if (KeyDown(JJKConfig.BlueKey.Value)) Cast(p, UnityEngine.Input.GetKey(JJKConfig.MaxOutputModifier.Value) ? BlueTechnique.Maximum : BlueTechnique.Standard);
+            if (KeyDown(JJKConfig.RedKey.Value)) BlueCharge.BeginKey(p);
         }
 
         static bool KeyDown(KeyCode k)

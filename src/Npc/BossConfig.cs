@@ -47,7 +47,7 @@ namespace JujutsuValheim.Npc
             // This is a fraction of the boss's max health. At 0.03, a player needs at least 34
             // hits to kill the boss.
             BossHitCap = cfg.Bind("BossSafety", "BossHitCap", 0.03f, "玩家單次傷害對 Boss 的上限（最大生命比例），防止秒殺");
-            ShieldHp = cfg.Bind("BossSafety", "InfinityShield", 600f, "每階段開場的「無限」護盾量，打破後 Boss 硬直 2 秒");
+            ShieldHp = cfg.Bind("BossSafety", "InfinityShield", 600f, "未使用：「無限」護盾改為每階段可擋下的攻擊次數，見 InfinityCharges");
             InfinityRange = cfg.Bind("BossSafety", "InfinityRange", 12f, "超過此距離的攻擊受「無限」減弱");
             InfinityRangedMult = cfg.Bind("BossSafety", "InfinityRangedMultiplier", 0.2f, "遠距離攻擊的傷害倍率");
             ExhaustSeconds = cfg.Bind("BossSafety", "ExhaustSeconds", 6f, "Boss 咒力耗盡後的疲憊秒數");

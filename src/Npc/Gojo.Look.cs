@@ -138,7 +138,7 @@ namespace JujutsuValheim.Npc
         static void AddBlindfoldInner(GameObject npc)
         {
             // A re-run can find an earlier band still attached - never keep two.
-            var old = npc.transform.Find("JJK_Blindfold");
+            var old = npc.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "JJK_Blindfold");
             // Destroy is deferred to the end of the frame. The old band stays findable until then,
             // but the new one is created anyway.
             if (old) UnityEngine.Object.Destroy(old.gameObject);

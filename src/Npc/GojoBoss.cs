@@ -547,7 +547,7 @@ namespace JujutsuValheim.Npc
                 {
                     string status = Invulnerable ? L.T("反轉術式（無敵）")
                         : Time.time < _holdUntil ? L.T("被無量空處困住") : Exhausted ? L.T("咒力耗盡") : Phase == 2 ? L.T("第三階段") : Phase == 1 ? L.T("第二階段") : L.T("第一階段");
-                    if (!IsAssist) JJKHud.ShowBoss(L.T("五條悟"), Hp / MaxHp, Shield / Mathf.Max(1f, BossConfig.ShieldHp.Value), status);
+                    if (!IsAssist) JJKHud.ShowBoss(L.T("五條悟"), Hp / MaxHp, Shield / Mathf.Max(1f, InfinityCharges(Weak)), status);
                     JujutsuValheim.Audio.CombatMusic.ForceFor(4f);
                     if (!IsAssist && !inCity && d > BossConfig.ArenaRadius.Value * 0.88f && Time.time > _warnT)
                     {

@@ -12,8 +12,6 @@ namespace JujutsuValheim.Sukuna
 
     public class ModelPreviewCommand : ConsoleCommand
     {
-        private const string Dl = @"E:\Download\valhiem mod\";
-
         private struct Def { public string File; public float Size, Dist; public int MaxTris; }
         private static readonly Dictionary<string, Def> Defs = new Dictionary<string, Def>
         {
@@ -46,7 +44,7 @@ namespace JujutsuValheim.Sukuna
             }
             var player = Player.m_localPlayer;
             if (!player) { Say("no player"); return; }
-            string path = Dl + def.File;
+            string path = LocalAssets.Path(def.File);
             if (!File.Exists(path)) { Say("file not found: " + path); return; }
             float size = def.Size;
             // Only a positive number parsed with the invariant culture overrides the default size;

@@ -854,8 +854,8 @@ namespace JujutsuValheim.Sukuna
             }
             // Any single hit is first cut down to BossHitCap of max health, halved when the
             // attacker is the rival. Example: max 10000 with a cap of 0.05 gives 500, or 250 from
-            // the rival.
-            if (dmg0 > hitCap) { HitScale.Scale(hit, hitCap / dmg0); dmg0 = hitCap; }
+            // the rival. The 1e9 kill hits (jjk_sukuna kill, world cut) are not capped.
+            if (dmg0 > hitCap && hit.m_damage.m_damage < 1e8f) { HitScale.Scale(hit, hitCap / dmg0); dmg0 = hitCap; }
             // In a duel, a hit with no attacker is treated as a rival hit, so it also goes through
             // the duel health floor.
             if (gojoHit || (_duel && hit.GetAttacker() == null))
@@ -1642,9 +1642,10 @@ namespace JujutsuValheim.Sukuna
 
         public void OnDied()
         {
-            // This runs only once per instance, so rewards cannot be dropped twice.
+            // This runs only once per instance, so rewards cannot be dropped twice. It shows its
+            // own banner and line, so Update's death banner must not replace them.
             if (_rewarded) return;
-            _rewarded = true;
+            _rewarded = _deadSaid = true;
             DismissGojo();
             MahoragaBoss.DismissAll();
             SukunaSpawner.NoRespawnUntil = Time.time + 40f;

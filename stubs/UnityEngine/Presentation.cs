@@ -176,8 +176,27 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        // No image decoder is available yet, so loading reports failure and leaves the texture as it was.
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => false;
+        // Decodes PNG/JPEG bytes (StbImageSharp) into the texture, which takes the image's size; data that is not an
+        // image reports failure and leaves the texture as it was.
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+        {
+            StbImageSharp.ImageResult img;
+            try { img = StbImageSharp.ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
+            catch (Exception) { return false; }
+            if (img == null || img.Width <= 0 || img.Height <= 0) return false;
+            int w = img.Width, h = img.Height;
+            var px = new Color32[w * h];
+            // The image's first row is its top; the texture's row 0 is its bottom.
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                {
+                    int s = ((h - 1 - y) * w + x) * 4;
+                    px[y * w + x] = new Color32(img.Data[s], img.Data[s + 1], img.Data[s + 2], img.Data[s + 3]);
+                }
+            tex.Reinitialize(w, h);
+            tex.SetPixels32(px);
+            return true;
+        }
     }
 
     public static class ScreenCapture

@@ -132,6 +132,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (m_nview && m_nview.IsValid() && !m_nview.IsOwner()) return;
         if (IsDead() || GetHealth() <= 0f) return;
         if (BlockAttack(hit, hit.GetAttacker())) return;
+        if (hit.m_pushForce > 0f) ApplyPushback(hit.m_dir, hit.m_pushForce);
         HitData.DamageModifier mod = hit.ApplyResistance(m_damageModifiers);
         ApplyDamage(hit, true, true, mod);
         OnDamaged(hit);
@@ -149,7 +150,6 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (damage <= 0f) return;
         float health = GetHealth() - damage;
         SetHealth(health);
-        if (hit.m_pushForce > 0f) ApplyPushback(hit.m_dir, hit.m_pushForce);
         if (health <= 0f) OnDeath();
     }
 
@@ -184,9 +184,12 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         m_currentVel = dir * (m_run ? m_runSpeed : m_speed) * MoveSpeedFactor() + m_pushForce;
         m_pushForce = Vector3.Lerp(m_pushForce, Vector3.zero, dt * 5f);
         Vector3 pos = transform.position + m_currentVel * dt;
-        float floor = ZoneSystem.instance ? ZoneSystem.instance.GetSolidHeight(pos) : pos.y;
+        // What is under the feet (a step of up to 1 m), not what hangs overhead.
+        float floor = ZoneSystem.instance ? ZoneSystem.instance.GetSolidHeight(pos, transform.position.y + 1f) : pos.y;
         m_fallSpeed = m_flying || pos.y <= floor ? 0f : m_fallSpeed + 20f * dt;
         if (!m_flying) pos.y = Mathf.Max(floor, pos.y - m_fallSpeed * dt);
+        Rigidbody body = GetComponent<Rigidbody>();
+        if (body) body.linearVelocity = (pos - transform.position) / dt;
         transform.position = pos;
         if (dir.sqrMagnitude > 1e-4f) m_lookDir = dir.normalized;
         Vector3 look = m_lookDir;
@@ -264,6 +267,14 @@ public class Humanoid : Character
         return true;
     }
 
+    /// <summary>Using an equippable item puts it on, or takes it off when it is already on.</summary>
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        if (item == null) return;
+        if (item.m_equipped) UnequipItem(item);
+        else EquipItem(item);
+    }
+
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null) return;
@@ -280,7 +291,7 @@ public class Humanoid : Character
 
     private static int Hash(ItemDrop.ItemData item) => item != null && item.m_dropPrefab ? item.m_dropPrefab.name.GetStableHashCode() : 0;
 
-    private void SetupVisEquipment()
+    protected virtual void SetupVisEquipment()
     {
         if (!m_visEquipment) return;
         m_visEquipment.SetRightItem(Hash(m_rightItem));
@@ -370,6 +381,7 @@ public class Player : Humanoid
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public float m_baseHP = 25f;
     public float m_baseStamina = 50f;
+    private float m_maxStamina = 50f;
     private string m_playerName = "Player";
     private Skills m_skills;
     private GameObject m_hovering;
@@ -377,6 +389,8 @@ public class Player : Humanoid
     private Vector3 m_teleportTargetPos;
     private Quaternion m_teleportTargetRot;
     private float m_lookYaw;
+    private string m_hairItem = "Hair5";
+    private Vector3 m_hairColor = new Vector3(0.35f, 0.22f, 0.12f);
 
     protected override void Awake()
     {
@@ -384,6 +398,16 @@ public class Player : Humanoid
         m_faction = Faction.Players;
         s_players.Add(this);
         m_skills = GetComponent<Skills>();
+        SetupVisEquipment();
+    }
+
+    /// <summary>The body shows the hair the player picked along with the equipment.</summary>
+    protected override void SetupVisEquipment()
+    {
+        base.SetupVisEquipment();
+        if (!m_visEquipment) return;
+        m_visEquipment.SetHairItem(m_hairItem.GetStableHashCode());
+        m_visEquipment.SetHairColor(m_hairColor);
     }
 
     protected override void OnDestroy()
@@ -423,6 +447,9 @@ public class Player : Humanoid
 
     protected override float MoveSpeedFactor() => Mathf.Max(0f, 1f + GetEquipmentMovementModifier());
 
+    /// <summary>Max stamina: the food totals, read every frame (stamina use is not modelled).</summary>
+    public float GetMaxStamina() => m_maxStamina;
+
     public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
     {
         hp = m_baseHP;
@@ -436,20 +463,36 @@ public class Player : Humanoid
         if (this != m_localPlayer || IsDead()) return;
         GetTotalFoodValue(out float hp, out float stamina, out float eitr);
         if (Mathf.Abs(hp - GetMaxHealth()) > 0.01f) SetMaxHealth(hp);
+        m_maxStamina = stamina;
         UpdateHover();
         if (TakeInput() && m_hovering && Input.GetKeyDown(KeyCode.E))
             m_hovering.GetComponentInParent<Interactable>()?.Interact(this, false, false);
+        for (int i = 0; i < 8; i++)
+            if (TakeInput() && Input.GetKeyDown(KeyCode.Alpha1 + i)) UseHotbarItem(i + 1);
     }
 
-    /// <summary>Hovers the nearest other character within 3 m in front that has something to interact with.</summary>
+    /// <summary>Hotbar key N uses the item in the N-th slot of the inventory's first row.</summary>
+    private void UseHotbarItem(int index)
+    {
+        ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0);
+        if (item != null) UseItem(null, item, false);
+    }
+
+    /// <summary>Hovers what the crosshair would pick: the nearest other character, piece, chest or item on the ground
+    /// within 3 m in front.</summary>
     private void UpdateHover()
     {
         m_hovering = null;
         float best = 3f;
-        foreach (Character c in GetAllCharacters())
+        var candidates = new List<Component>(GetAllCharacters());
+        candidates.AddRange(FindObjectsOfType<Piece>());
+        candidates.AddRange(FindObjectsOfType<Container>());
+        candidates.AddRange(FindObjectsOfType<ItemDrop>());
+        foreach (Component c in candidates)
         {
-            if (!c || c == this || c.GetComponentInParent<Interactable>() == null) continue;
+            if (!c || c == this) continue;
             Vector3 to = c.transform.position - transform.position;
+            to.y = 0f;
             if (to.magnitude < best && Vector3.Dot(to.normalized, transform.forward) > 0.3f) { best = to.magnitude; m_hovering = c.gameObject; }
         }
     }
@@ -462,9 +505,36 @@ public class Player : Humanoid
         m_moveDir = movedir;
         m_run = run;
         m_blockHold = block || blockHold;
+        if ((jump && m_blockHold) || dodge) Dodge(movedir);
         if (attack || attackHold) StartAttack(null, false);
         else if (secondaryAttack || secondaryAttackHold) StartAttack(null, true);
     }
+
+    // --- dodge: jump while blocking rolls along the move direction (or forward), about 3 m in 0.6 s
+
+    private float m_dodgeTimer;
+    private Vector3 m_dodgeDir;
+
+    public bool InDodge() => m_dodgeTimer > 0f;
+
+    private void Dodge(Vector3 dir)
+    {
+        if (InDodge() || IsDead()) return;
+        dir.y = 0f;
+        m_dodgeDir = dir.sqrMagnitude > 1e-4f ? dir.normalized : transform.forward;
+        m_dodgeTimer = 0.6f;
+    }
+
+    protected override void FixedUpdate()
+    {
+        base.FixedUpdate();
+        if (!InDodge()) return;
+        m_dodgeTimer -= Time.fixedDeltaTime;
+        transform.position += m_dodgeDir * 5f * Time.fixedDeltaTime;
+    }
+
+    /// <summary>The view's yaw in degrees, turned by the mouse; the camera follows it, the body turns to the move direction.</summary>
+    internal float GetLookYaw() => m_lookYaw;
 
     private void SetMouseLook(Vector2 mouseLook)
     {
@@ -695,7 +765,7 @@ public class VisEquipment : MonoBehaviour
 
     protected virtual void LateUpdate() => UpdateEquipmentVisuals();
 
-    /// <summary>Makes a stand-in object for every slot whose item changed (nothing is drawn).</summary>
+    /// <summary>Rebuilds the visuals whose item changed: the hand item (a copy of its model) and the hair (nothing is drawn).</summary>
     private void UpdateEquipmentVisuals()
     {
         Swap(ref m_currentRightItemHash, m_rightItem, ref m_rightItemInstance, m_rightHand ? m_rightHand : transform);
@@ -710,7 +780,9 @@ public class VisEquipment : MonoBehaviour
         current = wanted;
         if (wanted == 0) return;
         GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(wanted) : null;
-        instance = new GameObject(prefab ? prefab.name : wanted.ToString());
+        // The item's model is its "attach" child; an item without one gets an empty object.
+        Transform model = prefab ? prefab.transform.Find("attach") : null;
+        instance = model ? Instantiate(model.gameObject, parent) : new GameObject(prefab ? prefab.name : wanted.ToString());
         instance.transform.SetParent(parent, false);
     }
 }

@@ -49,18 +49,20 @@ public class Terminal : MonoBehaviour
     private static void InitTerminal()
     {
         if (!commands.ContainsKey("spawn"))
-            new ConsoleCommand("spawn", "[prefab] [amount=1] - places prefab instances in front of you", a => a.Context.SpawnCommand(a.Args));
+            new ConsoleCommand("spawn", "[prefab] [amount=1] [level=1] - places prefab instances in front of you", a => a.Context.SpawnCommand(a.Args));
     }
 
-    /// <summary>spawn PREFAB [N]: N instances 3 m ahead of the local player, 1.5 m apart sideways, on the ground.</summary>
+    /// <summary>spawn PREFAB [N] [LEVEL]: N instances 3 m ahead of the local player, 1.5 m apart sideways, on the ground;
+    /// characters above level 1 get that level.</summary>
     private void SpawnCommand(string[] args)
     {
-        if (args.Length < 2) { AddString("Usage: spawn [prefab] [amount]"); return; }
+        if (args.Length < 2) { AddString("Usage: spawn [prefab] [amount] [level]"); return; }
         Player player = Player.m_localPlayer;
         if (!player) { AddString("No local player"); return; }
         GameObject prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(args[1]) : null;
         if (!prefab) { AddString("Missing object " + args[1]); return; }
         int count = args.Length > 2 && int.TryParse(args[2], out int n) ? Math.Max(1, n) : 1;
+        int level = args.Length > 3 && int.TryParse(args[3], out int lv) ? lv : 1;
         Transform t = player.transform;
         Vector3 fwd = t.forward;
         fwd.y = 0f;
@@ -70,7 +72,8 @@ public class Terminal : MonoBehaviour
         {
             Vector3 pos = t.position + fwd * 3f + right * ((i - (count - 1) * 0.5f) * 1.5f);
             if (ZoneSystem.instance) pos.y = ZoneSystem.instance.GetGroundHeight(pos);
-            Instantiate(prefab, pos, Quaternion.LookRotation(-fwd));
+            Character c = Instantiate(prefab, pos, Quaternion.LookRotation(-fwd)).GetComponent<Character>();
+            if (c && level > 1) c.SetLevel(level);
         }
         AddString("Spawning object " + prefab.name + (count > 1 ? " x " + count : ""));
     }
@@ -179,6 +182,8 @@ public class Hud : MonoBehaviour
     public static Hud instance { get; private set; }
     public GameObject m_rootObject;
     public RectTransform m_healthPanel;
+    public Text m_healthText;
+    public Text m_staminaText;
 
     protected virtual void Awake()
     {
@@ -186,6 +191,16 @@ public class Hud : MonoBehaviour
         // The HUD's root and its health panel, which the game lays out in its scene.
         if (!m_rootObject) { m_rootObject = new GameObject("hudroot", typeof(RectTransform)); m_rootObject.transform.SetParent(transform, false); }
         if (!m_healthPanel) { m_healthPanel = (RectTransform)new GameObject("HealthPanel", typeof(RectTransform)).transform; m_healthPanel.SetParent(m_rootObject.transform, false); }
+        if (!m_healthText) { m_healthText = new GameObject("HealthText", typeof(RectTransform), typeof(Text)).GetComponent<Text>(); m_healthText.transform.SetParent(m_healthPanel, false); }
+        if (!m_staminaText) { m_staminaText = new GameObject("StaminaText", typeof(RectTransform), typeof(Text)).GetComponent<Text>(); m_staminaText.transform.SetParent(m_rootObject.transform, false); }
+    }
+
+    /// <summary>The local player's health and max stamina as the bars would show them.</summary>
+    protected virtual void Update()
+    {
+        Player p = Player.m_localPlayer;
+        m_healthText.text = p ? $"Health {Mathf.CeilToInt(p.GetHealth())} / {Mathf.CeilToInt(p.GetMaxHealth())}" : "";
+        m_staminaText.text = p ? $"Stamina max {Mathf.CeilToInt(p.GetMaxStamina())}" : "";
     }
     protected virtual void OnDestroy() { if (instance == this) instance = null; }
 }
@@ -218,47 +233,230 @@ public class EnemyHud : MonoBehaviour
     private void ShowHud(Character c, bool isMount) => m_huds.Add(c);
 }
 
+/// <summary>The inventory and crafting screen. Tab shows it (recipes needing no station); a crafting station's
+/// Interact shows it with that station's recipes too. A recipe is picked from the list (the Upgrading tab lists the
+/// owned items of those recipes below their max quality) and the craft button crafts or upgrades it.</summary>
 public class InventoryGui : MonoBehaviour
 {
     public static InventoryGui instance { get; private set; }
     private bool m_visible;
+    private CraftingStation m_currentStation;
+    private bool m_upgradeTab;
     private Recipe m_craftRecipe;
     private ItemDrop.ItemData m_craftUpgradeItem;
+    private GameObject m_root;
     private Button m_craftButton;
+    private Text m_craftButtonLabel;
     private Text m_recipeDecription;
+    private Text m_recipeRequirements;
+    private readonly List<Text> m_slotTexts = new List<Text>();
+    private readonly List<GameObject> m_recipeList = new List<GameObject>();
+    private Container m_currentContainer;
+    private Button m_takeAllButton;
+    private readonly List<Text> m_containerTexts = new List<Text>();
 
-    protected virtual void Awake() => instance = this;
+    protected virtual void Awake()
+    {
+        instance = this;
+        m_root = new GameObject("InventoryScreen", typeof(RectTransform));
+        m_root.transform.SetParent(transform, false);
+        m_root.SetActive(false);
+        AddButton("Crafting", () => SetTab(false));
+        AddButton("Upgrading", () => SetTab(true));
+        m_recipeDecription = AddText("RecipeDescription");
+        m_recipeRequirements = AddText("RecipeRequirements");
+        m_craftButton = AddButton("", OnCraftPressed);
+        m_craftButtonLabel = m_craftButton.GetComponentInChildren<Text>(true);
+        m_takeAllButton = AddButton("Take all", OnTakeAll);
+        m_takeAllButton.gameObject.SetActive(false);
+    }
+
     protected virtual void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance && instance.m_visible;
 
+    public void Show(CraftingStation station)
+    {
+        m_visible = true;
+        m_currentStation = station;
+        m_upgradeTab = false;
+        m_root.SetActive(true);
+        UpdateRecipeList();
+    }
+
+    /// <summary>An opened chest: its items listed beside the player's, with Take all.</summary>
+    public void Show(Container container)
+    {
+        Show((CraftingStation)null);
+        m_currentContainer = container;
+        m_takeAllButton.gameObject.SetActive(true);
+    }
+
+    public void Hide()
+    {
+        m_visible = false;
+        m_currentContainer = null;
+        m_takeAllButton.gameObject.SetActive(false);
+        m_currentStation = null;
+        m_craftRecipe = null;
+        m_craftUpgradeItem = null;
+        m_root.SetActive(false);
+    }
+
     protected virtual void Update()
     {
-        if (m_visible) UpdateRecipe(Player.m_localPlayer, Time.deltaTime);
+        Player player = Player.m_localPlayer;
+        if (!m_visible)
+        {
+            if (player && !Console.IsVisible() && Input.GetKeyDown(KeyCode.Tab)) Show((CraftingStation)null);
+            return;
+        }
+        if (!player || Input.GetKeyDown(KeyCode.Tab) || Input.GetKeyDown(KeyCode.Escape)) { Hide(); return; }
+        UpdateInventory(player);
+        UpdateContainer();
+        UpdateRecipe(player, Time.deltaTime);
     }
 
+    /// <summary>One line per stack of the open chest: "chest name: item" and stack size; none once it is gone.</summary>
+    private void UpdateContainer()
+    {
+        var items = m_currentContainer ? m_currentContainer.GetInventory().GetAllItems() : new List<ItemDrop.ItemData>();
+        m_takeAllButton.gameObject.SetActive(m_currentContainer);
+        while (m_containerTexts.Count < items.Count) m_containerTexts.Add(AddText("ContainerSlot"));
+        for (int i = 0; i < m_containerTexts.Count; i++)
+        {
+            m_containerTexts[i].gameObject.SetActive(i < items.Count);
+            if (i < items.Count)
+                m_containerTexts[i].text = $"{Localization.instance.Localize(m_currentContainer.m_name)}: {Localization.instance.Localize(items[i].m_shared.m_name)}"
+                    + (items[i].m_stack > 1 ? " x" + items[i].m_stack : "");
+        }
+    }
+
+    /// <summary>Moves everything that fits from the open chest into the player's inventory.</summary>
+    private void OnTakeAll()
+    {
+        if (m_currentContainer && Player.m_localPlayer) Player.m_localPlayer.GetInventory().MoveAll(m_currentContainer.GetInventory());
+    }
+
+    /// <summary>One line per stack in slot order: "column,row: name", stack size, quality, equipped.</summary>
+    private void UpdateInventory(Player player)
+    {
+        var items = new List<ItemDrop.ItemData>(player.GetInventory().GetAllItems());
+        items.Sort((a, b) => a.m_gridPos.y != b.m_gridPos.y ? a.m_gridPos.y.CompareTo(b.m_gridPos.y) : a.m_gridPos.x.CompareTo(b.m_gridPos.x));
+        while (m_slotTexts.Count < items.Count) m_slotTexts.Add(AddText("Slot"));
+        for (int i = 0; i < m_slotTexts.Count; i++)
+        {
+            m_slotTexts[i].gameObject.SetActive(i < items.Count);
+            if (i >= items.Count) continue;
+            ItemDrop.ItemData it = items[i];
+            m_slotTexts[i].text = $"{it.m_gridPos.x + 1},{it.m_gridPos.y + 1}: {Localization.instance.Localize(it.m_shared.m_name)}"
+                + (it.m_stack > 1 ? " x" + it.m_stack : "") + (it.m_quality > 1 ? " quality " + it.m_quality : "") + (it.m_equipped ? " (equipped)" : "");
+        }
+    }
+
+    private void SetTab(bool upgrade)
+    {
+        m_upgradeTab = upgrade;
+        UpdateRecipeList();
+    }
+
+    /// <summary>The recipes usable here (no station, or the current station's); in the Upgrading tab the owned items
+    /// of those recipes below their max quality. The selection stays when still listed, else the first is selected.</summary>
+    private void UpdateRecipeList()
+    {
+        foreach (GameObject go in m_recipeList) Destroy(go);
+        m_recipeList.Clear();
+        Player player = Player.m_localPlayer;
+        var entries = new List<KeyValuePair<Recipe, ItemDrop.ItemData>>();
+        foreach (Recipe r in ObjectDB.instance && player ? ObjectDB.instance.m_recipes : new List<Recipe>())
+        {
+            if (!r || !r.m_enabled || !r.m_item) continue;
+            if (r.m_craftingStation && !(m_currentStation && m_currentStation.m_name == r.m_craftingStation.m_name)) continue;
+            if (!m_upgradeTab) { entries.Add(new KeyValuePair<Recipe, ItemDrop.ItemData>(r, null)); continue; }
+            foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
+                if (item.m_dropPrefab && item.m_dropPrefab.name == r.m_item.name && item.m_quality < item.m_shared.m_maxQuality)
+                    entries.Add(new KeyValuePair<Recipe, ItemDrop.ItemData>(r, item));
+        }
+        foreach (KeyValuePair<Recipe, ItemDrop.ItemData> e in entries)
+        {
+            string label = Localization.instance.Localize(e.Key.m_item.m_itemData.m_shared.m_name);
+            if (e.Value != null) label += $" (quality {e.Value.m_quality} > {e.Value.m_quality + 1})";
+            m_recipeList.Add(AddButton(label, () => { m_craftRecipe = e.Key; m_craftUpgradeItem = e.Value; }).gameObject);
+        }
+        if (!entries.Exists(e => e.Key == m_craftRecipe && e.Value == m_craftUpgradeItem))
+        {
+            m_craftRecipe = entries.Count > 0 ? entries[0].Key : null;
+            m_craftUpgradeItem = entries.Count > 0 ? entries[0].Value : null;
+        }
+    }
+
+    /// <summary>Each frame while shown: the selected recipe's description and requirements, and whether the craft
+    /// button can be pressed.</summary>
     private void UpdateRecipe(Player player, float dt)
     {
-        if (m_craftButton) m_craftButton.interactable = m_craftRecipe && player && HaveRequirements(player, m_craftRecipe);
-        if (m_recipeDecription) m_recipeDecription.text = m_craftRecipe && m_craftRecipe.m_item ? m_craftRecipe.m_item.m_itemData.m_shared.m_description : "";
+        int quality = CraftQuality();
+        m_craftButtonLabel.text = m_upgradeTab ? "Upgrade item" : "Craft item";
+        m_craftButton.interactable = m_craftRecipe && HaveRequirements(player, m_craftRecipe, quality);
+        m_recipeDecription.text = m_craftRecipe ? Localization.instance.Localize(m_craftRecipe.m_item.m_itemData.m_shared.m_description) : "";
+        var needs = new List<string>();
+        if (m_craftRecipe)
+            foreach (Piece.Requirement r in m_craftRecipe.m_resources)
+                if (r.m_resItem && r.GetAmount(quality) > 0)
+                    needs.Add($"{Localization.instance.Localize(r.m_resItem.m_itemData.m_shared.m_name)} {player.GetInventory().CountItems(r.m_resItem.m_itemData.m_shared.m_name)}/{r.GetAmount(quality)}");
+        m_recipeRequirements.text = needs.Count > 0 ? "Requires: " + string.Join(", ", needs) : "";
     }
 
-    private static bool HaveRequirements(Player player, Recipe recipe)
+    /// <summary>The quality the craft makes: 1, or one above the selected upgrade's.</summary>
+    private int CraftQuality() => m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+
+    private static bool HaveRequirements(Player player, Recipe recipe, int quality)
     {
         foreach (Piece.Requirement r in recipe.m_resources)
-            if (r.m_resItem && player.GetInventory().CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount) return false;
+            if (r.m_resItem && player.GetInventory().CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.GetAmount(quality)) return false;
         return true;
     }
 
-    /// <summary>Takes the recipe's resources and adds its item (or raises the staged upgrade's quality).</summary>
+    private void OnCraftPressed()
+    {
+        DoCrafting(Player.m_localPlayer);
+        UpdateRecipeList();
+    }
+
+    /// <summary>Takes the recipe's resources for the quality made and adds its item, or raises the selected upgrade's
+    /// quality (durability renewed); nothing when a requirement is missing, the item is at its max quality or no room.</summary>
     private void DoCrafting(Player player)
     {
-        if (!m_craftRecipe || !m_craftRecipe.m_item || !player || !HaveRequirements(player, m_craftRecipe)) return;
+        if (!m_craftRecipe || !m_craftRecipe.m_item || !player) return;
         Inventory inv = player.GetInventory();
+        int quality = CraftQuality();
+        if (!HaveRequirements(player, m_craftRecipe, quality)) return;
+        ItemDrop.ItemData upgrade = m_craftUpgradeItem;
+        if (upgrade != null && (quality > upgrade.m_shared.m_maxQuality || !inv.ContainsItem(upgrade))) return;
+        if (upgrade == null && inv.AddItem(m_craftRecipe.m_item.name, m_craftRecipe.m_amount, 1, 0, player.GetZDOID().UserID, player.GetPlayerName()) == null) return;
         foreach (Piece.Requirement r in m_craftRecipe.m_resources)
-            if (r.m_resItem) inv.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
-        if (m_craftUpgradeItem != null) m_craftUpgradeItem.m_quality++;
-        else inv.AddItem(m_craftRecipe.m_item.name, m_craftRecipe.m_amount, 1, 0, player.GetZDOID().UserID, player.GetPlayerName());
+            if (r.m_resItem) inv.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.GetAmount(quality));
+        if (upgrade == null) return;
+        upgrade.m_quality = quality;
+        upgrade.m_durability = upgrade.m_shared.m_maxDurability;
+    }
+
+    private Text AddText(string name)
+    {
+        var go = new GameObject(name, typeof(RectTransform), typeof(Text));
+        go.transform.SetParent(m_root.transform, false);
+        return go.GetComponent<Text>();
+    }
+
+    private Button AddButton(string label, Action onClick)
+    {
+        var go = new GameObject("Button", typeof(RectTransform), typeof(Image), typeof(Button));
+        go.transform.SetParent(m_root.transform, false);
+        var text = new GameObject("Text", typeof(RectTransform), typeof(Text));
+        text.transform.SetParent(go.transform, false);
+        text.GetComponent<Text>().text = label;
+        var button = go.GetComponent<Button>();
+        button.onClick.AddListener(onClick);
+        return button;
     }
 }
 
@@ -362,7 +560,7 @@ public class MusicMan : MonoBehaviour
     }
 }
 
-/// <summary>The view camera: follows the local player from behind and captures the mouse outside menus.</summary>
+/// <summary>The view camera: follows the local player from behind along the view yaw and captures the mouse outside menus.</summary>
 public class GameCamera : MonoBehaviour
 {
     public static GameCamera instance { get; private set; }
@@ -391,7 +589,8 @@ public class GameCamera : MonoBehaviour
         Player player = Player.m_localPlayer;
         if (!player) return;
         Transform t = player.transform;
-        transform.position = t.position - t.forward * m_distance + Vector3.up * m_height;
+        Vector3 view = Quaternion.Euler(0f, player.GetLookYaw(), 0f) * Vector3.forward;
+        transform.position = t.position - view * m_distance + Vector3.up * m_height;
         transform.rotation = Quaternion.LookRotation(t.position + Vector3.up * 1.5f - transform.position);
         UpdateCameraShake(dt);
     }

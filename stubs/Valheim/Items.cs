@@ -11,7 +11,7 @@ public class Attack
     public float m_attackEitr;
 }
 
-public class ItemDrop : MonoBehaviour
+public class ItemDrop : MonoBehaviour, Interactable
 {
     [Serializable]
     public class ItemData
@@ -56,6 +56,7 @@ public class ItemDrop : MonoBehaviour
         public int m_quality = 1;
         public int m_variant;
         public bool m_equipped;
+        public Vector2i m_gridPos;
         public long m_crafterID;
         public string m_crafterName = "";
         public SharedData m_shared = new SharedData();
@@ -95,6 +96,10 @@ public class ItemDrop : MonoBehaviour
             m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(ZNetScene.PrefabName(gameObject));
     }
 
+    /// <summary>E on an item lying on the ground picks it up.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt) => !hold && user && user.Pickup(gameObject);
+    public bool UseItem(Humanoid user, ItemData item) => false;
+
     /// <summary>Spawns the item's drop prefab at the position, carrying a copy of the item with the given stack.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
@@ -107,6 +112,13 @@ public class ItemDrop : MonoBehaviour
         if (amount > 0) drop.m_itemData.m_stack = amount;
         return drop;
     }
+}
+
+/// <summary>A grid slot: column x, row y.</summary>
+public struct Vector2i
+{
+    public int x, y;
+    public Vector2i(int x, int y) { this.x = x; this.y = y; }
 }
 
 /// <summary>Items in width x height slots; a stack takes one slot and holds up to its item's stack size.</summary>
@@ -163,10 +175,22 @@ public class Inventory
             first = false;
             stack.m_stack = Math.Min(left, max);
             left -= stack.m_stack;
+            stack.m_gridPos = FindEmptySlot();
             m_inventory.Add(stack);
         }
         return true;
     }
+
+    /// <summary>The first free slot, row by row from the top left (the first row is the hotbar).</summary>
+    private Vector2i FindEmptySlot()
+    {
+        for (int y = 0; y < m_height; y++)
+            for (int x = 0; x < m_width; x++)
+                if (GetItemAt(x, y) == null) return new Vector2i(x, y);
+        return new Vector2i(-1, -1);
+    }
+
+    public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.Find(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
 
     private static bool SameStack(ItemDrop.ItemData a, ItemDrop.ItemData b)
         => a != b && a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality && a.m_shared.m_maxStackSize > 1;
@@ -297,6 +321,9 @@ public class Piece : MonoBehaviour
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
+
+        /// <summary>The amount for making an item (quality 1), or for raising one to that quality.</summary>
+        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
     private long m_creator;
@@ -305,12 +332,22 @@ public class Piece : MonoBehaviour
     internal void SetCreator(long creator) => m_creator = creator;
 }
 
-public class CraftingStation : MonoBehaviour
+public class CraftingStation : MonoBehaviour, Interactable
 {
     public string m_name = "";
+
+    /// <summary>Using the station opens the crafting screen with its recipes.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || user != Player.m_localPlayer || !InventoryGui.instance) return false;
+        InventoryGui.instance.Show(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
-public class Container : MonoBehaviour
+public class Container : MonoBehaviour, Interactable
 {
     public string m_name = "Container";
     public int m_width = 4;
@@ -318,4 +355,14 @@ public class Container : MonoBehaviour
     private Inventory m_inventory;
 
     public Inventory GetInventory() => m_inventory ?? (m_inventory = new Inventory(m_name, m_width, m_height));
+
+    /// <summary>E on the chest opens it: its items show in the inventory screen beside the player's.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || user != Player.m_localPlayer || !InventoryGui.instance) return false;
+        InventoryGui.instance.Show(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }

@@ -141,12 +141,13 @@ DvergerMage|Dverger|200|1.4|";
     // Terrain edits (TerrainOp).
     private const string TerrainOps = "digg digg_v2";
 
-    // Pieces and containers: name | token | station (yes) or container width x height | piece (yes: has Piece)
+    // Pieces and containers: name | token | station (yes) or container width x height | piece (yes: has Piece) | English
+    // name (only where the screen shows it)
     private const string Pieces = @"
 piece_workbench|$piece_workbench|station|piece
-piece_chest_wood|$piece_chestwood|5x2|piece
-TreasureChest_meadows|$piece_chesttreasure|4x2|
-TreasureChest_blackforest|$piece_chesttreasure|4x2|
+piece_chest_wood|$piece_chestwood|5x2|piece|Chest
+TreasureChest_meadows|$piece_chesttreasure|4x2||Treasure chest
+TreasureChest_blackforest|$piece_chesttreasure|4x2||Treasure chest
 Player_tombstone|$piece_tombstone|8x4|";
 
     // The player's rig under Visual/Armature: bone | parent | local x y z (metres, facing +z, right is +x).
@@ -214,7 +215,7 @@ RightToeBase|RightFoot|0 -0.06 0.12";
         foreach (string n in Words(Effects)) MakeEffect(n, false);
         foreach (string n in Words(AoeEffects)) MakeEffect(n, true);
         foreach (string n in Words(TerrainOps)) Make(n, typeof(ZNetView), typeof(TerrainOp));
-        foreach (string[] r in Rows(Pieces)) MakePiece(r[0], r[1], r[2], Col(r, 3) == "piece");
+        foreach (string[] r in Rows(Pieces)) MakePiece(r[0], r[1], r[2], Col(r, 3) == "piece", Col(r, 4));
         MakePlayer();
     }
 
@@ -248,6 +249,9 @@ RightToeBase|RightFoot|0 -0.06 0.12";
         s.m_armorPerLevel = type == ItemDrop.ItemData.ItemType.Shoulder ? 1f : armor > 0f ? 2f : 0f;
         s.m_useDurability = drop.m_itemData.IsWeapon() || drop.m_itemData.IsArmor() || type == ItemDrop.ItemData.ItemType.Shield;
         drop.m_itemData.m_dropPrefab = go;
+        // Held items carry their model in an "attach" child, which the equipment visuals copy into the hand.
+        if (drop.m_itemData.IsWeapon() || type == ItemDrop.ItemData.ItemType.Shield)
+            Child(go.transform, "attach", Vector3.zero).gameObject.AddComponent<MeshRenderer>();
         if (type == ItemDrop.ItemData.ItemType.Torch)
         {
             GameObject flame = Child(go.transform, "fx_Torch_Basic", new Vector3(0f, 0.6f, 0f)).gameObject;
@@ -293,8 +297,9 @@ RightToeBase|RightFoot|0 -0.06 0.12";
         Child(go.transform, "particles", Vector3.zero).gameObject.AddComponent<ParticleSystem>();
     }
 
-    private static void MakePiece(string name, string token, string what, bool piece)
+    private static void MakePiece(string name, string token, string what, bool piece, string english)
     {
+        if (!string.IsNullOrEmpty(english)) s_words[token.TrimStart('$')] = english;
         var types = new List<Type> { typeof(ZNetView), typeof(BoxCollider) };
         if (piece) types.Add(typeof(Piece));
         if (name == "Player_tombstone") types.AddRange(new[] { typeof(Rigidbody), typeof(TombStone) });

@@ -63,6 +63,9 @@ public class ZoneSystem : MonoBehaviour
             m_name = "StartTemple",
             m_position = new Vector3(0f, WorldGenerator.instance.GetHeight(0f, 0f), 0f)
         });
+        // The ground that casts hit: one level terrain collider at the land's height.
+        var ground = new GameObject("Terrain", typeof(Heightmap), typeof(TerrainCollider)) { layer = LayerMask.NameToLayer("terrain") };
+        ground.transform.position = new Vector3(0f, WorldGenerator.instance.GetHeight(0f, 0f), 0f);
     }
 
     protected virtual void OnDestroy() { if (instance == this) instance = null; }
@@ -70,11 +73,14 @@ public class ZoneSystem : MonoBehaviour
     public float GetGroundHeight(Vector3 p) => WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(p.x, p.z) : 0f;
 
     /// <summary>The ground, or the top of the highest solid collider above it at that point (characters do not count).</summary>
-    public float GetSolidHeight(Vector3 p)
+    public float GetSolidHeight(Vector3 p) => GetSolidHeight(p, GetGroundHeight(p) + 1000f);
+
+    /// <summary>The same, counting only colliders whose top is below the height from (what stands under a character).</summary>
+    internal float GetSolidHeight(Vector3 p, float from)
     {
         float top = GetGroundHeight(p);
-        var from = new Vector3(p.x, top + 1000f, p.z);
-        foreach (RaycastHit hit in Physics.SphereCastAll(from, 0f, Vector3.down, 1000f, -1, QueryTriggerInteraction.Ignore))
+        if (from <= top) return top;
+        foreach (RaycastHit hit in Physics.SphereCastAll(new Vector3(p.x, from, p.z), 0f, Vector3.down, from - top, -1, QueryTriggerInteraction.Ignore))
             if (hit.point.y > top && !hit.collider.GetComponentInParent<Character>()) top = hit.point.y;
         return top;
     }
@@ -143,13 +149,35 @@ public class Game : MonoBehaviour
         if (ZRoutedRpc.instance == null) new ZRoutedRpc();
     }
 
-    /// <summary>Instantiates the Player prefab at the point and makes it the local player.</summary>
+    /// <summary>The local player's save: one file under the working folder.</summary>
+    private static string PlayerSavePath => System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "characters", "Player.fch");
+    private float m_saveInterval = 1800f;
+    private float m_saveTimer;
+
+    protected virtual void Update()
+    {
+        m_saveTimer += Time.deltaTime;
+        if (m_saveTimer > m_saveInterval) { m_saveTimer = 0f; SavePlayerProfile(); }
+    }
+
+    /// <summary>Writes the local player (Player.Save) to the save file; the game calls it periodically and on quit.</summary>
+    public void SavePlayerProfile()
+    {
+        if (!Player.m_localPlayer) return;
+        var pkg = new ZPackage();
+        Player.m_localPlayer.Save(pkg);
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(PlayerSavePath));
+        System.IO.File.WriteAllBytes(PlayerSavePath, pkg.GetArray());
+    }
+
+    /// <summary>Instantiates the Player prefab at the point, makes it the local player and loads its save if there is one.</summary>
     public Player SpawnPlayer(Vector3 spawnPoint)
     {
         GameObject prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab("Player") : null;
         if (!prefab) return null;
         Player player = Instantiate(prefab, spawnPoint, Quaternion.identity).GetComponent<Player>();
         if (player) player.SetLocalPlayer();
+        if (player && System.IO.File.Exists(PlayerSavePath)) player.Load(new ZPackage(System.IO.File.ReadAllBytes(PlayerSavePath)));
         return player;
     }
 }

@@ -14,6 +14,9 @@ namespace JujutsuValheim.Tests
         static TestGame()
         {
             System.Console.SetOut(TextWriter.Synchronized(Log));
+            // The game loads the player saved by an earlier run (Game.SavePlayerProfile); every run starts fresh.
+            string save = Path.Combine(Directory.GetCurrentDirectory(), "characters", "Player.fch");
+            if (File.Exists(save)) File.Delete(save);
             Host.Boot();
         }
 
