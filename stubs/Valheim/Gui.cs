@@ -168,12 +168,36 @@ public class Minimap : MonoBehaviour
 
     public void RemovePin(PinData pin) => m_pins.Remove(pin);
 
-    protected virtual void Update() => UpdatePins();
+    private GameObject m_largeRoot;
+    private readonly Dictionary<PinData, Text> m_pinNames = new Dictionary<PinData, Text>();
 
-    /// <summary>Pins keep their data only; no map icons are made in the stand-in.</summary>
+    /// <summary>M opens and closes the large map.</summary>
+    protected virtual void Update()
+    {
+        if (Player.m_localPlayer && !Console.IsVisible() && Input.GetKeyDown(KeyCode.M)) m_largeMap = !m_largeMap;
+        UpdatePins();
+    }
+
+    /// <summary>On the large map every pin shows its name (no icons are drawn; the stand-in writes the pin's map
+    /// position, x and z, beside the name).</summary>
     private void UpdatePins()
     {
         m_pins.RemoveAll(p => p == null);
+        if (!m_largeRoot) { m_largeRoot = new GameObject("LargeMap", typeof(RectTransform)); m_largeRoot.transform.SetParent(transform, false); }
+        m_largeRoot.SetActive(m_largeMap);
+        foreach (PinData gone in new List<PinData>(m_pinNames.Keys))
+            if (!m_pins.Contains(gone)) { Destroy(m_pinNames[gone].gameObject); m_pinNames.Remove(gone); }
+        if (!m_largeMap) return;
+        foreach (PinData pin in m_pins)
+        {
+            if (!m_pinNames.TryGetValue(pin, out Text label))
+            {
+                label = new GameObject("PinName", typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+                label.transform.SetParent(m_largeRoot.transform, false);
+                m_pinNames[pin] = label;
+            }
+            label.text = $"{pin.m_name} ({pin.m_pos.x:0}, {pin.m_pos.z:0})";
+        }
     }
 }
 
@@ -205,12 +229,12 @@ public class Hud : MonoBehaviour
     protected virtual void OnDestroy() { if (instance == this) instance = null; }
 }
 
-/// <summary>Health bars over nearby enemies: which characters get one (nothing is drawn).</summary>
+/// <summary>Health bars over nearby characters: each shown one gets a text with its name and health (as the bar would show it).</summary>
 public class EnemyHud : MonoBehaviour
 {
     public static EnemyHud instance { get; private set; }
     public float m_maxShowDistance = 30f;
-    private readonly HashSet<Character> m_huds = new HashSet<Character>();
+    private readonly Dictionary<Character, Text> m_huds = new Dictionary<Character, Text>();
 
     protected virtual void Awake() => instance = this;
     protected virtual void OnDestroy() { if (instance == this) instance = null; }
@@ -218,19 +242,31 @@ public class EnemyHud : MonoBehaviour
     protected virtual void LateUpdate()
     {
         Player player = Player.m_localPlayer;
-        m_huds.RemoveWhere(c => !c || c.IsDead());
+        foreach (Character c in new List<Character>(m_huds.Keys))
+        {
+            if (c && !c.IsDead() && player && Vector3.Distance(c.transform.position, player.transform.position) < m_maxShowDistance) continue;
+            if (m_huds[c]) Destroy(m_huds[c].gameObject);
+            m_huds.Remove(c);
+        }
         if (!player) return;
         foreach (Character c in Character.GetAllCharacters())
         {
-            if (!c || c == player || m_huds.Contains(c)) continue;
+            if (!c || c == player || m_huds.ContainsKey(c)) continue;
             bool visible = Vector3.Distance(c.transform.position, player.transform.position) < m_maxShowDistance;
             if (TestShow(c, visible)) ShowHud(c, false);
         }
+        foreach (KeyValuePair<Character, Text> hud in m_huds)
+            hud.Value.text = $"{Localization.instance.Localize(hud.Key.GetHoverName())} {Mathf.CeilToInt(hud.Key.GetHealth())} / {Mathf.CeilToInt(hud.Key.GetMaxHealth())}";
     }
 
     private bool TestShow(Character c, bool isVisible) => isVisible && !c.IsDead();
 
-    private void ShowHud(Character c, bool isMount) => m_huds.Add(c);
+    private void ShowHud(Character c, bool isMount)
+    {
+        var text = new GameObject("EnemyHud", typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+        text.transform.SetParent(transform, false);
+        m_huds[c] = text;
+    }
 }
 
 /// <summary>The inventory and crafting screen. Tab shows it (recipes needing no station); a crafting station's

@@ -14,6 +14,8 @@ namespace JujutsuValheim.Tests
     /// <summary>The console commands J05-J16, typed as a user types them.</summary>
     public class CommandTests
     {
+        public CommandTests() => TestGame.Type(); // the game is booted before a test reads its settings
+
         static CursedEnergy.CursedEnergy CE => CursedEnergy.CursedEnergy.For(TestGame.Player);
 
         /// <summary>Runs the body on an empty inventory, then puts the inventory back as it was.</summary>

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
@@ -83,8 +82,9 @@ namespace JujutsuValheim.Tests
                 var site = FingerWorld.Positions[0];
                 var ofSite = Enumerable.Range(0, FingerWorld.Total).Where(i => FingerWorld.SiteOf(i) == 0).ToList();
                 var chest = UnityEngine.Object.FindObjectsOfType<Container>().Single(c => Flat(c.transform.position, site) < 6f);
-                Assert.Contains(Pins(), p => p.m_name == "Sukuna's Finger 1" && p.m_pos == site);
-                Assert.Contains(Pins(), p => p.m_type == Minimap.PinType.Boss && p.m_pos == FingerWorld.SukunaPos);
+                string map = TestGame.Type("press M", "screen", "press M");
+                Assert.Contains($"[screen] Sukuna's Finger 1 ({site.x:0}, {site.z:0})", map);
+                Assert.Contains($"[screen] Ryomen Sukuna ({FingerWorld.SukunaPos.x:0}, {FingerWorld.SukunaPos.z:0})", map);
                 Assert.Contains(Beacons(), t => Flat(t.position, site) < 6f);
                 Assert.True(Radar().color.a > 0.01f);
 
@@ -98,8 +98,7 @@ namespace JujutsuValheim.Tests
                 Assert.All(ofSite, i => Assert.True(FingerWorld.Picked(i)));
                 Assert.Contains($"carried {ofSite.Count}", TestGame.Type("jjk_finger status"));
                 Assert.True(Character.GetAllCharacters().Count(c => c.name.StartsWith("Boar") && Vector3.Distance(c.transform.position, P.transform.position) < 17f) >= 2);
-                TestGame.Type("wait 1.5");
-                Assert.DoesNotContain(Pins(), p => p.m_name == "Sukuna's Finger 1");
+                Assert.DoesNotContain("[screen] Sukuna's Finger 1 (", TestGame.Type("wait 1.5", "press M", "screen", "press M"));
                 Assert.DoesNotContain(Beacons(), t => Flat(t.position, site) < 6f);
             }
             finally { Clean(); }
@@ -138,8 +137,6 @@ namespace JujutsuValheim.Tests
         static Transform[] Beacons() => UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == "JJK_FingerBeacon").ToArray();
 
         static float Flat(Vector3 a, Vector3 b) => new Vector2(a.x - b.x, a.z - b.z).magnitude;
-
-        static List<Minimap.PinData> Pins() => (List<Minimap.PinData>)AccessTools.Field(typeof(Minimap), "m_pins").GetValue(Minimap.instance);
 
         static UnityEngine.UI.RawImage Radar() =>
             UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.RawImage>().Single(r => r.transform.parent && r.transform.parent.name == "JJK_FingerRadar");

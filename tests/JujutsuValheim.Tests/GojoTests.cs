@@ -139,6 +139,7 @@ namespace JujutsuValheim.Tests
                 TestGame.Type("jjk_boss reset");
 
                 // Esc and distance close it.
+                Stand(g, new Vector3(0f, 0f, -2.5f));
                 TestGame.Type("press E");
                 Assert.True(GojoDialog.IsOpen);
                 TestGame.Type("press Escape");

@@ -11,6 +11,8 @@ namespace JujutsuValheim.Tests
     /// <summary>The JJK items (J26): registration, the workbench rule, the armour bonus and the hidden staff.</summary>
     public class ItemTests
     {
+        public ItemTests() => TestGame.Type(); // the game is booted before a test reads its settings
+
         static readonly string[] Gear = { JJKItems.Blindfold, JJKItems.Coat, JJKItems.Pants, JJKItems.Mantle, JJKItems.Limitless };
 
         static Inventory Inv => TestGame.Player.GetInventory();
@@ -46,7 +48,6 @@ namespace JujutsuValheim.Tests
         [Fact]
         public void AtTheWorkbenchAJjkItemIsNeverCraftedButAnOwnedOneIsUpgraded()
         {
-            TestGame.Type("wait 0.1");
             var torch = ScriptableObject.CreateInstance<Recipe>();
             torch.m_item = ObjectDB.instance.GetItemPrefab("Torch").GetComponent<ItemDrop>();
             torch.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 1 } };

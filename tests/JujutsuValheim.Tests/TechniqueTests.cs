@@ -200,9 +200,8 @@ namespace JujutsuValheim.Tests
                 TestGame.Type("wait 1");
                 skeleton.transform.position = P.transform.position + P.transform.forward * 1.8f;
                 skeleton.transform.rotation = Quaternion.LookRotation(-P.transform.forward);
-                bool ok = ((Humanoid)skeleton).StartAttack(P, false);                    // one more swing, a lethal one
-                if (P.GetHealth() > 2f) throw new Exception($"DBG ok={ok} skel={skeleton.transform.position} p={P.transform.position} hp={P.GetHealth()} dead={skeleton.IsDead()} fwd={skeleton.transform.forward}");
-                string output = TestGame.Type("screen");
+                ((Humanoid)skeleton).StartAttack(P, false);                    // one more swing, a lethal one
+                string output = TestGame.Type("wait 0.2", "screen");
                 Assert.Contains(L.T("無下限：擋下致命傷"), output);
                 Assert.False(P.IsDead());
                 Assert.Equal(1f, P.GetHealth(), 2);
