@@ -191,7 +191,7 @@ namespace JujutsuValheim.Tests
         public void FindListsMatchingPrefabsAndWithoutKeywordPrintsTheUsage()
         {
             string o = TestGame.Type("jjk_find Sword");
-            Assert.Contains("[JJK] 4 matches: SwordSilver, SwordMistwalker, SwordFlametal, SwordNiedhogg", o);
+            Assert.Contains("[JJK] 3 matches: SwordSilver, SwordMistwalker, SwordNiedhogg", o);
             Assert.Contains("[JJK] usage: jjk_find <keyword>", TestGame.Type("jjk_find"));
             Assert.Contains("[JJK] 0 matches: ", TestGame.Type("jjk_find zzzz"));
         }
