@@ -442,7 +442,8 @@ namespace UnityEngine
 
     public static class Random
     {
-        static readonly System.Random _rng = new System.Random();
+        // A fixed seed, so that a run of the game (and of the tests) can be repeated.
+        static readonly System.Random _rng = new System.Random(1);
 
         // Uniform in [0, 1], both ends included.
         public static float value => _rng.Next(0x1000001) / (float)0x1000000;

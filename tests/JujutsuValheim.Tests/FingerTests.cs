@@ -91,8 +91,7 @@ namespace JujutsuValheim.Tests
                 // Open the chest (E) and take all: the fingers are recorded, toasted and a wave comes.
                 Face(chest);
                 Assert.Contains("[screen] Treasure chest: Sukuna's Finger x" + ofSite.Count, TestGame.Type("press E", "screen"));
-                TestGame.Type("click Take all", "press Tab");
-                string said = TestGame.Type("wait 2");
+                string said = TestGame.Type("click Take all", "press Tab", "wait 2");
                 Assert.Contains("Obtained Sukuna's Finger (#1)", said);
                 Assert.Contains("Finger pickup wave: 2 x Boar/Boar (Meadows)", said);
                 Assert.All(ofSite, i => Assert.True(FingerWorld.Picked(i)));

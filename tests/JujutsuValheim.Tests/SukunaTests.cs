@@ -334,8 +334,11 @@ namespace JujutsuValheim.Tests
             Assert.True(P.transform.position.y < 100f);
 
             ZoneSystem.instance.SetGlobalKey(GojoBoss.BeatenKey);
-            Assert.True(WaitFor(() => CityArena.Contains(P.transform.position), 2f));
-            Assert.True(OnScreen("pulled into his domain"));
+            bool pulled = false;                                            // the banner is looked for every frame: a later one may replace it
+            for (int frame = 0; frame < 100 && !(pulled && CityArena.Contains(P.transform.position)); frame++)
+            { pulled |= OnScreen("pulled into his domain"); TestGame.Type("wait 0.02"); }
+            Assert.True(CityArena.Contains(P.transform.position));
+            Assert.True(pulled);
             Assert.True(WaitFor(() => EnvMan.instance.m_debugEnv == "Clear", 1.5f));
 
             P.TeleportTo(Home, Quaternion.identity, true);
