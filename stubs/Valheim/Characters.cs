@@ -696,6 +696,8 @@ public class BaseAI : MonoBehaviour
 public class MonsterAI : BaseAI
 {
     public float m_viewRange = 30f;
+    public float m_minAttackInterval = 2f;
+    private float m_attackTime;
 
     protected virtual void FixedUpdate()
     {
@@ -712,7 +714,8 @@ public class MonsterAI : BaseAI
         Vector3 to = target.transform.position - transform.position;
         m_character.SetLookDir(to);
         m_character.SetMoveDir(best > 1.8f ? to.normalized : Vector3.zero);
-        if (best <= 2.2f && m_character is Humanoid h) h.StartAttack(target, false);
+        if (best <= 2.2f && Time.time >= m_attackTime && m_character is Humanoid h && h.StartAttack(target, false))
+            m_attackTime = Time.time + m_minAttackInterval;
     }
 }
 
