@@ -62,6 +62,7 @@ public static class Host
             case "release": Input.SetKey(Key(arg), false); Frames(1); return;
             case "screen": foreach (var t in Screen()) System.Console.WriteLine("[screen] " + t); Frames(1); return;
             case "click": System.Console.WriteLine(Click(arg) ? "[click] " + arg : "[click] no button: " + arg); Frames(1); return;
+            case "language": Localization.instance.SetLanguage(arg); Frames(1); return; // the game's settings menu
         }
         global::Console.instance.TryRunCommand(line);
         Frames(1);

@@ -49,28 +49,22 @@ namespace JujutsuValheim.Tests
         {
             TestGame.Type("wait 0.1");
             bool debug = JJKConfig.DebugLogging.Value;
-            string language = Localization.instance.GetSelectedLanguage();
             try
             {
                 JJKConfig.DebugLogging.Value = true;
-                Localization.instance.SetLanguage("English");
-                TestGame.Type("wait 4");
+                TestGame.Type("language English", "wait 4");
                 Assert.Equal(L.En, L.Lang);
                 Assert.NotEqual("五條悟", L.T("五條悟"));
                 int mark = TestGame.Output.Length;
                 L.T("不在表中的字串"); L.T("不在表中的字串");
-                Assert.Single(TestGame.Output.Substring(mark).Split('\n').Where(l => l.Contains("Lang missing: 不在表中的字串")));
+                Assert.Single(TestGame.Output.Substring(mark).Split('\n'), l => l.Contains("Lang missing: 不在表中的字串"));
 
-                Localization.instance.SetLanguage("Chinese");
-                TestGame.Type("wait 4");
+                Assert.Contains("Language: Chinese -> zh-Hans", TestGame.Type("language Chinese", "wait 4"));
                 Assert.Equal(LangHans.Table["五條悟"], L.T("五條悟"));
+                TestGame.Type("language Chinese_Trad", "wait 4");
+                Assert.Equal("五條悟", L.T("五條悟"));
             }
-            finally { JJKConfig.DebugLogging.Value = debug; Localization.instance.SetLanguage(language); TestGame.Type("wait 4"); }
-            Localization.instance.SetLanguage("Chinese_Trad");
-            TestGame.Type("wait 4");
-            Assert.Equal("五條悟", L.T("五條悟"));
-            Localization.instance.SetLanguage(language);
-            TestGame.Type("wait 4");
+            finally { JJKConfig.DebugLogging.Value = debug; TestGame.Type("language English", "wait 4"); }
         }
 
         [Fact]
