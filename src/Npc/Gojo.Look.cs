@@ -298,8 +298,8 @@ namespace JujutsuValheim.Npc
                 GojoLook.HairItem = int.TryParse(a, out int n) ? "Hair" + a : a;
             }
             int n2 = 0;
-            // The look is reapplied to every live NPC so the change shows at once.
-            foreach (var g in Core.Live<GojoInteract>.Snapshot()) { GojoLook.Apply(g.gameObject); n2++; }
+            // The look is reapplied to every live Gojo (not Itadori or his guide) so the change shows at once.
+            foreach (var g in Core.Live<GojoInteract>.Snapshot()) { if (g is Fingers.ItadoriInteract) continue; GojoLook.Apply(g.gameObject); n2++; }
             Console.instance?.Print(string.Format("[JJK] Gojo hair = {0} ({1} NPC)", GojoLook.HairItem, n2));
         }
     }
@@ -322,7 +322,7 @@ namespace JujutsuValheim.Npc
                 if (args.Length >= 6) GojoLook.BandSize = new Vector3(F(3, 0.20f), F(4, 0.05f), F(5, 0.21f));
             }
             int n = 0;
-            foreach (GojoInteract g in Core.Live<GojoInteract>.Snapshot()) { GojoLook.Apply(g.gameObject); n++; }
+            foreach (GojoInteract g in Core.Live<GojoInteract>.Snapshot()) { if (g is Fingers.ItadoriInteract) continue; GojoLook.Apply(g.gameObject); n++; }
             Console.instance?.Print(string.Format("[JJK] band offset={0} size={1} ({2} NPC)", GojoLook.BandOffset, GojoLook.BandSize, n));
         }
     }

@@ -234,9 +234,10 @@ namespace JujutsuValheim.Npc
         private void Call(string name, string sfx = "")
         {
             if ((bool)_nv && _nv.IsValid()) _nv.InvokeRPC(0L, "JJK_BossSay", sfx, "", name, 1f);
-            Voice(name.Contains(L.T("蒼")) ? "gojo_blue" : name.Contains(L.T("赫")) ? "gojo_red"
-                : name.Contains(L.T("茈")) ? "gojo_purple" : name.Contains(L.T("無量空")) ? "gojo_domain" : "gojo_taunt",
-                  name.Contains(L.T("無量空")) || name.Contains(L.T("茈")) ? 1f : 0.6f);
+            // The callout is the source text, so it is matched against the source fragments.
+            Voice(name.Contains("蒼") ? "gojo_blue" : name.Contains("赫") ? "gojo_red"
+                : name.Contains("茈") ? "gojo_purple" : name.Contains("無量空") ? "gojo_domain" : "gojo_taunt",
+                  name.Contains("無量空") || name.Contains("茈") ? 1f : 0.6f);
         }
 
         /// <summary>One spoken line: clip (under the music), subtitle, and an in-world-big callout.</summary>
@@ -409,7 +410,7 @@ namespace JujutsuValheim.Npc
         // ---------------- fight FSM (owner only) ----------------
 
         private System.Collections.IEnumerator SayLater(string category, float delay)
-        { yield return new WaitForSeconds(delay); Say(category); }
+        { yield return new WaitForSeconds(delay); _nextSayAt = 0f; Say(category); } // a follow-up line of the same voice window
 
         private bool Invulnerable => Z != null && Now < Z.GetLong(KInvuln, 0) / 1000.0;
 

@@ -448,11 +448,12 @@ namespace JujutsuValheim.Sukuna
             }
 
             // The auto pull needs GojoBoss beaten, happens within 14 m of the boss on the ground,
-            // and has a 25 s cooldown.
+            // and has a 25 s cooldown. Like the other ways in, it opens the challenge first.
             if (Active && Npc.GojoBoss.Beaten && SukunaConfig.ArenaAutoEnter.Value
                 && !inSky && d < 14f && Time.time > _enterCd)
             {
                 _enterCd = Time.time + 25f;
+                SukunaSpawner.ChallengeUntil = Time.time + 180f;
                 UI.JJKHud.Banner(L.T("兩面宿儺"), L.T("被拉進了他的領域"), new Color(1f, 0.15f, 0.15f), 2.2f);
                 Enter(p);
             }

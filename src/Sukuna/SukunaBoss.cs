@@ -206,7 +206,7 @@ namespace JujutsuValheim.Sukuna
                     Player me = Player.m_localPlayer;
                     if (me && Vector3.Distance(me.transform.position, transform.position) < ArenaRadius)
                     {
-                        JJKHud.Banner(L.T("宿儺"), L.T("倒下了"), new Color(1f, 0.3f, 0.3f), 3f);
+                        if (!_rewarded) JJKHud.Banner(L.T("宿儺"), L.T("倒下了"), new Color(1f, 0.3f, 0.3f), 3f);
                         JujutsuValheim.Npc.BossLine l = JujutsuValheim.Npc.BossLines.Pick("sukuna_death");
                         if (l != null)
                         {
@@ -854,7 +854,7 @@ namespace JujutsuValheim.Sukuna
             }
             // Any single hit is first cut down to BossHitCap of max health, halved when the
             // attacker is the rival. Example: max 10000 with a cap of 0.05 gives 500, or 250 from
-            // the rival. The 1e9 kill hits (jjk_sukuna kill, world cut) are not capped.
+            // the rival. The 1e9 kill hit of jjk_sukuna kill is not capped.
             if (dmg0 > hitCap && hit.m_damage.m_damage < 1e8f) { HitScale.Scale(hit, hitCap / dmg0); dmg0 = hitCap; }
             // In a duel, a hit with no attacker is treated as a rival hit, so it also goes through
             // the duel health floor.
@@ -1643,9 +1643,9 @@ namespace JujutsuValheim.Sukuna
         public void OnDied()
         {
             // This runs only once per instance, so rewards cannot be dropped twice. It shows its
-            // own banner and line, so Update's death banner must not replace them.
+            // own banner, so Update then skips its death banner (the death line still plays).
             if (_rewarded) return;
-            _rewarded = _deadSaid = true;
+            _rewarded = true;
             DismissGojo();
             MahoragaBoss.DismissAll();
             SukunaSpawner.NoRespawnUntil = Time.time + 40f;

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using JujutsuValheim.Configuration;
 using JujutsuValheim.Core;
+using JujutsuValheim.Fingers;
 using JujutsuValheim.Npc;
 using JujutsuValheim.Sukuna;
 using JujutsuValheim.Techniques;
@@ -211,12 +212,14 @@ namespace JujutsuValheim.Tests
         [Fact]
         public void HairAndBandChangeAndReapplyGojosLook()
         {
+            TestGame.Type("wait 3.5");   // the temple spawners have placed Gojo and Itadori, who keeps his own look
             var before = UnityEngine.Object.FindObjectsOfType<GojoInteract>();
+            var itadori = UnityEngine.Object.FindObjectsOfType<ItadoriInteract>().First();
             TestGame.Type("jjk_gojo", "wait 0.1");
             var gojo = UnityEngine.Object.FindObjectsOfType<GojoInteract>().Except(before).Single().gameObject;
             try
             {
-                int npcs = UnityEngine.Object.FindObjectsOfType<GojoInteract>().Length;
+                int npcs = UnityEngine.Object.FindObjectsOfType<GojoInteract>().Count(g => !(g is ItadoriInteract));
                 Assert.Contains($"[JJK] Gojo hair = Hair5 ({npcs} NPC)", TestGame.Type("jjk_hair 5", "wait 0.1"));
                 Assert.Contains(gojo.GetComponentsInChildren<Transform>(), t => t.name == "Hair5");
                 string next = TestGame.Type("jjk_hair next", "wait 0.1"), other = TestGame.Type("jjk_hair next", "wait 0.1");
@@ -229,6 +232,7 @@ namespace JujutsuValheim.Tests
                 Assert.Contains("size=(0.40, 0.50, 0.60)", TestGame.Type("jjk_band 0.1 0.2 0.3 0.4 0.5 0.6"));
                 Assert.Contains("band offset=(0.10, 0.20, 0.30) size=(0.40, 0.50, 0.60)", TestGame.Type("jjk_band 9 9", "wait 0.1"));
                 Assert.Single(gojo.GetComponentsInChildren<Transform>(), t => t.name == "JJK_Blindfold");
+                Assert.DoesNotContain(itadori.GetComponentsInChildren<Transform>(), t => t.name == "JJK_Blindfold");
             }
             finally
             {

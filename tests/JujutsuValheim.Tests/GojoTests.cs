@@ -174,7 +174,7 @@ namespace JujutsuValheim.Tests
                 Assert.Contains("[screen] Phase 3", TestGame.Type("screen"));
 
                 Assert.Contains("killed", TestGame.Type("jjk_boss kill"));
-                TestGame.Type("wait 10.5");
+                Assert.Contains("Boss say: clip=boss/death2", TestGame.Type("wait 10.5"));
                 var drops = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => Vector3.Distance(d.transform.position, g.transform.position) < 5f).ToList();
                 foreach (var item in new[] { "JJK_SixEyesBlindfold", "JJK_GojoCoat", "JJK_GojoPants", "JJK_InfinityMantle", "JJK_Limitless" })
                     Assert.Contains(drops, d => d.name.StartsWith(item));

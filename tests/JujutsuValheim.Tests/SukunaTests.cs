@@ -132,6 +132,7 @@ namespace JujutsuValheim.Tests
             string died = TestGame.Type("jjk_sukuna kill", "wait 1");
             Assert.Contains("Sukuna died: rewards dropped", died);
             Assert.True(OnScreen("Battle rank S"));
+            Assert.True(OnScreen("a pain in every era"));                   // his death line
             Assert.True(Dropped("Coins") > 0);
             Assert.NotEmpty(Object.FindObjectsOfType<ItadoriGuide>());
             Assert.Contains(ZoneSystem.instance.GetGlobalKeys(), k => k.StartsWith("jjk_sk_dead_"));
@@ -322,7 +323,7 @@ namespace JujutsuValheim.Tests
         }
 
         // J37: at Sukuna's place on the ground the city arena is built above; once Gojo is beaten the player is
-        // pulled in, the weather inside is clear, and leaving restores it and unloads the city.
+        // pulled in and Sukuna comes, the weather inside is clear, and leaving restores it and unloads the city.
         [Fact]
         public void AtSukunasPlaceThePlayerIsPulledIntoTheArenaWhereTheWeatherIsClear()
         {
@@ -340,6 +341,7 @@ namespace JujutsuValheim.Tests
             Assert.True(CityArena.Contains(P.transform.position));
             Assert.True(pulled);
             Assert.True(WaitFor(() => EnvMan.instance.m_debugEnv == "Clear", 1.5f));
+            Assert.True(WaitFor(() => Boss != null, 5f));
 
             P.TeleportTo(Home, Quaternion.identity, true);
             TestGame.Type("wait 1.2");
