@@ -1,5 +1,5 @@
 // Stand-in for Valheim's characters (Character, Humanoid, Player, AI, skills, equipment visuals): health and
-// faction, the damage pipeline Damage -> RPC_Damage -> ApplyDamage -> OnDeath, equipping, and simple
+// faction, the damage pipeline Damage -> RPC_Damage (a player's body armour) -> ApplyDamage -> OnDeath, equipping, and simple
 // movement along the move direction on the ground.
 using System;
 using System.Collections.Generic;
@@ -134,6 +134,7 @@ public class Character : MonoBehaviour, IDestructible, Hoverable
         if (BlockAttack(hit, hit.GetAttacker())) return;
         if (hit.m_pushForce > 0f) ApplyPushback(hit.m_dir, hit.m_pushForce);
         HitData.DamageModifier mod = hit.ApplyResistance(m_damageModifiers);
+        if (this is Player player) hit.m_damage.ApplyArmor(player.GetBodyArmor());
         ApplyDamage(hit, true, true, mod);
         OnDamaged(hit);
     }

@@ -22,6 +22,15 @@ public class HitData
             m_damage *= m; m_blunt *= m; m_slash *= m; m_pierce *= m; m_chop *= m; m_pickaxe *= m;
             m_fire *= m; m_frost *= m; m_lightning *= m; m_poison *= m; m_spirit *= m;
         }
+
+        /// <summary>The game's armour step on each damage type: up to twice the armour d*d/(4*armour), else d - armour.</summary>
+        public void ApplyArmor(float armor)
+        {
+            if (armor <= 0f) return;
+            float A(float d) => d <= 2f * armor ? d * d / (4f * armor) : d - armor;
+            m_damage = A(m_damage); m_blunt = A(m_blunt); m_slash = A(m_slash); m_pierce = A(m_pierce);
+            m_fire = A(m_fire); m_frost = A(m_frost); m_lightning = A(m_lightning); m_poison = A(m_poison); m_spirit = A(m_spirit);
+        }
     }
 
     [Serializable]

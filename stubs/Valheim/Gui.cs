@@ -602,6 +602,7 @@ public class GameCamera : MonoBehaviour
     public static GameCamera instance { get; private set; }
     public float m_distance = 4f;
     public float m_height = 2f;
+    public float m_fov = 60f;
     private Camera m_camera;
     private Camera m_skyCamera;
     private float m_shakeIntensity;
@@ -622,6 +623,7 @@ public class GameCamera : MonoBehaviour
 
     private void UpdateCamera(float dt)
     {
+        if (m_camera) m_camera.fieldOfView = m_fov;
         Player player = Player.m_localPlayer;
         if (!player) return;
         Transform t = player.transform;

@@ -186,7 +186,10 @@ namespace JujutsuValheim.Tests
             var body = Body(Boss);
             Assert.Equal(SukunaConfig.Health.Value * 0.65f * 0.7f, body.GetMaxHealth(), 0);
             float hp = P.GetHealth();
-            TestGame.Type("jjk_sukuna world", "wait 4");
+            var chest = P.GetInventory().AddItem("ArmorFlametalChest", 1, 1, 0, 0L, "", false, false);
+            P.EquipItem(chest);                                               // he raises his hit by the armour the game takes off
+            try { TestGame.Type("jjk_sukuna world", "wait 4"); }
+            finally { P.UnequipItem(chest); P.GetInventory().RemoveItem(chest); }
             Assert.Equal(SukunaConfig.World.Value * 0.7f * 0.7f * P.GetMaxHealth(), hp - P.GetHealth(), 0);
 
             // Nineteen fingers, hard, taken up mid-fight: health x0.965 x1.35, damage past the cap.

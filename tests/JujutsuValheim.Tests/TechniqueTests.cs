@@ -169,7 +169,12 @@ namespace JujutsuValheim.Tests
             var mobs = arena.Spawn("Skeleton", 2);
             Config(JJKConfig.DomainDuration, 3f, () =>
             {
-                string open = TestGame.Type("press Mouse2", "wait 1.5", "screen");
+                string open = TestGame.Type("press Mouse2");
+                var fov = new List<float>();                                 // the domain's camera offset, once per frame
+                for (int i = 0; i < 75; i++) { open += TestGame.Type("wait 0.02"); fov.Add(Camera.main.fieldOfView); }
+                Assert.All(fov, f => Assert.InRange(f, 21f, 119f));
+                Assert.Contains(fov, f => f != 60f);
+                open += TestGame.Type("screen");
                 Assert.Contains(L.T("<size=54><color=#9fe8ff>領域展開</color></size>\n<size=120>無量空処</size>").Replace("\n", " | "), open);
                 Assert.Contains(L.F("咒力回滿，威力 ×{0:0.#}（{1:0} 秒）", CombatConfig.AfterglowMultiplier.Value, CombatConfig.AfterglowSeconds.Value), open);
                 Assert.Equal(CE.Max, CE.Current, 1);
@@ -177,6 +182,7 @@ namespace JujutsuValheim.Tests
                 Assert.All(mobs, m => Assert.True(m.transform.position.y > 41f && m.GetHealth() < 40f));
                 TestGame.Type("wait 2");
                 Assert.False(VoidRunner.Running);
+                Assert.Equal(60f, Camera.main.fieldOfView);
             });
         }
 
