@@ -269,7 +269,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => System.Console.WriteLine(message);
         internal static void LogError(object message) => System.Console.WriteLine(message);
         internal static void LogException(Exception ex) => System.Console.WriteLine(ex);
     }

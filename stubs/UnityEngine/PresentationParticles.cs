@@ -57,7 +57,6 @@ namespace UnityEngine
         public void Play(bool withChildren) { isPlaying = true; if (withChildren) ForChildren(p => p.Play(false)); }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { isPlaying = false; if (withChildren) ForChildren(p => p.Stop(false, stopBehavior)); }
-        public void Clear() { }   // there are no live particles to remove
         void ForChildren(System.Action<ParticleSystem> act)
         {
             foreach (var p in GetComponentsInChildren<ParticleSystem>(true)) if (p != this) act(p);

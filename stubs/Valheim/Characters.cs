@@ -12,19 +12,16 @@ public interface IDestructible
 
 public interface Hoverable
 {
-    string GetHoverText();
-    string GetHoverName();
 }
 
 public interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
 public class Character : MonoBehaviour, IDestructible, Hoverable
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger }
 
     private static readonly List<Character> s_characters = new List<Character>();
 

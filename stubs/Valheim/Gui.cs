@@ -134,7 +134,7 @@ public class Chat : Terminal
 
 public class Minimap : MonoBehaviour
 {
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
+    public enum PinType { Icon3, Boss }
 
     public class PinData
     {

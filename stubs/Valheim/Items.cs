@@ -18,8 +18,8 @@ public class ItemDrop : MonoBehaviour, Interactable
     {
         public enum ItemType
         {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands,
-            Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool
+            Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs,
+            TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool
         }
 
         [Serializable]
@@ -98,7 +98,6 @@ public class ItemDrop : MonoBehaviour, Interactable
 
     /// <summary>E on an item lying on the ground picks it up.</summary>
     public bool Interact(Humanoid user, bool hold, bool alt) => !hold && user && user.Pickup(gameObject);
-    public bool UseItem(Humanoid user, ItemData item) => false;
 
     /// <summary>Spawns the item's drop prefab at the position, carrying a copy of the item with the given stack.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
@@ -343,8 +342,6 @@ public class CraftingStation : MonoBehaviour, Interactable
         InventoryGui.instance.Show(this);
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 public class Container : MonoBehaviour, Interactable
@@ -363,6 +360,4 @@ public class Container : MonoBehaviour, Interactable
         InventoryGui.instance.Show(this);
         return true;
     }
-
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }

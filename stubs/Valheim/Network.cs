@@ -30,8 +30,6 @@ public struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID o) => UserID == o.UserID && ID == o.ID;
     public override bool Equals(object o) => o is ZDOID z && Equals(z);
     public override int GetHashCode() => HashCode.Combine(UserID, ID);
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
     public override string ToString() => UserID + ":" + ID;
 }
 
@@ -75,7 +73,6 @@ public class ZPackage
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
     public byte[] GetArray() => m_stream.ToArray();
-    public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
 
     // RPC arguments: written by their runtime type, read back by the handler's parameter type.
@@ -173,28 +170,21 @@ public class ZDO
 
     public void Set(string name, int v) => Put(name.GetStableHashCode(), v);
     public void Set(string name, float v) => Put(name.GetStableHashCode(), v);
-    public void Set(string name, bool v) => Put(name.GetStableHashCode(), v);
-    public void Set(string name, long v) => Put(name.GetStableHashCode(), v);
     public void Set(string name, string v) => Put(name.GetStableHashCode(), v);
-    public void Set(string name, Vector3 v) => Put(name.GetStableHashCode(), v);
     public void Set(int hash, int v) => Put(hash, v);
     public void Set(int hash, float v) => Put(hash, v);
     public void Set(int hash, bool v) => Put(hash, v);
     public void Set(int hash, long v) => Put(hash, v);
-    public void Set(int hash, string v) => Put(hash, v);
     public void Set(int hash, Vector3 v) => Put(hash, v);
 
     public int GetInt(string name, int def = 0) => Take(name.GetStableHashCode(), def);
     public float GetFloat(string name, float def = 0f) => Take(name.GetStableHashCode(), def);
     public bool GetBool(string name, bool def = false) => Take(name.GetStableHashCode(), def);
-    public long GetLong(string name, long def = 0L) => Take(name.GetStableHashCode(), def);
     public string GetString(string name, string def = "") => Take(name.GetStableHashCode(), def);
-    public Vector3 GetVec3(string name, Vector3 def) => Take(name.GetStableHashCode(), def);
     public int GetInt(int hash, int def = 0) => Take(hash, def);
     public float GetFloat(int hash, float def = 0f) => Take(hash, def);
     public bool GetBool(int hash, bool def = false) => Take(hash, def);
     public long GetLong(int hash, long def = 0L) => Take(hash, def);
-    public string GetString(int hash, string def = "") => Take(hash, def);
     public Vector3 GetVec3(int hash, Vector3 def) => Take(hash, def);
 }
 
