@@ -34,7 +34,7 @@ namespace JujutsuValheim.Tests
             {
                 var model = gojo.GetComponent<BossModel>();
                 Assert.True(model.Ok);
-                Assert.Contains("Gojo model loaded: " + Path.Combine(Dll, "gojo.glb"), TestGame.Output);
+                Assert.Contains("Gojo model loaded: " + Path.Combine(Dll, "models", "gojo.glb"), TestGame.Output);
                 Assert.Single(model.ModelRoot.GetComponentsInChildren<SkinnedMeshRenderer>());
                 Assert.NotNull(model.HandBone(true));
                 string said = TestGame.Type("jjk_model shrine", "jjk_model mahoraga", "jjk_model finger", "jjk_model clear");
