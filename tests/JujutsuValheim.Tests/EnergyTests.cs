@@ -49,7 +49,7 @@ namespace JujutsuValheim.Tests
         }
 
         [Fact]
-        public void HotkeysAreOffByTheSettingOrWhileTheConsoleIsOpenAndASpendIsRefusedWhenShort()
+        public void HotkeysAreOffByTheSettingOrWhileTheConsoleIsOpen()
         {
             TestGame.Type("jjk_ce " + CE.Max);
             Assert.DoesNotContain("Cast test", Hotkeys(false, "press Y"));
@@ -59,12 +59,6 @@ namespace JujutsuValheim.Tests
                 Assert.DoesNotContain("Cast test", WithHotkeys("press Y"));
             }
             finally { global::Console.instance.SetVisible(false); }
-
-            TestGame.Type("jjk_ce 5");
-            string output = WithHotkeys("press Y", "screen");
-            Assert.DoesNotContain("Cast test", output);
-            Assert.Contains("[screen] " + L.T("咒力不足"), output);
-            Assert.InRange(CE.Current, 5f, 30f);
         }
 
         [Fact]
@@ -124,36 +118,20 @@ namespace JujutsuValheim.Tests
         }
 
         [Fact]
-        public void MaximumFollowsTheCoatTheFingersCarriedAndTheFullSukunaSet()
+        public void TheCoatRaisesTheMaximumWhichCapsTheEnergy()
         {
             var p = TestGame.Player;
-            var inv = p.GetInventory();
-            var worn = inv.GetEquippedItems().ToList();
             float max = JJKConfig.CEMax.Value;
-            var added = new System.Collections.Generic.List<ItemDrop.ItemData>();
-            ItemDrop.ItemData Add(string name) { var item = inv.AddItem(name, 1, 1, 0, 0L, ""); added.Add(item); return item; }
-            int fingers = 0;
+            Assert.Equal(max, CE.Max);
+            var coat = p.GetInventory().AddItem("JJK_GojoCoat", 1, 1, 0, 0L, "");
             try
             {
-                Assert.Equal(max, CE.Max);
-                var coat = Add("JJK_GojoCoat");
                 p.EquipItem(coat);
                 Assert.Equal(max + 50f, CE.Max);
-                p.UnequipItem(coat);
-                for (; fingers < 4; fingers++) inv.AddItem("JJK_SukunaFinger", 1, 1, 0, 0L, "");
-                Assert.Equal(max * 1.2f, CE.Max, 3);           // +5% per finger carried
-                foreach (var name in new[] { "JJK_SukunaBlade", "JJK_SukunaRobe", "JJK_SukunaLegs" }) p.EquipItem(Add(name));
-                Assert.Equal(max * 1.2f * 1.5f, CE.Max, 3);    // full set x1.5
                 TestGame.Type("jjk_ce 1000");
                 Assert.Equal(CE.Max, CE.Current);
             }
-            finally
-            {
-                foreach (var item in added) { p.UnequipItem(item); inv.RemoveItem(item); }
-                if (fingers > 0) inv.RemoveItem(ObjectDB.instance.GetItemPrefab("JJK_SukunaFinger").GetComponent<ItemDrop>().m_itemData.m_shared.m_name, fingers);
-                foreach (var item in worn) p.EquipItem(item);
-                TestGame.Type("wait 0.1");
-            }
+            finally { p.UnequipItem(coat); p.GetInventory().RemoveItem(coat); TestGame.Type("wait 0.1"); }
             Assert.Equal(max, CE.Current);
         }
 

@@ -156,7 +156,7 @@ namespace JujutsuValheim.Tests
         // ---------------- J29 ----------------
 
         [Fact]
-        public void TheFightHurtsThePlayerChangesPhaseAndHisDeathDropsTheSetAndSetsTheKey()
+        public void TheFightHurtsThePlayerAndHisDeathDropsTheSetAndSetsTheKey()
         {
             var g = Gojo();
             var p = TestGame.Player;
@@ -168,10 +168,6 @@ namespace JujutsuValheim.Tests
                 TestGame.Type("wait 3");
                 Assert.True(p.GetHealth() < hp, "his strikes never hit the player");
                 Assert.Contains("phase=0", Status());
-
-                TestGame.Type("jjk_boss hp30", "wait 0.5");
-                Assert.Contains("phase=2", Status());
-                Assert.Contains("[screen] Phase 3", TestGame.Type("screen"));
 
                 Assert.Contains("killed", TestGame.Type("jjk_boss kill"));
                 Assert.Contains("Boss say: clip=boss/death2", TestGame.Type("wait 10.5"));
@@ -200,6 +196,7 @@ namespace JujutsuValheim.Tests
                     Z(g).Set("jjk_hp", max * frac);
                     Assert.Contains("phase=" + phase, Status());
                 }
+                Assert.Contains("[screen] Phase 3", TestGame.Type("wait 0.5", "screen"));
             }
             finally { CleanUp(); }
         }

@@ -67,12 +67,19 @@ namespace JujutsuValheim.Tests
             finally { JJKConfig.DebugLogging.Value = debug; TestGame.Type("language English", "wait 4"); }
         }
 
+        static int _delivered;
+        static void Delivered() => _delivered++;
+
         [Fact]
         public void VfxMessageTravelsThroughTheRoutedRpc()
         {
             TestGame.Type("wait 0.1");
             var at = new Vector3(3f, 41f, 5f);
-            TechniqueNetwork.BroadcastVfx(VfxKind.BlackSpark, at, 1f, 0.5f);
+            var spy = new Harmony("start.tests.vfx");
+            spy.Patch(AccessTools.Method(typeof(TechniqueNetwork), "OnVfx"), postfix: new HarmonyMethod(typeof(StartTests), nameof(Delivered)));
+            try { TechniqueNetwork.BroadcastVfx(VfxKind.BlackSpark, at, 1f, 0.5f); }
+            finally { spy.UnpatchAll(spy.Id); }
+            Assert.Equal(1, _delivered);                                      // its handler, not the local fallback
             var spark = Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == "JJK_BlackSpark");
             Assert.NotNull(spark);
             Assert.Equal(at, spark.position);

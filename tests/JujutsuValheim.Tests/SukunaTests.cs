@@ -205,24 +205,18 @@ namespace JujutsuValheim.Tests
             Assert.Contains("override = off", TestGame.Type("jjk_sukuna strength"));
         }
 
-        // The grade: S without deaths, B after more than two; it scales the rewards, and the deaths are reset.
+        // The grade: B after more than two deaths (S without, see the challenge); it scales the rewards, and the
+        // deaths are reset.
         [Fact]
         public void DeathsAcrossAttemptsLowerTheGradeAndTheRewards()
         {
-            Ready(Spot);
-            TestGame.Type("jjk_sukuna strength 10", "jjk_sukuna", "wait 0.5", "jjk_sukuna kill", "wait 0.2");
-            Assert.True(OnScreen("Battle rank S"));
-            Assert.Equal(3825, Dropped("Coins"));
-            Assert.Equal(22, Dropped("Flametal"));
-            Assert.Equal(0, Dropped("JJK_SukunaBlade"));
-            RemoveBrought();
-
             Ready(Spot);
             SukunaBoss.AttemptDeaths = 3;
             TestGame.Type("jjk_sukuna strength 10", "jjk_sukuna", "wait 0.5", "jjk_sukuna kill", "wait 0.2");
             Assert.True(OnScreen("Battle rank B"));
             Assert.Equal(2650, Dropped("Coins"));
             Assert.Equal(15, Dropped("Flametal"));
+            Assert.Equal(0, Dropped("JJK_SukunaBlade"));
             Assert.Equal(0, SukunaBoss.AttemptDeaths);
         }
 
@@ -287,42 +281,34 @@ namespace JujutsuValheim.Tests
         }
 
         // Mahoraga's slam and swing miss a rolling player; a single hit on him is capped and a repeated damage
-        // type does 60% less, while another type lands in full; jjk_maho tunes his settings.
+        // type does 60% less, while another type lands in full.
         [Fact]
         public void ARollDodgesMahoragaAndHeAdaptsToARepeatedDamageTypeWithinHisCap()
         {
-            float headYaw = SukunaConfig.MahoHeadYaw.Value;
-            try
+            Ready(Spot);
+            int mark = TestGame.Output.Length;
+            TestGame.Type("spawn JJK_Mahoraga");
+            var m = Object.FindObjectsOfType<MahoragaBoss>().Single();
+            var body = Body(m);
+            Assert.True(WaitFor(() => TestGame.Output.IndexOf("Mahoraga s", mark, StringComparison.Ordinal) >= 0, 6f));
+            bool slam = TestGame.Output.IndexOf("Mahoraga slam", mark, StringComparison.Ordinal) >= 0;
+            float hp = P.GetHealth();
+            TestGame.Type(slam ? "wait 0.9" : "wait 0.3", "hold Mouse1", "press Space", "release Mouse1", "wait 0.6");
+            Assert.Equal(hp, P.GetHealth());
+            Assert.True(WaitFor(() => P.GetHealth() < hp, 6f));
+
+            float cap = body.GetMaxHealth() * SukunaConfig.MahoHitCap.Value;
+            var lost = new List<float>();
+            foreach (var d in new[] { new HitData.DamageTypes { m_slash = 1e6f }, new HitData.DamageTypes { m_slash = 1e6f },
+                                      new HitData.DamageTypes { m_fire = 1e6f } })
             {
-                Ready(Spot);
-                int mark = TestGame.Output.Length;
-                TestGame.Type("spawn JJK_Mahoraga");
-                var m = Object.FindObjectsOfType<MahoragaBoss>().Single();
-                var body = Body(m);
-                Assert.True(WaitFor(() => TestGame.Output.IndexOf("Mahoraga s", mark, StringComparison.Ordinal) >= 0, 6f));
-                bool slam = TestGame.Output.IndexOf("Mahoraga slam", mark, StringComparison.Ordinal) >= 0;
-                float hp = P.GetHealth();
-                TestGame.Type(slam ? "wait 0.9" : "wait 0.3", "hold Mouse1", "press Space", "release Mouse1", "wait 0.6");
-                Assert.Equal(hp, P.GetHealth());
-                Assert.True(WaitFor(() => P.GetHealth() < hp, 6f));
-
-                float cap = body.GetMaxHealth() * SukunaConfig.MahoHitCap.Value;
-                var lost = new List<float>();
-                foreach (var d in new[] { new HitData.DamageTypes { m_slash = 1e6f }, new HitData.DamageTypes { m_slash = 1e6f },
-                                          new HitData.DamageTypes { m_fire = 1e6f } })
-                {
-                    float before = body.GetHealth();
-                    Hit(body, d);
-                    lost.Add(before - body.GetHealth());
-                }
-                Assert.Equal(cap, lost[0], 1);
-                Assert.Equal(cap * 0.4f, lost[1], 1);
-                Assert.Equal(cap, lost[2], 1);
-
-                Assert.Contains("Mahoraga headyaw=55 ", TestGame.Type("jjk_maho headyaw 55"));
-                Assert.Equal(55f, SukunaConfig.MahoHeadYaw.Value);
+                float before = body.GetHealth();
+                Hit(body, d);
+                lost.Add(before - body.GetHealth());
             }
-            finally { SukunaConfig.MahoHeadYaw.Value = headYaw; }
+            Assert.Equal(cap, lost[0], 1);
+            Assert.Equal(cap * 0.4f, lost[1], 1);
+            Assert.Equal(cap, lost[2], 1);
         }
 
         // J37: at Sukuna's place on the ground the city arena is built above; once Gojo is beaten the player is

@@ -187,7 +187,7 @@ namespace JujutsuValheim.Tests
         }
 
         [Fact]
-        public void InfinityMantleCancelsHitsAtItsChanceAndLeavesOneHealthFromALethalHit()
+        public void InfinityMantleCancelsHitsAtItsChance()
         {
             using var arena = new Arena("Alpha4");
             var skeleton = arena.Spawn("Skeleton", 1).Single();
@@ -198,20 +198,6 @@ namespace JujutsuValheim.Tests
                 Assert.Contains(L.T("無下限：攻擊停在眼前"), output);
                 Assert.Equal(P.GetMaxHealth(), P.GetHealth());
             });
-            skeleton.GetComponent<MonsterAI>().enabled = false;
-            SetAvoidChance(0f);
-            Config(JJKConfig.AvoidBase, 0f, () => Config(JJKConfig.AvoidMax, 0f, () =>
-            {
-                P.SetHealth(3f);
-                TestGame.Type("wait 1");
-                skeleton.transform.position = P.transform.position + P.transform.forward * 1.8f;
-                skeleton.transform.rotation = Quaternion.LookRotation(-P.transform.forward);
-                ((Humanoid)skeleton).StartAttack(P, false);                    // one more swing, a lethal one
-                string output = TestGame.Type("wait 0.2", "screen");
-                Assert.Contains(L.T("無下限：擋下致命傷"), output);
-                Assert.False(P.IsDead());
-                Assert.Equal(1f, P.GetHealth(), 2);
-            }));
         }
 
         [Fact]
@@ -321,6 +307,7 @@ namespace JujutsuValheim.Tests
                 {
                     Hit(other, other.GetHealth() + 5f);
                     Assert.Equal(1f, other.GetHealth(), 2);
+                    Assert.Contains(L.T("無下限：擋下致命傷"), TestGame.Type("wait 0.2", "screen"));
                     Assert.True(other.m_customData.ContainsKey("jjk_death_cd_until"));
                     Hit(other, 5f);
                     Assert.True(other.IsDead());
