@@ -12,6 +12,7 @@ public interface IDestructible
 
 public interface Hoverable
 {
+    string GetHoverText();
 }
 
 public interface Interactable

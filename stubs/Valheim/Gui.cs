@@ -208,6 +208,7 @@ public class Hud : MonoBehaviour
     public RectTransform m_healthPanel;
     public Text m_healthText;
     public Text m_staminaText;
+    public Text m_hoverName;
 
     protected virtual void Awake()
     {
@@ -217,14 +218,17 @@ public class Hud : MonoBehaviour
         if (!m_healthPanel) { m_healthPanel = (RectTransform)new GameObject("HealthPanel", typeof(RectTransform)).transform; m_healthPanel.SetParent(m_rootObject.transform, false); }
         if (!m_healthText) { m_healthText = new GameObject("HealthText", typeof(RectTransform), typeof(Text)).GetComponent<Text>(); m_healthText.transform.SetParent(m_healthPanel, false); }
         if (!m_staminaText) { m_staminaText = new GameObject("StaminaText", typeof(RectTransform), typeof(Text)).GetComponent<Text>(); m_staminaText.transform.SetParent(m_rootObject.transform, false); }
+        if (!m_hoverName) { m_hoverName = new GameObject("HoverName", typeof(RectTransform), typeof(Text)).GetComponent<Text>(); m_hoverName.transform.SetParent(m_rootObject.transform, false); }
     }
 
-    /// <summary>The local player's health and max stamina as the bars would show them.</summary>
+    /// <summary>The local player's health and max stamina as the bars would show them, and the crosshair's hover text.</summary>
     protected virtual void Update()
     {
         Player p = Player.m_localPlayer;
         m_healthText.text = p ? $"Health {Mathf.CeilToInt(p.GetHealth())} / {Mathf.CeilToInt(p.GetMaxHealth())}" : "";
         m_staminaText.text = p ? $"Stamina max {Mathf.CeilToInt(p.GetMaxStamina())}" : "";
+        GameObject hover = p ? p.GetHoverObject() : null;
+        m_hoverName.text = hover ? hover.GetComponentInParent<Hoverable>()?.GetHoverText() ?? "" : "";
     }
     protected virtual void OnDestroy() { if (instance == this) instance = null; }
 }

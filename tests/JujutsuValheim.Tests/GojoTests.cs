@@ -114,7 +114,8 @@ namespace JujutsuValheim.Tests
             try
             {
                 Stand(g, new Vector3(0f, 0f, -3.1f));
-                string screen = TestGame.Type("hold W", "wait 0.3", "release W", "press E", "screen");
+                Assert.Contains("Gojo Satoru | [<color=yellow><b>E</b></color>] Talk", TestGame.Type("hold W", "wait 0.3", "release W", "screen"));
+                string screen = TestGame.Type("press E", "screen");
                 Assert.Contains("Awaken Cursed Energy", screen);
                 Assert.True(GojoDialog.IsOpen);
 
