@@ -37,7 +37,7 @@ namespace JujutsuValheim.Core
     { "再留一下（先撿東西）", "Stay a bit (pick up loot first)" },
     { "喔，是你啊。\n\n我身體裡住著那傢伙……不過我可以幫你保管他的手指，有我看著，比放在你身上安全。\n\n", "Oh, it's you.\n\nThat guy lives inside me... but I can keep his fingers for you. They're safer with me watching them than on you.\n\n" },
     { "<color=#ffd27f>已收集：{0} / 20</color>（保管 {1}\u3000已餵食 {2}）\n身上帶著：{3} 根\n", "<color=#ffd27f>Collected: {0} / 20</color> (stored {1}, fed {2})\nCarrying: {3}\n" },
-    { "<color=#ff9a9a>宿儺的強度：{0}%</color>\u3000", "<color=#ff9a9a>Sukuna's strength: {0}%</color>" },
+    { "<color=#ff9a9a>宿儺的強度：{0}%</color>\u3000", "<color=#ff9a9a>Sukuna's strength: {0}%</color> " },
     { "<color=#ff6a6a>完整版</color>", "<color=#ff6a6a>Full power</color>" },
     { "弱化版（手指越多越強）", "Weakened (more fingers = stronger)" },
     { "<color=#aaaaaa>保管的手指不招咒靈、不給加成，但算進 20 根；餵食的手指不能取回。帶在身上的手指有加成。</color>", "<color=#aaaaaa>Stored fingers don't attract Cursed Spirits or give bonuses, but count toward the 20. Fed fingers can't be taken back. Carried fingers give bonuses.</color>" },

@@ -71,7 +71,8 @@ namespace JujutsuValheim.CursedEnergy
             // Clamping to Max every frame also trims the value down when gear that raised Max is
             // removed.
             _current = Mathf.Clamp(_current + rate * Time.deltaTime, 0f, Max);
-            SyncToZdo(false);
+            // Reaching Max forces one sync, so a last gain under the 0.5 throttle is not lost.
+            SyncToZdo(_current >= Max && _lastSyncedValue != _current);
         }
 
         /// <summary>任何 JJK 招式都呼叫這個，讓回復改走戰鬥中速率。</summary>

@@ -62,10 +62,10 @@ namespace JujutsuValheim.Fingers
                     else
                     {
                         var sp = FingerWorld.SukunaPos;
-                        sp.y = ZoneSystem.instance.GetSolidHeight(sp) + 1f;
-                        // Offsets 30 m along X after the height sample, so the landing height
-                        // belongs to Sukuna's spot, not the offset point.
+                        // Offsets 30 m along X before the height sample, so the landing height
+                        // belongs to the offset point.
                         sp += new Vector3(30f, 0f, 0f);
+                        sp.y = ZoneSystem.instance.GetSolidHeight(sp) + 1f;
                         p.TeleportTo(sp, p.transform.rotation, true);
                         Console.instance?.Print($"[JJK] teleport near Sukuna {sp}");
                     }

@@ -22,6 +22,7 @@ namespace JujutsuValheim.Fingers
         private readonly Dictionary<int, GameObject> _beacons = new Dictionary<int, GameObject>();
         private float _next;
         private static bool Exact;
+        private static Material _beamMat; // shared by every beacon's beams, so rebuilds create none
 
         static readonly Dictionary<Heightmap.Biome, string[]> Guards = new Dictionary<Heightmap.Biome, string[]>
         {
@@ -130,14 +131,15 @@ namespace JujutsuValheim.Fingers
         /// or covered from above are destroyed so they get placed again.</summary>
         static bool ChestNear(Vector3 pos)
         {
-            float ground = ZoneSystem.instance.GetGroundHeight(pos);
             bool ok = false;
             foreach (var c in ContainersNear(pos, 31f))
             {
                 if (!c) continue;
                 Vector3 cp = c.transform.position;
-                // 36 is 6 m squared, so only chests within 6 m horizontally of the site count.
-                if (new Vector2(cp.x - pos.x, cp.z - pos.z).sqrMagnitude > 36f) continue;
+                // 900 is 30 m squared: chests placed up to 14 m off by ClearSpot or moved next to
+                // the player by the reach check still count.
+                if (new Vector2(cp.x - pos.x, cp.z - pos.z).sqrMagnitude > 900f) continue;
+                float ground = ZoneSystem.instance.GetGroundHeight(cp);
                 bool has = false;
                 foreach (var it in c.GetInventory().GetAllItems())
                     if (it.m_dropPrefab && it.m_dropPrefab.name == "JJK_SukunaFinger") { has = true; break; }
@@ -256,6 +258,8 @@ namespace JujutsuValheim.Fingers
             // exact.
             Exact = true;
             try { _beaconAt[site] = SpawnChest(site, spawnAt, list); } finally { Exact = false; }
+            // The site counts as placed, so the placement below does not spawn a second chest.
+            _chestDone.Add(site);
             Log.Info($"Finger chest {site}: moved next to player {spawnAt}");
         }
 
@@ -330,7 +334,7 @@ namespace JujutsuValheim.Fingers
             ring.useWorldSpace = true; ring.positionCount = 2;
             ring.SetPosition(0, pos);
             ring.SetPosition(1, pos + Vector3.up * 140f);
-            if (sh) ring.material = new Material(sh);
+            if (sh) ring.material = _beamMat ? _beamMat : (_beamMat = new Material(sh));
             ring.widthMultiplier = eve == 0 ? 2.2f : 0.5f;
             ring.startColor = eve == 0
                 ? new Color(0.8f, 0.03f, 0.05f, 0.55f)

@@ -184,8 +184,8 @@ namespace JujutsuValheim.Fingers
             }
             else if (i == 1)           // 取回
             {
-                // A finger is added back only if Retrieve reports success.
-                if (FingerWorld.Retrieve()) { p.GetInventory().AddItem("JJK_SukunaFinger", 1, 1, 0, 0L, "", false, false); _note = L.T("取回 1 根。"); }
+                // A finger is added back only if Retrieve reports success; with no room it is stored again.
+                if (FingerWorld.Retrieve()) { if (p.GetInventory().AddItem("JJK_SukunaFinger", 1, 1, 0, 0L, "", false, false) != null) _note = L.T("取回 1 根。"); else FingerWorld.Store(); }
             }
             else if (i == 2)           // 餵食
             {

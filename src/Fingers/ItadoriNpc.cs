@@ -150,10 +150,10 @@ namespace JujutsuValheim.Fingers
             var prefab = ZNetScene.instance.GetPrefab(ItadoriNpc.PrefabName);
             if (!prefab) return;
             var center = p.transform.position;
-            // If the temple lookup fails, center stays at the player, so the 120 m check always
-            // passes.
-            try { if (ZoneSystem.instance.FindClosestLocation("StartTemple", Vector3.zero, out var loc)) center = loc.m_position; } catch { }
-            if (Vector3.Distance(p.transform.position, center) > 120f) { _missing = 0f; return; }
+            bool found = false;
+            // If the temple lookup fails, nothing is spawned.
+            try { if (ZoneSystem.instance.FindClosestLocation("StartTemple", Vector3.zero, out var loc)) { center = loc.m_position; found = true; } } catch { }
+            if (!found || Vector3.Distance(p.transform.position, center) > 120f) { _missing = 0f; return; }
 
             if (ZoneSystem.instance.GetGlobalKey(ItadoriNpc.SpawnedKey))
             {

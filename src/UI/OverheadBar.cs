@@ -31,6 +31,7 @@ public class OverheadBar : MonoBehaviour
         // another.
         var ob = go.GetComponent<OverheadBar>() ?? go.AddComponent<OverheadBar>();
         ob.Title = title; ob.FillColor = fill; ob.Height = height; ob.Hp01 = hp01; ob.Extra = extra; ob.Alive = alive;
+        if (ob._fill) ob._fill.color = fill;
         return ob;
     }
 

@@ -104,6 +104,33 @@ namespace JujutsuValheim.Tests
         }
 
         [Fact]
+        public void ArrivingBesideASiteLeavesOneChestAlsoInALaterSession()
+        {
+            Clean();
+            try
+            {
+                int first = Enumerable.Range(0, FingerWorld.Total).First(i => FingerWorld.SiteOf(i) == 1);
+                var site = FingerWorld.Positions[first];
+                // Teleported 15 m from the site: the reach check puts the chest beside the player, and no second one comes.
+                Place(site + new Vector3(0f, 0f, 15f), Vector3.forward);
+                TestGame.Type("wait 3");
+                Assert.Single(FingerChests(site));
+
+                // A later session (a new spawner) adopts that chest, 17.5 m from the site, instead of placing another.
+                var host = UnityEngine.Object.FindObjectsOfType<MonoBehaviour>().Single(m => m.GetType().Name == "FingerSpawner");
+                var type = host.GetType(); var go = host.gameObject;
+                UnityEngine.Object.DestroyImmediate(host);
+                go.AddComponent(type);
+                Assert.Contains("Finger chest 1: existing chest", TestGame.Type("wait 3"));
+                Assert.Single(FingerChests(site));
+            }
+            finally { Clean(); }
+        }
+
+        static Container[] FingerChests(Vector3 site) => UnityEngine.Object.FindObjectsOfType<Container>()
+            .Where(c => Flat(c.transform.position, site) < 30f && c.GetInventory().GetAllItems().Any(it => it.m_dropPrefab.name == FingerItem.Finger)).ToArray();
+
+        [Fact]
         public void AFingerPickedUpFromTheGroundIsRecordedAndOtherItemsAreNot()
         {
             Clean();
@@ -330,6 +357,10 @@ namespace JujutsuValheim.Tests
                 Assert.Equal(1, Carried);
                 TestGame.Type("click Feed");
                 Assert.Equal(0, Carried);
+                // With no free slot the finger stays stored.
+                while (P.GetInventory().AddItem("Wood", 50, 1, 0, 0L, "") != null) { }
+                TestGame.Type("click Take back");
+                P.GetInventory().RemoveItem("$item_wood", 10000);
                 Assert.Contains("[JJK] collected 3/20 (stored 2, fed 1), carried 0, strength 0.15", TestGame.Type("jjk_finger status"));
                 Assert.Contains("Sukuna's strength: 15%", string.Join("\n", Host.Screen()));
 
@@ -381,6 +412,12 @@ namespace JujutsuValheim.Tests
             ZNetScene.instance.Destroy(Itadori().gameObject);
             TestGame.Type("wait 0.1");
             Assert.Null(Itadori());
+            // While the temple cannot be found, none comes.
+            var locations = ZoneSystem.instance.m_locationInstances;
+            var temple = locations.Single(l => l.m_name == "StartTemple");
+            locations.Remove(temple);
+            try { Assert.DoesNotContain("Itadori NPC spawned", TestGame.Type("wait 40")); }
+            finally { locations.Add(temple); }
             Assert.Contains("Itadori NPC spawned", TestGame.Type("wait 40"));
             Assert.NotNull(Itadori());
         }
