@@ -116,7 +116,9 @@ public class TechniqueProjectile : MonoBehaviour
                 // Hits on the caster's own colliders are skipped so the orb does not burst at
                 // launch.
                 if (hit.collider.GetComponentInParent<Character>() == _caster) continue;
-                if (hit.distance < best) { best = hit.distance; bestPos = hit.point; }
+                // A collider already overlapping at the start reports distance 0 and no point, so
+                // the orb's own position is used.
+                if (hit.distance < best) { best = hit.distance; bestPos = hit.distance > 0f ? hit.point : origin; }
             }
             if (best < float.MaxValue)
             {

@@ -156,9 +156,9 @@ internal static class InfinityPatch
         var p = __instance as Player;
         if (p == null || p != Player.m_localPlayer || !Items.JJKItems.HasEquipped(p, "JJK_InfinityMantle")) return true;
         // After 8 s without being hit, the avoid chance decays by 0.05 per second beyond that, but
-        // not below the base value.
-        if (Time.time - _lastHit > 8f) _chance = Mathf.Max(Configuration.JJKConfig.AvoidBase.Value,
-            _chance - (Time.time - _lastHit - 8f) * 0.05f);
+        // not below the base value; the decay counted is marked so no later call counts it again.
+        if (Time.time - _lastHit > 8f) { _chance = Mathf.Max(Configuration.JJKConfig.AvoidBase.Value,
+            _chance - (Time.time - _lastHit - 8f) * 0.05f); _lastHit = Time.time - 8f; }
         float dmg = hit.GetTotalDamage();
         if (dmg <= 0.1f) return true;
         if (Random.value < Mathf.Max(_chance, Configuration.JJKConfig.AvoidBase.Value))

@@ -141,7 +141,7 @@ namespace JujutsuValheim.Npc
             var old = npc.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "JJK_Blindfold");
             // Destroy is deferred to the end of the frame. The old band stays findable until then,
             // but the new one is created anyway.
-            if (old) UnityEngine.Object.Destroy(old.gameObject);
+            if (old) { UnityEngine.Object.Destroy(old.GetComponent<Renderer>().sharedMaterial); UnityEngine.Object.Destroy(old.gameObject); }
             Transform head = null;
             foreach (var tr in npc.GetComponentsInChildren<Transform>(true))
                 if (tr.name == "Head") { head = tr; break; }
@@ -269,9 +269,8 @@ namespace JujutsuValheim.Npc
         static List<string> _names; static int _idx = 0;
         static void Load()
         {
-            // The list is built once and cached, even when it came back empty. Later database
-            // loads do not refresh it.
-            if (_names != null) return;
+            // The list is built once and cached; an empty one is built again on the next run.
+            if (_names != null && _names.Count > 0) return;
             _names = new List<string>();
             foreach (var n in GojoLook.ListCustomization().Split(' '))
                 if (n.StartsWith("Hair")) _names.Add(n);

@@ -41,7 +41,7 @@ namespace JujutsuValheim.Npc
         private void OnDestroy()
         {
             var t = transform.Find("JJK_Aura");
-            if (t) Object.Destroy(t.gameObject);
+            if (t) { foreach (var r in t.GetComponentsInChildren<ParticleSystemRenderer>(true)) Object.Destroy(r.sharedMaterial); Object.Destroy(t.gameObject); }
         }
 
         private void Start()
@@ -100,8 +100,8 @@ namespace JujutsuValheim.Npc
             var vel = ps.velocityOverLifetime;
             vel.enabled = true;
             vel.space = ParticleSystemSimulationSpace.Local;
-            vel.x = new ParticleSystem.MinMaxCurve(0f);
-            vel.z = new ParticleSystem.MinMaxCurve(0f);
+            vel.x = new ParticleSystem.MinMaxCurve(0f, 0f);
+            vel.z = new ParticleSystem.MinMaxCurve(0f, 0f);
             vel.y = new ParticleSystem.MinMaxCurve(0.1f, 0.4f);
             var noise = ps.noise;
             noise.enabled = true;

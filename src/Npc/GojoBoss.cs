@@ -501,9 +501,9 @@ namespace JujutsuValheim.Npc
             _nextOwnerCheck = Time.time + 1f;
             if (!(bool)Player.m_localPlayer || !(bool)ZNet.instance) return;
             long owner = Z.GetOwner();
-            // Ownership is claimed when there is no owner or the owner is another session with no
-            // known peer.
-            if (owner == 0 || owner != ZDOMan.GetSessionID() && (object)ZNet.instance.GetPeer(owner) == null)
+            // Ownership is claimed when there is no owner or, on the server (the only one that
+            // knows every peer), the owner is another session with no known peer.
+            if (owner == 0 || ZNet.instance.IsServer() && owner != ZDOMan.GetSessionID() && (object)ZNet.instance.GetPeer(owner) == null)
             {
                 _nv.ClaimOwnership();
                 int vis = 0, all = 0;
@@ -1227,7 +1227,7 @@ namespace JujutsuValheim.Npc
 
         private void DestroyRing()
         {
-            if ((bool)_ring) Destroy(_ring.gameObject);
+            if ((bool)_ring) { Destroy(_ring.sharedMaterial); Destroy(_ring.gameObject); }
             _ring = null;
         }
 

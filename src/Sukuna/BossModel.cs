@@ -403,8 +403,8 @@ namespace JujutsuValheim.Sukuna
                 foreach (var an in GetComponentsInChildren<Animator>(true)) an.cullingMode = AnimatorCullingMode.AlwaysAnimate;
 
                 // Fewer than 8 mapped bones counts as a failed load. The model root is then
-                // destroyed and the vanilla look remains, because HideVanilla runs in LateUpdate
-                // only while _ok is true.
+                // destroyed and the vanilla look remains, because HideVanilla runs here and in
+                // LateUpdate only while _ok is true.
                 _ok = _pairs.Count >= 8;
                 _diagAt = Time.time + 2.5f;
                 _settleAt = Time.time + 2f;
@@ -422,7 +422,7 @@ namespace JujutsuValheim.Sukuna
                 // The pelvis anchor falls back to the hips bind point when either upper leg is
                 // missing.
                 _pelvisLocal = lUp && rUp ? transform.InverseTransformPoint((lUp.position + rUp.position) * 0.5f) : _mHipsBind;
-                HideVanilla();
+                if (_ok) HideVanilla();
                 Core.Log.Info($"{Label} model rest bounds min={_res.Min} max={_res.Max} shader={_res.Shader} npcPos={transform.position} npcScale={transform.lossyScale.x:0.00}");
                 Core.Log.Info($"{Label} model loaded: {path} tris={_res.Triangles} height={height:0.00} scale={scale:0.000} yaw={yaw:0} mapped={_pairs.Count}/{_map.Length} vanillaBones={_vBones.Count}");
                 if (!_ok)

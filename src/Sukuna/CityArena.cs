@@ -21,11 +21,9 @@ namespace JujutsuValheim.Sukuna
         {
             if (args != null && args.Length > 0 && (args[0] == "normal" || args[0] == "final"))
                 BossModel.GojoForce = args[0];
-            // This prints before the "auto" check below, so the message shows the value as it was
-            // before "auto" clears it.
-            Console.instance?.Print("[JJK] Gojo model forced = " + (BossModel.GojoForce ?? "auto (idle=normal, fight=final)") + "  (jjk_gojo_model auto to restore)");
             if (args != null && args.Length > 0 && args[0] == "auto")
                 BossModel.GojoForce = null;
+            Console.instance?.Print("[JJK] Gojo model forced = " + (BossModel.GojoForce ?? "auto (idle=normal, fight=final)") + "  (jjk_gojo_model auto to restore)");
         }
     }
 
@@ -40,6 +38,7 @@ namespace JujutsuValheim.Sukuna
 
         static CityArena _i;
         static string _path;
+        static Material _groundMat; // made once and kept across rebuilds
         static bool _pathTried;
         static string Dl => LocalAssets.Path("citytokio.glb");
         /// <summary>
@@ -208,7 +207,7 @@ namespace JujutsuValheim.Sukuna
                 ground.transform.localPosition = new Vector3(0f, -3.2f, 0f);
                 var mr = ground.GetComponent<Renderer>();
                 Shader sh = GltfLoader.PickShader();
-                if (sh) { var m = new Material(sh) { color = new Color(0.2f, 0.2f, 0.22f) }; if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", 0f); if (m.HasProperty("_Metallic")) m.SetFloat("_Metallic", 0f); mr.material = m; }
+                if (sh) { var m = _groundMat ? _groundMat : (_groundMat = new Material(sh) { color = new Color(0.2f, 0.2f, 0.22f) }); if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", 0f); if (m.HasProperty("_Metallic")) m.SetFloat("_Metallic", 0f); mr.material = m; }
                 mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 
                 // Invisible walls 1 m outside the tile edge. They are 100 m tall centred at 45, so

@@ -516,8 +516,9 @@ namespace JujutsuValheim.Sukuna
                     if (maxTrisPerPart > 0 && tris.Count / 3 > maxTrisPerPart) Decimate(ref v, ref nm, ref uvv, ref tris, maxTrisPerPart);
                     outTris += tris.Count / 3;
                     var mt = _g.materials != null && pr.material < _g.materials.Length ? _g.materials[pr.material] : null;
+                    // Double-sided: each face is added again with the opposite winding, as its back.
                     if (mt != null && mt.doubleSided && tris.Count / 3 <= 30000)
-                        for (int i = tris.Count, j = 0; j + 2 < i; j += 3) { tris.Add(tris[j]); tris.Add(tris[j + 1]); tris.Add(tris[j + 2]); }
+                        for (int i = tris.Count, j = 0; j + 2 < i; j += 3) { tris.Add(tris[j]); tris.Add(tris[j + 2]); tris.Add(tris[j + 1]); }
                     var mesh = new Mesh { name = "static", indexFormat = v.Length > 65000 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16 };
                     mesh.vertices = v; mesh.normals = nm; mesh.uv = uvv; mesh.SetTriangles(tris, 0); mesh.RecalculateBounds();
                     var mat = new Material(shader);

@@ -82,6 +82,7 @@ namespace JujutsuValheim.Sukuna
         private static bool _tried;
         private static float _height;
         private readonly List<LineRenderer> _spokes = new List<LineRenderer>();
+        private readonly List<Material> _mats = new List<Material>(); // made for the statue, destroyed with it
 
         internal static GameObject Proto()
         {
@@ -211,7 +212,7 @@ namespace JujutsuValheim.Sukuna
             _statue.SetActive(true);
             foreach (var rd in _statue.GetComponentsInChildren<Renderer>())
                 foreach (var m in rd.materials)
-                    if (m.HasProperty("_Color")) m.SetColor("_Color", new Color(0.34f, 0.3f, 0.36f));   // 石像色
+                { _mats.Add(m); if (m.HasProperty("_Color")) m.SetColor("_Color", new Color(0.34f, 0.3f, 0.36f)); }   // 石像色
             var lg = new GameObject("glow"); lg.transform.SetParent(_statue.transform, false);
             lg.transform.localPosition = Vector3.up * 5f;
             var lt = lg.AddComponent<Light>(); lt.type = LightType.Point; lt.color = new Color(1f, 0.45f, 0.2f);
@@ -234,7 +235,7 @@ namespace JujutsuValheim.Sukuna
             var lr = g.AddComponent<LineRenderer>();
             lr.useWorldSpace = true; lr.positionCount = pts; lr.loop = loop;
             lr.numCapVertices = 2;
-            if (sh) lr.material = new Material(sh);
+            if (sh) _mats.Add(lr.material = new Material(sh));
             return lr;
         }
 
@@ -242,8 +243,9 @@ namespace JujutsuValheim.Sukuna
         {
             if (_statue) Destroy(_statue);
             // The spoke and ring lines are children of the statue, so destroying it removes them;
-            // the list is cleared so the next Build does not keep stale entries.
-            _statue = null; _spokes.Clear(); _ring = null;
+            // the lists are cleared so the next Build does not keep stale entries.
+            foreach (var m in _mats) if (m) Destroy(m);
+            _statue = null; _spokes.Clear(); _ring = null; _mats.Clear();
         }
         private void OnDestroy() { Clear(); }
     }

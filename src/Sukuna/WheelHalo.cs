@@ -16,6 +16,7 @@ namespace JujutsuValheim.Sukuna
         private ZNetView _nv;
         private GameObject _root;
         private LineRenderer _ring;
+        private Material _mat;
         private float _angle;
         private float _target;
         private int _shown = -1;
@@ -52,7 +53,7 @@ namespace JujutsuValheim.Sukuna
             {
                 _root = new GameObject("JJK_WheelHalo");
                 var sh = Shader.Find("Sprites/Default");
-                var mat = sh ? new Material(sh) : null;
+                var mat = _mat ? _mat : (_mat = sh ? new Material(sh) : null);
                 _ring = Line("ring", 64, true, mat);
                 for (int i = 0; i < 8; i++) _spokes[i] = Line("spoke" + i, 2, false, mat);
             }
@@ -100,6 +101,6 @@ namespace JujutsuValheim.Sukuna
             }
         }
 
-        private void OnDestroy() { if (_root) Object.Destroy(_root); }
+        private void OnDestroy() { if (_root) Object.Destroy(_root); if (_mat) Object.Destroy(_mat); }
     }
 }

@@ -75,6 +75,7 @@ namespace JujutsuValheim.VFX
         Image _flash, _tint, _barTop, _barBot, _cdFill;
         Text _title, _count;
         Material _shellMat;
+        static Font _font; // made once, shared by every domain's UI
         Camera _cam;
         static readonly Color Void = new Color(0.02f, 0.01f, 0.08f);
 
@@ -180,7 +181,7 @@ namespace JujutsuValheim.VFX
 
             _tint = Img("Tint", new Color(0.02f, 0f, 0.12f, 0f));
             _flash = Img("Flash", new Color(1f, 1f, 1f, 1f));
-            var font = Font.CreateDynamicFontFromOSFont(new[] { "Microsoft JhengHei", "Microsoft YaHei", "Arial" }, 64);
+            var font = _font ? _font : (_font = Font.CreateDynamicFontFromOSFont(new[] { "Microsoft JhengHei", "Microsoft YaHei", "Arial" }, 64));
             _barTop = Bar("BarTop", true);
             _barBot = Bar("BarBot", false);
 
@@ -329,7 +330,8 @@ namespace JujutsuValheim.VFX
         /// </summary>
         void Restore()
         {
-            if (_restored) return;
+            // A domain that built nothing for this player (outside it) has nothing to hand back.
+            if (_restored || !_inside && !_local) return;
             _restored = true;
             DomainCamera.Offset = 0f;
             Active = false;
@@ -337,6 +339,6 @@ namespace JujutsuValheim.VFX
             if (_canvas) Destroy(_canvas);
         }
 
-        void OnDestroy() => Restore();
+        void OnDestroy() { Restore(); if (_shellMat) Destroy(_shellMat); }
     }
 }

@@ -298,7 +298,7 @@ namespace JujutsuValheim.VFX
                         // LookRotation of a near-zero vector is degenerate, so a camera right
                         // above or below falls back to identity.
                         transform.rotation = toCam.sqrMagnitude > 1e-3f ? Quaternion.LookRotation(-toCam, Vector3.up) : Quaternion.identity;
-                        transform.Rotate(0f, 0f, RollNow(cam), Space.World);
+                        transform.Rotate(0f, 0f, RollNow(cam), Space.Self);
                         transform.localScale = new Vector3(_w, _w / aspect, 1f);
                         break;
                     }
@@ -324,7 +324,7 @@ namespace JujutsuValheim.VFX
                     default: // camera-facing billboard
                     {
                         transform.rotation = cam ? cam.transform.rotation : Quaternion.identity;
-                        transform.Rotate(0f, 0f, RollNow(cam), Space.World);
+                        transform.Rotate(0f, 0f, RollNow(cam), Space.Self);
                         transform.localScale = new Vector3(_w, _w / aspect, 1f);
                         break;
                     }

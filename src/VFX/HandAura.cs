@@ -194,6 +194,7 @@ namespace JujutsuValheim.VFX
             sh.angle = 18f; sh.radius = 0.08f; sh.rotation = new Vector3(-90f, 0f, 0f); sh.alignToDirection = false; // flame goes UP off the palm
             var vel = ps.velocityOverLifetime; vel.enabled = true; vel.space = ParticleSystemSimulationSpace.World;
             vel.y = new ParticleSystem.MinMaxCurve(1f, 2f); // flame rises off the palm on its own
+            vel.x = vel.z = new ParticleSystem.MinMaxCurve(0f, 0f); // every axis in the same mode as y
             var size = ps.sizeOverLifetime; size.enabled = true;
             size.size = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0f,.6f), new Keyframe(.3f,1f), new Keyframe(1f,.05f)));
             var n = ps.noise; n.enabled = true; n.strength = 0.6f; n.frequency = 3f;

@@ -163,6 +163,7 @@ namespace JujutsuValheim.VFX
 
         void OnDestroy()
         {
+            if (_mat) Object.Destroy(_mat);
             // Covers destruction from outside, such as quitting, when End never ran.
             if (_ended) return;
             _ended = true;

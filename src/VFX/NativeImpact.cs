@@ -989,7 +989,7 @@ namespace JujutsuValheim.VFX
 
         class SphereAnim : MonoBehaviour
         {
-            Renderer _r; float _rad, _d, _t; Color _c; bool _collapse;
+            Renderer _r; Material _m; float _rad, _d, _t; Color _c; bool _collapse;
             public void Init(Renderer r, float rad, Color c, float d, bool collapse) { _r = r; _rad = rad; _c = c; _d = d; _collapse = collapse; }
             void Update()
             {
@@ -1004,8 +1004,9 @@ namespace JujutsuValheim.VFX
                 transform.localScale = Vector3.one * Mathf.Max(0.01f, s);
                 // Accessing .material creates a per-renderer copy, so each sphere's colour changes
                 // independently.
-                if (_r) { var m = _r.material; var cc = _c; cc.a = a; m.color = cc; }
+                if (_r) { var m = _m = _r.material; var cc = _c; cc.a = a; m.color = cc; }
             }
+            void OnDestroy() { if (_m) Destroy(_m); }
         }
 
         class RingPulser : MonoBehaviour
@@ -1283,7 +1284,7 @@ namespace JujutsuValheim.VFX
                     Shockwave(p, Mathf.Lerp(2.5f, 5f, u), new Color(1f, 0.12f, 0.1f, 0.55f), 0.5f, 0.05f);
                     // corona flickers along the path
                     if (u > 0.55f)
-                        Bolt(p + Vector3.up * 0.3f, Random.Range(3f, 7f), new Color(1f, 0.1f, 0.08f, 1f), 0.12f);
+                        Bolt(new Vector3(p.x, Ground(p) + 0.3f, p.z), Random.Range(3f, 7f), new Color(1f, 0.1f, 0.08f, 1f), 0.12f);
                 }
             }
         }
@@ -1292,6 +1293,7 @@ namespace JujutsuValheim.VFX
         {
             Material _m; float _len, _t;
             public void Init(Material m, float len) { _m = m; _len = len; }
+            void OnDestroy() { if (_m) Destroy(_m); var mf = GetComponent<MeshFilter>(); if (mf) Destroy(mf.sharedMesh); }
             void Update()
             {
                 _t += Time.deltaTime;
@@ -1592,6 +1594,7 @@ namespace JujutsuValheim.VFX
         {
             Material _m; float _d, _t;
             public void Init(Material m, float d) { _m = m; _d = d; }
+            void OnDestroy() { if (_m) Destroy(_m); }
             void Update()
             {
                 _t += Time.deltaTime;

@@ -225,7 +225,8 @@ namespace JujutsuValheim.VFX
             ri.texture = shot;
             ri.raycastTarget = false;
             var rr = ri.rectTransform;
-            rr.anchorMin = rr.anchorMax = new Vector2(0.5f, 0.5f);
+            // Anchored at the panel's pivot, which lies on the cut line at P.
+            rr.anchorMin = rr.anchorMax = new Vector2(0.5f, upper ? 0f : 1f);
             rr.pivot = new Vector2(0.5f, 0.5f);
             rr.sizeDelta = new Vector2(Screen.width, Screen.height);
             rr.localEulerAngles = new Vector3(0, 0, -th);

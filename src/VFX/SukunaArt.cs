@@ -77,9 +77,9 @@ namespace JujutsuValheim.VFX
                         case 2: nx = w - 1 - x; ny = y; break;
                         case 3: nx = w - 1 - x; ny = h - 1 - y; break;
                         case 4: nx = x; ny = h - 1 - y; break;
-                        case 5: nx = y; ny = x; break;
+                        case 5: nx = h - 1 - y; ny = w - 1 - x; break;
                         case 6: nx = y; ny = w - 1 - x; break;
-                        case 7: nx = h - 1 - y; ny = w - 1 - x; break;
+                        case 7: nx = y; ny = x; break;
                         default: nx = h - 1 - y; ny = x; break;
                     }
                     nd[ny * nw + nx] = src[y * w + x];
@@ -112,8 +112,9 @@ namespace JujutsuValheim.VFX
                             var t = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                             t.wrapMode = TextureWrapMode.Clamp;
                             // LoadImage exists in multiple UnityEngine modules; call it by reflection to stay stub-clean.
-                            typeof(UnityEngine.ImageConversion).GetMethod("LoadImage", new Type[] { typeof(Texture2D), typeof(byte[]), typeof(bool) })
-                                .Invoke(null, new object[] { t, File.ReadAllBytes(f), false });
+                            // A file that does not decode is skipped.
+                            if (!(bool)typeof(UnityEngine.ImageConversion).GetMethod("LoadImage", new Type[] { typeof(Texture2D), typeof(byte[]), typeof(bool) })
+                                .Invoke(null, new object[] { t, File.ReadAllBytes(f), false })) { UnityEngine.Object.Destroy(t); continue; }
                             // The file is read twice, once for decoding and once for EXIF.
                             int ori = ExifOrientation(File.ReadAllBytes(f));
                             t = Orient(t, ori);

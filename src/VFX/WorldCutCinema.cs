@@ -17,6 +17,8 @@ namespace JujutsuValheim.VFX
         }
 
         static WorldCutCinema _inst;
+        Texture2D _shot; // the slice's capture, destroyed with the overlay if it goes first
+        void OnDestroy() { if (_shot) Destroy(_shot); }
         /// <summary>
         /// Replaces any overlay already running, so at most one exists at a time; headless servers
         /// never build UI.
@@ -130,7 +132,7 @@ namespace JujutsuValheim.VFX
 
             Texture2D shot = null;
             // On a failed capture shot stays null, and only the white flash plays before leaving.
-            try { shot = ScreenCapture.CaptureScreenshotAsTexture(); } catch { }
+            try { shot = _shot = ScreenCapture.CaptureScreenshotAsTexture(); } catch { }
             float H = Screen.height, W = Screen.width;
 
             RawImage top = null, bot = null, art = null;

@@ -249,7 +249,7 @@ namespace JujutsuValheim.Tests
             {
                 Assert.Contains("[JJK] Gojo model forced = final", TestGame.Type("jjk_gojo_model final"));
                 Assert.Equal("final", BossModel.GojoForce);
-                Assert.Contains("[JJK] Gojo model forced = final", TestGame.Type("jjk_gojo_model auto"));
+                Assert.Contains("[JJK] Gojo model forced = auto", TestGame.Type("jjk_gojo_model auto"));
                 Assert.Null(BossModel.GojoForce);
                 Assert.Contains("[JJK] Gojo model forced = auto", TestGame.Type("jjk_gojo_model nonsense"));
             }

@@ -71,8 +71,8 @@ namespace JujutsuValheim.Tests
                 Assert.Same(res.Bones["mixamorig:Hips"], smr.rootBone);
                 int i = Array.IndexOf(smr.bones, hand);
                 Assert.True((smr.sharedMesh.bindposes[i].MultiplyPoint3x4(hand.position) - Vector3.zero).magnitude < 1e-4f);
-                // Mirroring X flips the winding and V runs the other way.
-                Assert.Equal(new[] { 0, 2, 1 }, smr.sharedMesh.triangles);
+                // Mirroring X flips the winding and V runs the other way; the double-sided material adds the back face.
+                Assert.Equal(new[] { 0, 2, 1, 0, 1, 2 }, smr.sharedMesh.triangles);
                 Assert.Equal(new Vector2(1f, 0f), smr.sharedMesh.uv[2]);
                 Assert.Equal(1f, smr.sharedMesh.boneWeights[0].weight0);
                 Assert.Equal(0f, res.MinY, 3);
@@ -98,6 +98,7 @@ namespace JujutsuValheim.Tests
                 var st = GltfLoader.BuildStatic(path, 0, 0);
                 var mr = Assert.Single(st.Root.GetComponentsInChildren<MeshRenderer>());
                 Assert.Equal(2, mr.sharedMaterial.mainTexture.height);
+                Assert.Equal(new[] { 0, 2, 1, 0, 1, 2 }, mr.GetComponent<MeshFilter>().sharedMesh.triangles);
                 Assert.Equal(1, st.Triangles);
                 UnityEngine.Object.Destroy(st.Root);
 
@@ -142,7 +143,7 @@ namespace JujutsuValheim.Tests
                     {
                         Assert.Contains(said, TestGame.Output.Substring(mark));
                         Assert.False(gojo.GetComponent<BossModel>().Ok);
-                        Assert.Contains(gojo.GetComponentsInChildren<Renderer>(), r => r.enabled);
+                        Assert.Contains(gojo.GetComponentsInChildren<SkinnedMeshRenderer>(), r => r.enabled);
                         Assert.Null(gojo.GetComponentsInChildren<Transform>().FirstOrDefault(t => t.name == "JJK_SukunaModel"));
                     }
                     finally { ZNetScene.instance.Destroy(gojo); }
@@ -191,12 +192,41 @@ namespace JujutsuValheim.Tests
                 Assert.Equal((4f, 4f), (go.transform.localScale.x, go.transform.localScale.y));
             }
             finally { UnityEngine.Object.Destroy(go); }
+            // A rolled sprite turns about its own facing axis, whichever way the camera looks.
+            TestGame.Player.SetLookDir(Vector3.right);
+            var billboard = FlipVfx.Spawn("wburst", Ahead(8f), 4f, 1f, new FlipOpts { Roll = 40f });
+            var upright = FlipVfx.Spawn("wburst", Ahead(8f), 4f, 1f, new FlipOpts { Roll = 40f, Face = FlipFace.CameraYaw });
+            try
+            {
+                TestGame.Type("wait 0.1");
+                var cam = Camera.main.transform;
+                Assert.True(Vector3.Angle(cam.forward, billboard.transform.forward) < 0.1f);
+                Assert.Equal(40f, Vector3.SignedAngle(cam.up, billboard.transform.up, cam.forward), 1);
+                Assert.Equal(0f, upright.transform.forward.y, 3);
+            }
+            finally { UnityEngine.Object.Destroy(billboard); UnityEngine.Object.Destroy(upright); TestGame.Player.SetLookDir(Vector3.forward); }
             // A sheet that is not there gives no effect (callers fall back to their own look), and is looked up once.
             int mark = TestGame.Output.Length;
             Assert.Null(FlipVfx.Spawn("nosuchsheet", Ahead(8f), 4f, 1f));
             Assert.False(FlipVfx.Has("nosuchsheet"));
             Assert.Single(TestGame.Output.Substring(mark).Split('\n'), l => l.Contains("sheet not found: nosuchsheet"));
             TestGame.Type("wait 1.2");
+        }
+
+        [Fact]
+        public void TheWorldCutChargeSparksOnTheGroundUnderItsPath()
+        {
+            TestGame.Type("wait 0.1");
+            TechniqueNetwork.BroadcastVfx(VfxKind.TeleLineWorld, Ahead(4f), 1f, 2f, false, TestGame.Player.GetZDOID(), Ahead(40f));
+            var heights = new List<float>();
+            for (int i = 0; i < 100; i++)
+            {
+                TestGame.Type("wait 0.02");
+                heights.AddRange(UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.name == "JJK_Bolt").Select(t => t.position.y));
+            }
+            TestGame.Type("wait 6");
+            Assert.NotEmpty(heights);
+            Assert.All(heights, y => Assert.Equal(ZoneSystem.instance.GetGroundHeight(Ahead(4f)) + 0.3f, y, 1));
         }
 
         // ---------------- J40 sounds ----------------
@@ -463,7 +493,7 @@ namespace JujutsuValheim.Tests
         static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAACCAYAAACZgbYnAAAAEUlEQVR42mP4z8AARAz//wMAEfgD/QjtsVYAAAAASUVORK5CYII=");
 
         /// <summary>A skinned glTF binary: the rig above with the given bone names, one triangle from the feet to the head
-        /// bound to the hips, optionally textured, and a one-second clip "WAVE" turning bone 10 by 90 degrees about Z.</summary>
+        /// bound to the hips, optionally textured (and then double-sided), and a one-second clip "WAVE" turning bone 10 by 90 degrees about Z.</summary>
         static byte[] SkinnedGlb(string[] names, bool withTexture)
         {
             var bin = new List<byte>();
@@ -504,7 +534,7 @@ namespace JujutsuValheim.Tests
                 ["nodes"] = nodes,
                 ["meshes"] = new[] { new { primitives = new[] { new { attributes = new { POSITION = pos, NORMAL = nrm, TEXCOORD_0 = uv, JOINTS_0 = joints, WEIGHTS_0 = weights }, indices = idx, material = 0 } } } },
                 ["skins"] = new[] { new { joints = Enumerable.Range(0, 21).ToArray(), inverseBindMatrices = ibm } },
-                ["materials"] = new object[] { withTexture ? new { name = "skin", pbrMetallicRoughness = new { baseColorTexture = new { index = 0 } } } : new { name = "skin" } },
+                ["materials"] = new object[] { withTexture ? new { name = "skin", doubleSided = true, pbrMetallicRoughness = new { baseColorTexture = new { index = 0 } } } : new { name = "skin" } },
                 ["animations"] = new[] { new { name = "WAVE", samplers = new[] { new { input = times, output = turns } }, channels = new[] { new { sampler = 0, target = new { node = 10, path = "rotation" } } } } },
                 ["accessors"] = acc,
                 ["bufferViews"] = views,
