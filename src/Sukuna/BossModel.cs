@@ -211,6 +211,8 @@ namespace JujutsuValheim.Sukuna
         }
         private Transform MapM(string vanillaKey)
         {
+            // Paired bones carry the mapping after any left/right swap.
+            foreach (var p in _pairs) if (p.Key == vanillaKey) return p.M;
             foreach (var e in _map)
                 if (e[0] == vanillaKey) return FindM(e[1]);
             return null;
