@@ -67,7 +67,7 @@ namespace JujutsuValheim.Core
             if (!p) { Console.instance?.Print("[JJK] no local player"); return; }
             // Amounts are kept as strings and parsed below.
             var list = new[] { new[] { "Wood", "50" }, new[] { "Stone", "30" }, new[] { "LeatherScraps", "10" }, new[] { "Flint", "10" }, new[] { "Resin", "10" } };
-            var inV = p.GetInventory();
+            var inv = p.GetInventory();
             foreach (var it in list)
             {
                 int remaining = int.Parse(it[1]);
@@ -83,7 +83,7 @@ namespace JujutsuValheim.Core
                     // Items are added in chunks no larger than the stack size, e.g. 50 wood with a
                     // stack of 30 adds 30 then 20.
                     int s = Math.Min(remaining, cap);
-                    inV.AddItem(it[0], s, 1, 0, 0L, "", false, false);
+                    inv.AddItem(it[0], s, 1, 0, 0L, "", false, false);
                     remaining -= s;
                 }
             }

@@ -11,7 +11,7 @@ namespace JujutsuValheim.Fingers
     public class FingerRadar : MonoBehaviour
     {
         private RawImage _img;
-        private float _dist = 9999f, _a, _next;
+        private float _dist = 9999f, _alpha, _next;
 
         /// <summary>
         /// Lazily builds a persistent overlay canvas; Update calls this only once the vignette
@@ -84,8 +84,8 @@ namespace JujutsuValheim.Fingers
             if (target > 0.001f && !_img) Build();
             if (!_img) return;
             // Alpha moves at most 1.5 per second, so spikes and cut-offs fade smoothly.
-            _a = Mathf.MoveTowards(_a, target, Time.deltaTime * 1.5f);
-            _img.color = new Color(1f, 1f, 1f, _a);
+            _alpha = Mathf.MoveTowards(_alpha, target, Time.deltaTime * 1.5f);
+            _img.color = new Color(1f, 1f, 1f, _alpha);
         }
     }
 }

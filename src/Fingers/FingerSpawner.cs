@@ -154,7 +154,7 @@ namespace JujutsuValheim.Fingers
                     Log.Info($"Finger chest at {cp} is buried/covered, re-placing");
                     // Ownership is claimed first so the networked destroy is carried out by this
                     // client.
-                    var retn = c.GetComponent<ZNetView>(); if (retn && retn.IsValid()) { retn.ClaimOwnership(); ZNetScene.instance.Destroy(c.gameObject); }
+                    var nv = c.GetComponent<ZNetView>(); if (nv && nv.IsValid()) { nv.ClaimOwnership(); ZNetScene.instance.Destroy(c.gameObject); }
                 }
                 else if (has) { ok = true; LastChestPos = cp; }
             }
@@ -282,8 +282,8 @@ namespace JujutsuValheim.Fingers
             if (!chest) return;
             // Fingers of this site still unpicked but no longer in the chest were taken.
             int inChest = 0;
-            foreach (var it2 in chest.GetInventory().GetAllItems())
-                if (it2.m_dropPrefab && it2.m_dropPrefab.name == "JJK_SukunaFinger") inChest += it2.m_stack;
+            foreach (var it in chest.GetInventory().GetAllItems())
+                if (it.m_dropPrefab && it.m_dropPrefab.name == "JJK_SukunaFinger") inChest += it.m_stack;
             int open = 0;
             for (int j = 0; j < list.Count; j++)
                 if (FingerWorld.SiteOf(j) == site && !FingerWorld.Picked(j)) open++;
@@ -326,20 +326,20 @@ namespace JujutsuValheim.Fingers
             var sh = Shader.Find("Sprites/Default");
             // Two beams: a wide dim red one and a narrow bright core. Both fade to full
             // transparency at the top, 140 m up.
-            foreach (var eve in new[] { 0, 1 })
+            foreach (var beamIndex in new[] { 0, 1 })
             {
-            var localGroup = new GameObject("l" + eve.ToString());
-            localGroup.transform.SetParent(b.transform, false);
-            var ring = localGroup.AddComponent<LineRenderer>();
-            ring.useWorldSpace = true; ring.positionCount = 2;
-            ring.SetPosition(0, pos);
-            ring.SetPosition(1, pos + Vector3.up * 140f);
-            if (sh) ring.material = _beamMat ? _beamMat : (_beamMat = new Material(sh));
-            ring.widthMultiplier = eve == 0 ? 2.2f : 0.5f;
-            ring.startColor = eve == 0
+            var beamGo = new GameObject("l" + beamIndex.ToString());
+            beamGo.transform.SetParent(b.transform, false);
+            var beam = beamGo.AddComponent<LineRenderer>();
+            beam.useWorldSpace = true; beam.positionCount = 2;
+            beam.SetPosition(0, pos);
+            beam.SetPosition(1, pos + Vector3.up * 140f);
+            if (sh) beam.material = _beamMat ? _beamMat : (_beamMat = new Material(sh));
+            beam.widthMultiplier = beamIndex == 0 ? 2.2f : 0.5f;
+            beam.startColor = beamIndex == 0
                 ? new Color(0.8f, 0.03f, 0.05f, 0.55f)
                 : new Color(1f, 0.70f, 0.65f, 0.90f);
-            ring.endColor = new Color(ring.startColor.r, ring.startColor.g, ring.startColor.b, 0f);
+            beam.endColor = new Color(beam.startColor.r, beam.startColor.g, beam.startColor.b, 0f);
             }
             var lt = b.AddComponent<Light>();
             lt.type = LightType.Point;

@@ -22,7 +22,7 @@ namespace JujutsuValheim.Fingers
         const int IconLayer = 31;
         const int IconSize = 128;
 
-        static string Dl => LocalAssets.Path("sukuna_finger.glb");
+        static string LocalAssetPath => LocalAssets.Path("sukuna_finger.glb");
 
         public static void Apply(GameObject itemPrefab, ItemDrop.ItemData.SharedData shared)
         {
@@ -96,7 +96,7 @@ namespace JujutsuValheim.Fingers
         {
             string dir = Path.GetDirectoryName(typeof(FingerVisual).Assembly.Location) ?? "";
             // A file beside the plugin assembly wins over the local assets path.
-            foreach (string p in new[] { Path.Combine(dir, "sukuna_finger.glb"), Dl })
+            foreach (string p in new[] { Path.Combine(dir, "sukuna_finger.glb"), LocalAssetPath })
                 if (File.Exists(p)) return p;
             return null;
         }

@@ -115,21 +115,21 @@ namespace JujutsuValheim.Fingers
             }
             SiteCount = sites.Count;
 
-            var riv = new System.Random((int)(seed * 131 + 4242));
+            var sukunaRng = new System.Random((int)(seed * 131 + 4242));
             _sukuna = Vector3.zero;
             bool found = false;
             // Prefers Black Forest 1.5–4 km out, then any land 1–3 km; if both fail the position
             // stays at the origin.
             for (int t = 0; t < 4000 && !found; t++)
             {
-                float ang = (float)(riv.NextDouble() * Mathf.PI * 2), dist = Mathf.Lerp(1500f, 4000f, (float)riv.NextDouble());
+                float ang = (float)(sukunaRng.NextDouble() * Mathf.PI * 2), dist = Mathf.Lerp(1500f, 4000f, (float)sukunaRng.NextDouble());
                 float x = Mathf.Cos(ang) * dist, z = Mathf.Sin(ang) * dist;
                 if (Land(x, z, out var b) && b == Heightmap.Biome.BlackForest)
                 { _sukuna = new Vector3(x, WorldGenerator.instance.GetHeight(x, z), z); found = true; }
             }
             if (!found) for (int t = 0; t < 4000 && !found; t++)
             {
-                float ang = (float)(riv.NextDouble() * Mathf.PI * 2), dist = Mathf.Lerp(1000f, 3000f, (float)riv.NextDouble());
+                float ang = (float)(sukunaRng.NextDouble() * Mathf.PI * 2), dist = Mathf.Lerp(1000f, 3000f, (float)sukunaRng.NextDouble());
                 float x = Mathf.Cos(ang) * dist, z = Mathf.Sin(ang) * dist;
                 if (Land(x, z, out _)) { _sukuna = new Vector3(x, WorldGenerator.instance.GetHeight(x, z), z); found = true; }
             }
@@ -158,7 +158,7 @@ namespace JujutsuValheim.Fingers
         /// at 20.
         /// </summary>
         public static int Collected => DebugOverride >= 0 ? System.Math.Min(Total, DebugOverride) : System.Math.Min(Total, Stored + Fed);
-        public static float Strength => Collected / 20f;
+        public static float Strength => Collected / (float)Total;
         public static int DebugOverride = -1;
 
         public static bool Store()

@@ -142,17 +142,17 @@ namespace JujutsuValheim.Fingers
             _title.text = L.T("虎杖悠仁");
             string body = L.T("喔，是你啊。\n\n我身體裡住著那傢伙……不過我可以幫你保管他的手指，有我看著，比放在你身上安全。\n\n");
             body += L.F("<color=#ffd27f>已收集：{0} / 20</color>（保管 {1}　已餵食 {2}）\n身上帶著：{3} 根\n", col, stored, fed, carried);
-            body += L.F("<color=#ff9a9a>宿儺的強度：{0}%</color>　", Mathf.RoundToInt(FingerWorld.Strength * 100f)) + (col >= 20 ? L.T("<color=#ff6a6a>完整版</color>") : L.T("弱化版（手指越多越強）")) + "\n";
+            body += L.F("<color=#ff9a9a>宿儺的強度：{0}%</color>　", Mathf.RoundToInt(FingerWorld.Strength * 100f)) + (col >= FingerWorld.Total ? L.T("<color=#ff6a6a>完整版</color>") : L.T("弱化版（手指越多越強）")) + "\n";
             body += L.T("<color=#aaaaaa>保管的手指不招咒靈、不給加成，但算進 20 根；餵食的手指不能取回。帶在身上的手指有加成。</color>");
             if (_note != "") body += "\n\n" + _note;
             _body.text = body;
 
             // 按鈕
-            Set(0, carried > 0 ? L.F("保管身上全部手指（{0}）", carried) : L.T("保管手指（身上沒有）"), carried > 0 && col < 20);
+            Set(0, carried > 0 ? L.F("保管身上全部手指（{0}）", carried) : L.T("保管手指（身上沒有）"), carried > 0 && col < FingerWorld.Total);
             Set(1, L.T("取回 1 根保管的手指"), stored > 0);
-            Set(2, L.T("餵給宿儺（消耗 1 根）"), carried > 0 && col < 20);
+            Set(2, L.T("餵給宿儺（消耗 1 根）"), carried > 0 && col < FingerWorld.Total);
             bool beaten = Npc.GojoBoss.Beaten;
-            Set(3, !beaten ? L.T("挑戰宿儺（需先打贏五條悟）") : (col >= 20 ? L.T("挑戰完整版宿儺（傳送到宿儺所在地）")
+            Set(3, !beaten ? L.T("挑戰宿儺（需先打贏五條悟）") : (col >= FingerWorld.Total ? L.T("挑戰完整版宿儺（傳送到宿儺所在地）")
                                   : L.F("挑戰宿儺（強度 {0}%，傳送到宿儺所在地）", Mathf.RoundToInt(FingerWorld.Strength * 100f))), beaten);
             Set(4, L.F("宿儺戰難度：{0}（點擊切換）", FingerWorld.DiffName));
             Set(5, L.T("離開"));
@@ -178,7 +178,7 @@ namespace JujutsuValheim.Fingers
                 // The cap is checked before TakeOne, so no finger is removed once 20 are
                 // collected; the loop also stops when none are carried.
                 while (FingerWorld.Carried(p) > 0
-                    && (FingerWorld.Collected < 20)
+                    && (FingerWorld.Collected < FingerWorld.Total)
                     && TakeOne(p) && FingerWorld.Store()) moved++;
                 _note = L.F("保管了 {0} 根。", moved);
             }

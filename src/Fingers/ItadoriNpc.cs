@@ -110,7 +110,7 @@ namespace JujutsuValheim.Fingers
             LastInteract = Time.time;
             if (hold) return false;
             // Other players' interactions are reported as handled but open no dialog.
-            if (user != (Humanoid)Player.m_localPlayer) return true;
+            if (user != Player.m_localPlayer) return true;
             try { ItadoriDialog.Open(transform); } catch (System.Exception e) { Log.Warn("ItadoriDialog.Open failed: " + e); }
             return true;
         }

@@ -40,7 +40,7 @@ namespace JujutsuValheim.Sukuna
         static string _path;
         static Material _groundMat; // made once and kept across rebuilds
         static bool _pathTried;
-        static string Dl => LocalAssets.Path("citytokio.glb");
+        static string LocalAssetPath => LocalAssets.Path("citytokio.glb");
         /// <summary>
         /// The result is cached after the first call even when it is null. A file added later is
         /// not picked up until the process restarts.
@@ -51,7 +51,7 @@ namespace JujutsuValheim.Sukuna
             _pathTried = true;
             string here = Path.GetDirectoryName(typeof(CityArena).Assembly.Location) ?? "";
             // The copy next to the plugin assembly is preferred over the LocalAssets path.
-            foreach (string c in new[] { Path.Combine(here, "citytokio.glb"), Dl })
+            foreach (string c in new[] { Path.Combine(here, "citytokio.glb"), LocalAssetPath })
                 if (File.Exists(c)) { _path = c; break; }
             return _path;
         }

@@ -183,11 +183,11 @@ namespace JujutsuValheim.UI
             var barRt = Rect("BossBar", boss, new Vector2(.5f, 0f), new Vector2(760, 20)); barRt.anchoredPosition = new Vector2(0, 8);
             Img("Border", barRt, Gold, true);
             var bgi = Img("Bg", barRt, new Color(.03f, .03f, .05f, .92f), true); Inset(bgi, 2);
-            var hpRt = Img("Hp", bgi.rectTransform, new Color(.85f, .1f, .1f), true);
-            _bossHp = hpRt.rectTransform; _bossHpImg = hpRt;
+            var hpImg = Img("Hp", bgi.rectTransform, new Color(.85f, .1f, .1f), true);
+            _bossHp = hpImg.rectTransform; _bossHpImg = hpImg;
             _bossHp.anchorMin = Vector2.zero; _bossHp.anchorMax = Vector2.one; _bossHp.offsetMin = _bossHp.offsetMax = Vector2.zero;
-            var shRt = Img("Shield", bgi.rectTransform, new Color(.5f, .9f, 1f, .85f), true);
-            _bossShield = shRt.rectTransform;
+            var shieldImg = Img("Shield", bgi.rectTransform, new Color(.5f, .9f, 1f, .85f), true);
+            _bossShield = shieldImg.rectTransform;
             // The shield covers only the top 28% of the health bar and is drawn over it because it
             // is added later.
             _bossShield.anchorMin = new Vector2(0, .72f); _bossShield.anchorMax = Vector2.one; _bossShield.offsetMin = _bossShield.offsetMax = Vector2.zero;

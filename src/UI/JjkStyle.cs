@@ -75,9 +75,9 @@ public static class JjkStyle
 
         var bg = new GameObject("Bg", typeof(RectTransform), typeof(RawImage));
         bg.transform.SetParent(panel, false);
-        var txt = bg.GetComponent<RawImage>();
-        txt.texture = BgTex(); txt.raycastTarget = true;
-        JJKHud.Stretch(txt.rectTransform, 2f);
+        var bgImage = bg.GetComponent<RawImage>();
+        bgImage.texture = BgTex(); bgImage.raycastTarget = true;
+        JJKHud.Stretch(bgImage.rectTransform, 2f);
 
         foreach (bool left in new[] { true, false })   // 종이 부적 장식 + 세로 한자
         {
@@ -98,7 +98,7 @@ public static class JjkStyle
         br.anchorMin = br.anchorMax = new Vector2(.5f, 1f); br.pivot = new Vector2(.5f, .5f);
         br.sizeDelta = new Vector2(520f, 14f); br.anchoredPosition = new Vector2(0, titleY);
         // This returns the background RawImage, not the border.
-        return txt;
+        return bgImage;
     }
 
     /// <summary>어두운 패널 안의 버튼 + 왼쪽 가장자리 핏빛 악센트.</summary>
