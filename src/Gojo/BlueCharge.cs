@@ -65,7 +65,7 @@ namespace JujutsuValheim.Gojo
             : (_mouse != 1 ? UnityEngine.Input.GetMouseButton(_mouse)
                : RightHeld || UnityEngine.Input.GetMouseButton(1));
         /// <summary>Starts a 赫 charge held on the right mouse button.</summary>
-        public static void BeginShiftRight(Player p)
+        public static void BeginRightMouse(Player p)
         {
             if (Charging || WaitForRelease) return;
             Begin(p, true);
@@ -99,12 +99,12 @@ namespace JujutsuValheim.Gojo
         public static float Multiplier(float secs) =>
             1f + (JJKConfig.BlueChargeMaxMultiplier.Value - 1f) * Mathf.Clamp01(secs / ChargeLimit);
 
-        public static void Begin(Player p, bool max)
+        public static void Begin(Player p, bool red)
         {
             // Cooldown and energy are only checked here, and nothing is spent here. Spending is
             // left to the cast on release.
             if (Charging || WaitForRelease) return;
-            Technique t = max ? (Technique)RedTechnique.Standard : BlueTechnique.Standard;
+            Technique t = red ? RedTechnique.Standard : BlueTechnique.Standard;
             TechniqueCaster caster = p.GetComponent<TechniqueCaster>();
             if (caster && caster.CooldownRemaining(t) > 0f)
             {
@@ -117,16 +117,16 @@ namespace JujutsuValheim.Gojo
                 JJKHud.Toast(L.T("咒力不足"), ToastKind.Warn);
                 return;
             }
-            // Defaults to the mouse. BeginKey and BeginShiftRight switch the input after this
+            // Defaults to the mouse. BeginKey and BeginRightMouse switch the input after this
             // returns.
-            Charging = true; _useKey = false; _owner = p; _red = max;
-            _mouse = max ? 2 : 0;
+            Charging = true; _useKey = false; _owner = p; _red = red;
+            _mouse = red ? 2 : 0;
             _start = Time.time;
             TechniqueNetwork.BroadcastVfx(
-                max ? VfxKind.RedCharge : VfxKind.BlueCharge,
+                red ? VfxKind.RedCharge : VfxKind.BlueCharge,
                 Vector3.zero, 0f,
-                max ? JJKConfig.RedChargeSeconds.Value : JJKConfig.BlueMaxChargeSeconds.Value,
-                max, p.GetZDOID(), Vector3.zero);
+                red ? JJKConfig.RedChargeSeconds.Value : JJKConfig.BlueMaxChargeSeconds.Value,
+                red, p.GetZDOID(), Vector3.zero);
         }
 
         public static void Tick(Player p)
@@ -145,12 +145,12 @@ namespace JujutsuValheim.Gojo
 
             // Any of these conditions drops the charge without firing, so it cannot be released
             // later out of a menu or chat.
-            bool laps = p.IsDead()
+            bool lapsed = p.IsDead()
                 || !JJKItems.HasEquipped(p, "JJK_Limitless")
                 || !JJKItems.CanUseGojo(p)
                 || Console.IsVisible() || InventoryGui.IsVisible() || Menu.IsVisible()
                 || (Chat.instance && Chat.instance.HasFocus());
-            if (laps) { Cancel(); return; }
+            if (lapsed) { Cancel(); return; }
 
             JJKHud.ShowCharge(
                 _red ? L.T("術式反轉「赫」") : L.T("術式順轉「蒼」"),

@@ -63,7 +63,7 @@ namespace JujutsuValheim.Gojo
             float span = Mathf.Max(0.01f, JJKConfig.BlueChargeMaxMultiplier.Value - 1f);
             float chargeT = Mathf.Clamp01((mult - 1f) / span);
             // The radius grows by √mult, so pull is first divided by √mult and then multiplied
-            // back at line 251. The net pull is the base × (1 + bonus × chargeT). With mult 4 the
+            // back below. The net pull is the base × (1 + bonus × chargeT). With mult 4 the
             // radius doubles.
             f._pull *= (1f + JJKConfig.BluePullChargeBonus.Value * chargeT) / magnitude;
             f._tickDmg *= mult;

@@ -51,7 +51,7 @@ namespace JujutsuValheim.Input
                 UI.JJKHud.Toast(L.T("需要穿戴六眼眼罩"), ToastKind.Warn);
                 return;
             }
-            BlueCharge.BeginShiftRight(p);
+            BlueCharge.BeginRightMouse(p);
         }
 
         public static void Poll(Player p)

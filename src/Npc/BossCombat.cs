@@ -133,10 +133,10 @@ namespace JujutsuValheim.Npc
                     GojoBoss.LastBossHitTime = Time.time;
                 }
 
-                float bhp = __instance.GetMaxHealth();
+                float maxHealth = __instance.GetMaxHealth();
                 // Scales to the player's health pool. Example: scaled 40, max HP 200, ArmorScale 1
                 // gives 80, still limited by the health cap.
-                float equiv = Mathf.Min(scaled * (bhp / 100f) * BossConfig.ArmorScale.Value, bhp * BossConfig.PlayerHitCap.Value);
+                float equiv = Mathf.Min(scaled * (maxHealth / 100f) * BossConfig.ArmorScale.Value, maxHealth * BossConfig.PlayerHitCap.Value);
                 float armor = 0f;
                 try
                 {
@@ -447,10 +447,10 @@ namespace JujutsuValheim.Npc
 
                 // Reads the private pin list by reflection; any pin already named after Gojo stops
                 // a duplicate from being added every tick.
-                var pI = AccessTools.Field(typeof(Minimap), "m_pins")?.GetValue(mm) as System.Collections.IEnumerable;
-                if (pI != null)
+                var pins = AccessTools.Field(typeof(Minimap), "m_pins")?.GetValue(mm) as System.Collections.IEnumerable;
+                if (pins != null)
                 {
-                    foreach (object pin in pI)
+                    foreach (object pin in pins)
                     {
                         if (AccessTools.Field(pin.GetType(), "m_name")?.GetValue(pin) as string == Core.L.T("五條悟"))
                         {

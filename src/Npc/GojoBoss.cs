@@ -58,13 +58,13 @@ namespace JujutsuValheim.Npc
         /// the local player's inventory.
         /// </summary>
         public static bool Beaten =>
-            (bool)ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(BeatenKey)
+            ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(BeatenKey)
             || HasBlindfold();
         private static bool HasBlindfold()
         {
             var p = Player.m_localPlayer;
             if (!p) return false;
-            foreach (var it in ((Humanoid)p).GetInventory().GetAllItems())
+            foreach (var it in p.GetInventory().GetAllItems())
                 if (it.m_dropPrefab && it.m_dropPrefab.name == "JJK_SixEyesBlindfold") return true;
             return false;
         }
@@ -75,7 +75,7 @@ namespace JujutsuValheim.Npc
         public static int DefeatedCount()
         {
             int n = 0;
-            if ((bool)ZoneSystem.instance)
+            if (ZoneSystem.instance)
                 foreach (var k in WeakKeys) try { if (ZoneSystem.instance.GetGlobalKey(k)) n++; } catch { }
             return n;
         }
@@ -86,7 +86,7 @@ namespace JujutsuValheim.Npc
         private float _busyUntil, _nextDecision, _noTarget, _unreachable, _staggerUntil;
         private float _chase;
         private float _baseRun, _baseSpeed;
-        private float _cdBlink, _cdBlue, _cdRed, _cdBf, _cdPurple, _cdDomain;
+        private float _cdBlink, _cdBlue, _cdRed, _cdBlackFlash, _cdPurple, _cdDomain;
         private bool _healed;
         private float _nextRoll; private bool _skillOk;
         private bool _saidMid;
@@ -162,7 +162,7 @@ namespace JujutsuValheim.Npc
         private float SkillChance => Mathf.Min(0.7f,
             Mathf.Lerp(0.25f, 0.7f, 1f - Mathf.Clamp01(Hp / MaxHp)));
 
-        private float DuelMul => (bool)_duelRival ? DuelSpeed : 1f;
+        private float DuelMul => _duelRival ? DuelSpeed : 1f;
         public float PublicHp => Hp;
         public float PublicMaxHp => MaxHp;
         public bool IsAssist => name.StartsWith("JJK_GojoAssist");
@@ -194,12 +194,12 @@ namespace JujutsuValheim.Npc
 
         public static void RequestStart(GojoBoss boss)
         {
-            if ((bool)boss && (bool)boss._nv && boss._nv.IsValid()) boss._nv.InvokeRPC("JJK_BossStart");
+            if (boss && boss._nv && boss._nv.IsValid()) boss._nv.InvokeRPC("JJK_BossStart");
         }
 
         public void SendHit(float damage, Vector3 push, float stagger)
         {
-            if ((bool)_nv && _nv.IsValid()) _nv.InvokeRPC("JJK_BossHit", damage, push, stagger);
+            if (_nv && _nv.IsValid()) _nv.InvokeRPC("JJK_BossHit", damage, push, stagger);
         }
 
         private void RPC_Start(long sender)
@@ -217,7 +217,7 @@ namespace JujutsuValheim.Npc
             _nextSayAt = Time.time + (IsAssist ? 25f : 8f);   // assists speak rarely; one voice window
             var l = BossLines.Pick(category);
             if (l == null && string.IsNullOrEmpty(callout)) return;
-            if ((bool)_nv && _nv.IsValid()) _nv.InvokeRPC(0L, "JJK_BossSay", l != null ? l.clip : "", l != null ? l.text : "", callout, l != null ? l.vol : 1f);
+            if (_nv && _nv.IsValid()) _nv.InvokeRPC(ZNetView.Everybody, "JJK_BossSay", l != null ? l.clip : "", l != null ? l.text : "", callout, l != null ? l.vol : 1f);
         }
 
         /// <summary>Rate-limited voice line without a callout.</summary>
@@ -225,15 +225,15 @@ namespace JujutsuValheim.Npc
         {
             if (Time.time < _nextVoice || UnityEngine.Random.value > prob) return;
             var l = BossLines.Pick(category);
-            if (l == null || !(bool)_nv || !_nv.IsValid()) return;
+            if (l == null || !_nv || !_nv.IsValid()) return;
             _nextVoice = Time.time + 20f;
-            _nv.InvokeRPC(0L, "JJK_BossSay", l.clip, l.text, "", Mathf.Max(0.84f, l.vol * 0.84f));
+            _nv.InvokeRPC(ZNetView.Everybody, "JJK_BossSay", l.clip, l.text, "", Mathf.Max(0.84f, l.vol * 0.84f));
         }
 
         // Skill callout, plus a rate-limited voice line matching the technique.
         private void Call(string name, string sfx = "")
         {
-            if ((bool)_nv && _nv.IsValid()) _nv.InvokeRPC(0L, "JJK_BossSay", sfx, "", name, 1f);
+            if (_nv && _nv.IsValid()) _nv.InvokeRPC(ZNetView.Everybody, "JJK_BossSay", sfx, "", name, 1f);
             // The callout is the source text, so it is matched against the source fragments.
             Voice(name.Contains("蒼") ? "gojo_blue" : name.Contains("赫") ? "gojo_red"
                 : name.Contains("茈") ? "gojo_purple" : name.Contains("無量空") ? "gojo_domain" : "gojo_taunt",
@@ -244,7 +244,7 @@ namespace JujutsuValheim.Npc
         private void RPC_Say(long sender, string clip, string text, string callout, float vol)
         {
             var p = Player.m_localPlayer;
-            if (!(bool)p || Vector3.Distance(p.transform.position, transform.position) > BossConfig.ArenaRadius.Value * 2f) return;
+            if (!p || Vector3.Distance(p.transform.position, transform.position) > BossConfig.ArenaRadius.Value * 2f) return;
             Core.Log.Info("Boss say: clip=" + clip + " text=" + text + " callout=" + callout);
             JujutsuValheim.Audio.CombatMusic.DuckFor(!string.IsNullOrEmpty(clip) ? 3.2f : 1.8f);
             if (!string.IsNullOrEmpty(clip)) VFX.AudioBank.PlayGlobal(clip, vol);
@@ -255,14 +255,14 @@ namespace JujutsuValheim.Npc
         private void RPC_Msg(long sender, string text)
         {
             var p = Player.m_localPlayer;
-            if ((bool)p && Vector3.Distance(p.transform.position, Home) < BossConfig.ArenaRadius.Value * 2f)
+            if (p && Vector3.Distance(p.transform.position, Home) < BossConfig.ArenaRadius.Value * 2f)
                 JJKHud.Banner(L.T("五條悟"), text, new Color(1f, 0.35f, 0.3f), 2.2f);
         }
 
         private void Msg(string text)
         {
             if (IsAssist) return;
-            if ((bool)_nv && _nv.IsValid()) _nv.InvokeRPC(0L, "JJK_BossMsg", text);
+            if (_nv && _nv.IsValid()) _nv.InvokeRPC(ZNetView.Everybody, "JJK_BossMsg", text);
         }
 
         // ---------------- incoming damage ----------------
@@ -349,7 +349,7 @@ namespace JujutsuValheim.Npc
             if (!IsAssist) DismissAssists();
             int p = 0;
             foreach (var pl in Player.GetAllPlayers())
-                if ((bool)pl && !pl.IsDead() && Inside(pl.transform.position, 1f)) p++;
+                if (pl && !pl.IsDead() && Inside(pl.transform.position, 1f)) p++;
             // With nobody counted inside, scaling still assumes one player.
             p = Mathf.Max(1, p);
             int weak = DefeatedCount();
@@ -374,7 +374,7 @@ namespace JujutsuValheim.Npc
             _noTarget = 0f; _unreachable = 0f; _chase = 0f;
             // Purple and domain opening cooldowns are not scaled by CdScale, unlike the others.
             _cdBlink = Time.time + 10f * CdScale; _cdBlue = Time.time + 6f * CdScale; _cdRed = Time.time + 9f * CdScale;
-            _cdBf = Time.time + 8f * CdScale; _cdPurple = Time.time + 20f; _cdDomain = Time.time + 25f;
+            _cdBlackFlash = Time.time + 8f * CdScale; _cdPurple = Time.time + 20f; _cdDomain = Time.time + 25f;
         }
 
         /// <summary>Back to Idle at home with full HP; assist copies are removed instead.</summary>
@@ -382,7 +382,7 @@ namespace JujutsuValheim.Npc
         {
             if (Z == null) return;
             // Assist copies are network-destroyed rather than reset, so they never return to Idle.
-            if (_assist) { if ((bool)ZNetScene.instance) ZNetScene.instance.Destroy(gameObject); return; }
+            if (_assist) { if (ZNetScene.instance) ZNetScene.instance.Destroy(gameObject); return; }
             if (_baseRun > 0f) { _hum.m_runSpeed = _baseRun; _hum.m_speed = _baseSpeed; }
             _duelRival = null;
             SetAnimSpeed(1f); _chase = 0f; _queue.Clear(); _busyUntil = 0f;
@@ -436,7 +436,7 @@ namespace JujutsuValheim.Npc
             Say("heal");
             TechniqueNetwork.BroadcastVfx(VfxKind.Heal, transform.position, 3f, 1.4f, true);
             _levBase = transform.position;
-            TechniqueNetwork.BroadcastVfx(VfxKind.Ascend, transform.position, 3f, 5f, true, _hum.GetZDOID());
+            TechniqueNetwork.BroadcastVfx(VfxKind.Ascend, transform.position, 3f, ReverseSeconds, true, _hum.GetZDOID());
         }
 
         private void FinishHeal()
@@ -455,7 +455,7 @@ namespace JujutsuValheim.Npc
         /// <summary>Holds Gojo in place for the given seconds.</summary>
         public void Hold(float seconds)
         {
-            if ((bool)_nv && _nv.IsValid()) _nv.InvokeRPC("JJK_BossHold", seconds);
+            if (_nv && _nv.IsValid()) _nv.InvokeRPC("JJK_BossHold", seconds);
         }
 
         private void RPC_Hold(long sender, float seconds)
@@ -497,13 +497,13 @@ namespace JujutsuValheim.Npc
         /// </summary>
         private void OwnerWatchdog()
         {
-            if (Time.time < _nextOwnerCheck || !(bool)_nv || !_nv.IsValid()) return;
+            if (Time.time < _nextOwnerCheck || !_nv || !_nv.IsValid()) return;
             _nextOwnerCheck = Time.time + 1f;
-            if (!(bool)Player.m_localPlayer || !(bool)ZNet.instance) return;
+            if (!Player.m_localPlayer || !ZNet.instance) return;
             long owner = Z.GetOwner();
             // Ownership is claimed when there is no owner or, on the server (the only one that
             // knows every peer), the owner is another session with no known peer.
-            if (owner == 0 || ZNet.instance.IsServer() && owner != ZDOMan.GetSessionID() && (object)ZNet.instance.GetPeer(owner) == null)
+            if (owner == 0 || ZNet.instance.IsServer() && owner != ZDOMan.GetSessionID() && ZNet.instance.GetPeer(owner) == null)
             {
                 _nv.ClaimOwnership();
                 int vis = 0, all = 0;
@@ -517,7 +517,7 @@ namespace JujutsuValheim.Npc
         {
             // Faction is Boss only while fighting, otherwise Players, so he is not treated as an
             // enemy at rest.
-            if ((bool)_hum) _hum.m_faction = to == BossState.Fight ? Character.Faction.Boss : Character.Faction.Players;
+            if (_hum) _hum.m_faction = to == BossState.Fight ? Character.Faction.Boss : Character.Faction.Players;
             if (to == BossState.Dying) SplitVisual();
             else if (from == BossState.Dying) RestoreVisual();
             if (to == BossState.Fight) BuildRing();
@@ -557,7 +557,7 @@ namespace JujutsuValheim.Npc
                     }
                 }
             }
-            if ((bool)_ring)
+            if (_ring)
             {
                 // The ring fades in between 70% and 100% of the arena radius. Example: radius 30,
                 // at 25.5 m alpha is halfway, 0.45.
@@ -593,7 +593,7 @@ namespace JujutsuValheim.Npc
                     {
                         Z.Set(KDropped, true);
                         // Assist copies never drop gear or set the beaten key.
-                        if (!_assist) { DropGear(); if ((bool)ZoneSystem.instance) ZoneSystem.instance.SetGlobalKey(BeatenKey); }
+                        if (!_assist) { DropGear(); if (ZoneSystem.instance) ZoneSystem.instance.SetGlobalKey(BeatenKey); }
                     }
                     if (Elapsed >= BossConfig.RespawnDelay.Value) ResetToIdle();
                     break;
@@ -616,7 +616,7 @@ namespace JujutsuValheim.Npc
         /// <summary>True when a player lies dead inside the arena.</summary>
         private bool AnyDeadInside()
         {
-            foreach (var p in Player.GetAllPlayers()) if ((bool)p && p.IsDead() && Inside(p.transform.position, 1f)) return true;
+            foreach (var p in Player.GetAllPlayers()) if (p && p.IsDead() && Inside(p.transform.position, 1f)) return true;
             return false;
         }
 
@@ -624,14 +624,14 @@ namespace JujutsuValheim.Npc
         {
             Player best = null; dist = float.MaxValue;
             foreach (var p in Player.GetAllPlayers())
-                if ((bool)p && !p.IsDead() && Inside(p.transform.position, 1f))
+                if (p && !p.IsDead() && Inside(p.transform.position, 1f))
                 { float d = Vector3.Distance(p.transform.position, transform.position); if (d < dist) { dist = d; best = p; } }
             return best;
         }
 
         private void FaceNearest()
         {
-            var p = Nearest(out _); if (!(bool)p) return;
+            var p = Nearest(out _); if (!p) return;
             var d = p.transform.position - transform.position; d.y = 0;
             if (d.sqrMagnitude > 0.01f) _hum.SetLookDir(d.normalized, 0f);
         }
@@ -654,7 +654,7 @@ namespace JujutsuValheim.Npc
 
         public void PctHit(Character c, float pct)
         {
-            if (!(bool)c || c.IsDead()) return;
+            if (!c || c.IsDead()) return;
             var h = new HitData();
             // Damage is a share of the target's max health with a floor of 1.
             h.m_damage = new HitData.DamageTypes { m_damage = Mathf.Max(1f, c.GetMaxHealth() * pct) };
@@ -669,7 +669,7 @@ namespace JujutsuValheim.Npc
         /// <summary>Strikes an attacker back for 4% of its max HP, at most once per 0.4 s per attacker.</summary>
         public void Reflect(Character attacker)
         {
-            if (!(bool)attacker || attacker.IsDead()) return;
+            if (!attacker || attacker.IsDead()) return;
             int id = attacker.GetInstanceID();
             // Keyed by instance ID, and entries are never removed during the fight.
             if (_reflectAt.TryGetValue(id, out float nextOk) && Time.time < nextOk) return;
@@ -683,7 +683,7 @@ namespace JujutsuValheim.Npc
             if (Time.time < _nextDrain) return;
             _nextDrain = Time.time + 0.5f;
             foreach (var c in Character.GetAllCharacters())
-                if ((bool)c && Targeting.IsMonsterFoe(c) && Vector3.Distance(c.transform.position, transform.position) < 9f)
+                if (c && Targeting.IsMonsterFoe(c) && Vector3.Distance(c.transform.position, transform.position) < 9f)
                     PctHit(c, 0.02f);
         }
 
@@ -725,7 +725,7 @@ namespace JujutsuValheim.Npc
                 // The rise eases in over the last 3 s of the heal up to 8 m above where the heal
                 // started, so for 5 s invulnerability it waits 2 s first.
                 float rise = Mathf.Clamp01(1f - (_invulnUntil - Time.time) / 3f);
-                if ((bool)_body)
+                if (_body)
                 {
                     _body.linearVelocity = Vector3.zero;
                     _body.position = _levBase + Vector3.up * (8f * Mathf.SmoothStep(0f, 1f, rise));
@@ -735,7 +735,7 @@ namespace JujutsuValheim.Npc
             if (Time.time < _holdUntil)
             {
                 _hum.SetMoveDir(Vector3.zero);
-                if ((bool)_body) { _body.linearVelocity = Vector3.zero; _body.position = _holdPos; }
+                if (_body) { _body.linearVelocity = Vector3.zero; _body.position = _holdPos; }
                 return;
             }
             // Base speeds are captured once, before any scaling, so the multipliers below do not
@@ -774,14 +774,14 @@ namespace JujutsuValheim.Npc
             var player = Nearest(out float playerDist);
             var rival = _duelRival;
             if (IsAssist) player = null;
-            if (!(bool)player)
+            if (!player)
             {
-                if (!(bool)rival || AnyDeadInside())
+                if (!rival || AnyDeadInside())
                 {
                     // A dead player inside ends the fight at once as a win and resets.
                     if (AnyDeadInside())
                     {
-                        if ((bool)_nv && _nv.IsValid()) _nv.InvokeRPC(0L, "JJK_BossSay", "", L.T("【沒錯 是五條悟贏了】"), "", 1f);
+                        if (_nv && _nv.IsValid()) _nv.InvokeRPC(ZNetView.Everybody, "JJK_BossSay", "", L.T("【沒錯 是五條悟贏了】"), "", 1f);
                         _wonSaid = false;
                         ResetToIdle();
                         Msg(L.T("戰鬥結束。"));
@@ -791,7 +791,7 @@ namespace JujutsuValheim.Npc
                     // With no live player and no rival for 30 s the fight resets.
                     if (_noTarget > 30f)
                     {
-                        if (!_wonSaid && (bool)_nv && _nv.IsValid()) _nv.InvokeRPC(0L, "JJK_BossSay", "", L.T("【沒錯 是五條悟贏了】"), "", 1f);
+                        if (!_wonSaid && _nv && _nv.IsValid()) _nv.InvokeRPC(ZNetView.Everybody, "JJK_BossSay", "", L.T("【沒錯 是五條悟贏了】"), "", 1f);
                         ResetToIdle();
                         Msg(L.T("戰鬥結束。"));
                     }
@@ -799,15 +799,15 @@ namespace JujutsuValheim.Npc
                 }
             }
             _noTarget = 0f;
-            Character target = (bool)rival ? rival.GetComponent<Character>() : player;
+            Character target = rival ? rival.GetComponent<Character>() : player;
             var foe = NearestFoe(out float foeDist);
             // Monsters closer than the nearest player are targeted, except while a rival exists.
-            if (!(bool)rival && (bool)foe && foeDist < playerDist) target = foe;
+            if (!rival && foe && foeDist < playerDist) target = foe;
             var to = target.transform.position - transform.position;
             var flat = to; flat.y = 0f;
             float hd = flat.magnitude;
             if (flat.sqrMagnitude > 0.01f) _hum.SetLookDir(flat.normalized, 0f);
-            if (!(target is Player) && !(bool)rival)
+            if (!(target is Player) && !rival)
             {
                 _wasMonsterMode = true;
                 MonsterMode(target);
@@ -827,11 +827,11 @@ namespace JujutsuValheim.Npc
             if (Time.time < _staggerUntil || Exhausted) { _hum.SetMoveDir(Vector3.zero); return; }
             if (Time.time < _busyUntil) { _hum.SetMoveDir(Vector3.zero); return; }
             // Ground height is floored at 30, matching the floors used by blink and the ring.
-            float ground = Mathf.Max((bool)ZoneSystem.instance ? GroundUtil.Height(target.transform.position) : 0f, 30f);
+            float ground = Mathf.Max(ZoneSystem.instance ? GroundUtil.Height(target.transform.position) : 0f, 30f);
             // He counts as stuck if the target is high above ground, the height gap exceeds 4 m,
             // or he is far but not moving; otherwise the counter decays twice as fast.
             if (target.transform.position.y - ground > 5f || Mathf.Abs(to.y) > 4f
-                || hd > 7f && (bool)_body && _body.linearVelocity.sqrMagnitude < 0.1f)
+                || hd > 7f && _body && _body.linearVelocity.sqrMagnitude < 0.1f)
                 _unreachable += Time.deltaTime;
             else
                 _unreachable = Mathf.Max(0f, _unreachable - Time.deltaTime * 2f);
@@ -842,7 +842,6 @@ namespace JujutsuValheim.Npc
             if (_unreachable > 8f && Weak < 5 && Time.time > _cdDomain && _ce >= 60f) { _unreachable = 4f; DoDomain(); return; }
             if (Time.time < _nextDecision) { MoveToward(flat, hd); return; }
             _nextDecision = Time.time + 0.12f / Rage;
-            int ph = Phase;
             if (Time.time >= _nextRoll)
             {
                 _nextRoll = Time.time + 0.8f;
@@ -850,10 +849,10 @@ namespace JujutsuValheim.Npc
             }
             // Skills are tried in a fixed priority; the first whose phase, cooldown, energy and
             // range match wins.
-            if (_skillOk && ph >= 2 && Weak < 5 && Time.time > _cdDomain && _ce >= 60f && hd < 25f && !VoidRunner.Running) { DoDomain(); return; }
-            if (_skillOk && ph >= 2 && Time.time > _cdPurple && _ce >= 40f && hd > 6f && hd < 40f) { DoPurple(target); return; }
-            if (_skillOk && ph >= 1 && Time.time > _cdBf && _ce >= 10f && hd < 2.8f) { DoBlackFlash(target); return; }
-            if (_skillOk && ph >= 1 && Time.time > _cdRed && _ce >= 20f && hd > 6f && hd < 35f) { DoRed(target); return; }
+            if (_skillOk && phase >= 2 && Weak < 5 && Time.time > _cdDomain && _ce >= 60f && hd < 25f && !VoidRunner.Running) { DoDomain(); return; }
+            if (_skillOk && phase >= 2 && Time.time > _cdPurple && _ce >= 40f && hd > 6f && hd < 40f) { DoPurple(target); return; }
+            if (_skillOk && phase >= 1 && Time.time > _cdBlackFlash && _ce >= 10f && hd < 2.8f) { DoBlackFlash(target); return; }
+            if (_skillOk && phase >= 1 && Time.time > _cdRed && _ce >= 20f && hd > 6f && hd < 35f) { DoRed(target); return; }
             if (_skillOk && Time.time > _cdBlue && _ce >= 15f && hd > 8f && hd < 35f) { DoBlue(target); return; }
             if (Time.time > _cdBlink && _ce >= 5f && hd > 9f) { DoBlink(target); return; }
             if (hd < 2.4f) { DoCombo(target); return; }
@@ -869,7 +868,7 @@ namespace JujutsuValheim.Npc
         private void Teleport(Vector3 pos)
         {
             pos = Sukuna.CityArena.Clear(pos);
-            if ((bool)_body) { _body.position = pos; _body.linearVelocity = Vector3.zero; }
+            if (_body) { _body.position = pos; _body.linearVelocity = Vector3.zero; }
             transform.position = pos;
         }
 
@@ -913,7 +912,7 @@ namespace JujutsuValheim.Npc
 
         private void DoBlackFlash(Character target)
         {
-            _cdBf = Time.time + 7f * CdScale;
+            _cdBlackFlash = Time.time + 7f * CdScale;
             _ce -= 10f;
             _busyUntil = Time.time + 0.8f;
             _hum.SetMoveDir(Vector3.zero);
@@ -998,7 +997,7 @@ namespace JujutsuValheim.Npc
 
         private void MeleeHit(Character target, float raw, bool blackFlash)
         {
-            if (!(bool)target || target.IsDead() || State != BossState.Fight) return;
+            if (!target || target.IsDead() || State != BossState.Fight) return;
             var dir = target.transform.position - transform.position; dir.y = 0f;
             // Hits only within 2.7 m and roughly in front; a whiffed swing still costs nothing but
             // sets no MaxHit.
@@ -1025,7 +1024,7 @@ namespace JujutsuValheim.Npc
         /// <summary>Console hook: start/fight/heal/kill/reset/hp30/hp60, anything else prints the state.</summary>
         public string Debug(string cmd)
         {
-            if (!(bool)_nv || !_nv.IsValid()) return "no netview";
+            if (!_nv || !_nv.IsValid()) return "no netview";
             // Debug commands take ownership first so ZDO writes and state changes take effect.
             if (!_nv.IsOwner()) _nv.ClaimOwnership();
             switch (cmd)
@@ -1069,7 +1068,7 @@ namespace JujutsuValheim.Npc
         {
             int players = 0;
             foreach (var p in Player.GetAllPlayers())
-                if ((bool)p && Inside(p.transform.position, 1.5f)) players++;
+                if (p && Inside(p.transform.position, 1.5f)) players++;
             Core.Log.Info("Boss DropGear start: players inside=" + players);
             // At least one gear set drops even with nobody inside.
             players = Mathf.Max(1, players);
@@ -1078,13 +1077,13 @@ namespace JujutsuValheim.Npc
             {
                 foreach (var item in items)
                 {
-                    var prefab = (bool)ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(item) : null;
-                    if (!(bool)prefab) { Core.Log.Warn("Boss drop: prefab missing " + item); continue; }
+                    var prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(item) : null;
+                    if (!prefab) { Core.Log.Warn("Boss drop: prefab missing " + item); continue; }
                     var at = transform.position + Vector3.up * 1.2f + UnityEngine.Random.insideUnitSphere * 1.2f;
                     var go = Instantiate(prefab, at, Quaternion.identity);
                     Core.Log.Info("Boss drop: " + item + " at " + at);
                     var rb = go.GetComponent<Rigidbody>();
-                    if ((bool)rb) rb.linearVelocity = new Vector3(UnityEngine.Random.Range(-2f, 2f), 4f, UnityEngine.Random.Range(-2f, 2f));
+                    if (rb) rb.linearVelocity = new Vector3(UnityEngine.Random.Range(-2f, 2f), 4f, UnityEngine.Random.Range(-2f, 2f));
                 }
             }
             TechniqueNetwork.BroadcastVfx(VfxKind.Fusion, transform.position + Vector3.up, 4f, 1f, true);
@@ -1092,7 +1091,7 @@ namespace JujutsuValheim.Npc
         }
 
         /// <summary>SetAnimSpeed walks the animators once and caches them.</summary>
-        private void SetAnimSpeed(float s) { if (Mathf.Approximately(_animSet, s)) return; _animSet = s; if (_anims == null) _anims = GetComponentsInChildren<Animator>(true); foreach (var a in _anims) if ((bool)a) a.speed = s; }
+        private void SetAnimSpeed(float s) { if (Mathf.Approximately(_animSet, s)) return; _animSet = s; if (_anims == null) _anims = GetComponentsInChildren<Animator>(true); foreach (var a in _anims) if (a) a.speed = s; }
 
         // ----- death: split the body into two physics halves -----
 
@@ -1102,8 +1101,8 @@ namespace JujutsuValheim.Npc
             {
                 var anim = GetComponentInChildren<Animator>(true);
                 var model = GetComponent<BossModel>();
-                var visual = (bool)model && model.Ok ? model.ModelRoot : (bool)anim ? anim.gameObject : null;
-                if (!(bool)visual) { Core.Log.Warn("Boss split: no Animator/visual root"); return; }
+                var visual = model && model.Ok ? model.ModelRoot : anim ? anim.gameObject : null;
+                if (!visual) { Core.Log.Warn("Boss split: no Animator/visual root"); return; }
                 var pos = transform.position;
                 float waist = pos.y + 0.95f * transform.localScale.y;
                 var upper = MakeHalf(visual, true, pos + Vector3.up * (waist - pos.y + 0.25f), new Vector3(0.5f, 0.55f, 0.32f));
@@ -1147,7 +1146,7 @@ namespace JujutsuValheim.Npc
             foreach (var ps in copy.GetComponentsInChildren<ParticleSystem>(true)) DestroyImmediate(ps.gameObject);
             foreach (var light in copy.GetComponentsInChildren<Light>(true)) DestroyImmediate(light);
             var anim = copy.GetComponentInChildren<Animator>(true);
-            if ((bool)anim) anim.enabled = false;
+            if (anim) anim.enabled = false;
             var bones = copy.GetComponentsInChildren<Transform>(true);
             if (!_bonesLogged)
             {
@@ -1158,7 +1157,7 @@ namespace JujutsuValheim.Npc
             }
             int collapsed = 0;
             var model = GetComponent<BossModel>();
-            var names = (bool)model && model.Ok ? model.CollapseNames(upperHalf) : null;
+            var names = model && model.Ok ? model.CollapseNames(upperHalf) : null;
             foreach (var t in bones)
             {
                 if (names != null)
@@ -1189,10 +1188,10 @@ namespace JujutsuValheim.Npc
 
         private void RestoreVisual()
         {
-            foreach (var p in _pieces) if ((bool)p) Destroy(p);
+            foreach (var p in _pieces) if (p) Destroy(p);
             _pieces.Clear();
-            foreach (var r in _hidden) if ((bool)r) r.enabled = true;
-            foreach (var c in _disabled) if ((bool)c) c.enabled = true;
+            foreach (var r in _hidden) if (r) r.enabled = true;
+            foreach (var c in _disabled) if (c) c.enabled = true;
             _hidden.Clear();
             _disabled.Clear();
         }
@@ -1219,7 +1218,7 @@ namespace JujutsuValheim.Npc
                 // 72 points give one every 5 degrees around the full circle.
                 float ang = (float)i / points * Mathf.PI * 2f;
                 var pt = home + new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * BossConfig.ArenaRadius.Value;
-                float ground = (bool)ZoneSystem.instance ? GroundUtil.Height(pt) : home.y;
+                float ground = ZoneSystem.instance ? GroundUtil.Height(pt) : home.y;
                 pt.y = Mathf.Max(ground, 30f) + 0.4f;
                 _ring.SetPosition(i, pt);
             }
@@ -1227,14 +1226,14 @@ namespace JujutsuValheim.Npc
 
         private void DestroyRing()
         {
-            if ((bool)_ring) { Destroy(_ring.sharedMaterial); Destroy(_ring.gameObject); }
+            if (_ring) { Destroy(_ring.sharedMaterial); Destroy(_ring.gameObject); }
             _ring = null;
         }
 
         private void OnDestroy()
         {
             DestroyRing();
-            foreach (var p in _pieces) if ((bool)p) Destroy(p);
+            foreach (var p in _pieces) if (p) Destroy(p);
         }
 
         // ----- assists and the Sukuna duel -----
@@ -1245,11 +1244,11 @@ namespace JujutsuValheim.Npc
             // Iterates a snapshot because destroying an assist removes it from the live list.
             foreach (var g in Live<GojoBoss>.Snapshot())
             {
-                if (!(bool)g || !g.IsAssist) continue;
+                if (!g || !g.IsAssist) continue;
                 var nv = g.GetComponent<ZNetView>();
-                if (!(bool)nv || !nv.IsValid()) continue;
+                if (!nv || !nv.IsValid()) continue;
                 if (!nv.IsOwner()) nv.ClaimOwnership();
-                if ((bool)ZNetScene.instance) ZNetScene.instance.Destroy(g.gameObject);
+                if (ZNetScene.instance) ZNetScene.instance.Destroy(g.gameObject);
                 n++;
             }
             return n;
@@ -1258,13 +1257,13 @@ namespace JujutsuValheim.Npc
         /// <summary>An assist copy removes itself after 6 s in a fight without a rival.</summary>
         private void AssistWatch()
         {
-            if (!IsAssist || !(bool)_nv || !_nv.IsValid() || !_nv.IsOwner()) return;
-            if (State == BossState.Fight && !(bool)_duelRival)
+            if (!IsAssist || !_nv || !_nv.IsValid() || !_nv.IsOwner()) return;
+            if (State == BossState.Fight && !_duelRival)
             {
                 _assistLost += Time.deltaTime;
                 // Destroyed after 6 s straight without a rival; the timer resets whenever a rival
                 // is found.
-                if (_assistLost > 6f && (bool)ZNetScene.instance) ZNetScene.instance.Destroy(gameObject);
+                if (_assistLost > 6f && ZNetScene.instance) ZNetScene.instance.Destroy(gameObject);
             }
             else _assistLost = 0f;
         }
@@ -1272,13 +1271,13 @@ namespace JujutsuValheim.Npc
         private SukunaBoss RivalSukuna()
         {
             foreach (var s in Live<SukunaBoss>.Snapshot())
-                if ((bool)s && s.Fighting && Vector3.Distance(s.transform.position, transform.position) < 120f) return s;
+                if (s && s.Fighting && Vector3.Distance(s.transform.position, transform.position) < 120f) return s;
             return null;
         }
 
         public void DuelDomain()
         {
-            if ((bool)_nv && _nv.IsValid() && _nv.IsOwner()) { _cdDomain = 0f; DoDomain(); }
+            if (_nv && _nv.IsValid() && _nv.IsOwner()) { _cdDomain = 0f; DoDomain(); }
         }
 
         public void FaceTo(Vector3 p)
@@ -1291,7 +1290,7 @@ namespace JujutsuValheim.Npc
 
         public void OpeningPurple(Character target)
         {
-            if ((bool)_nv && _nv.IsValid() && _nv.IsOwner() && (bool)target)
+            if (_nv && _nv.IsValid() && _nv.IsOwner() && target)
             {
                 Voice("gojo_open");
                 _cdPurple = 0f;
@@ -1302,7 +1301,7 @@ namespace JujutsuValheim.Npc
         public void JoinRival()
         {
             _assist = true;
-            if ((bool)_nv && _nv.IsValid() && _nv.IsOwner())
+            if (_nv && _nv.IsValid() && _nv.IsOwner())
             {
                 SetState(BossState.Fight);
                 _healed = true;
@@ -1311,7 +1310,7 @@ namespace JujutsuValheim.Npc
 
         public void Dismiss()
         {
-            if ((bool)_nv && _nv.IsValid() && _nv.IsOwner() && (bool)ZNetScene.instance)
+            if (_nv && _nv.IsValid() && _nv.IsOwner() && ZNetScene.instance)
                 ZNetScene.instance.Destroy(gameObject);
         }
     }

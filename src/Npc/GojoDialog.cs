@@ -46,11 +46,11 @@ namespace JujutsuValheim.Npc
                     // Category keys are case-sensitive and trimmed. A repeated category appends to
                     // the same list, so every line with that key joins one pool.
                     if (!_map.TryGetValue(cat, out List<BossLine> list)) _map[cat] = list = new List<BossLine>();
-                    float vv = 1f;
-                    // A failed parse sets vv to 0, and a negative or zero volume falls back to 1
+                    float volume = 1f;
+                    // A failed parse sets volume to 0, and a negative or zero volume falls back to 1
                     // on the next line. So a missing or bad fourth column gives a volume of 1.
-                    if (c.Length > 3) float.TryParse(c[3].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out vv);
-                    list.Add(new BossLine { clip = c[1].Trim(), text = c.Length > 2 ? c[2].Trim() : "", vol = vv > 0f ? vv : 1f });
+                    if (c.Length > 3) float.TryParse(c[3].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out volume);
+                    list.Add(new BossLine { clip = c[1].Trim(), text = c.Length > 2 ? c[2].Trim() : "", vol = volume > 0f ? volume : 1f });
                 }
                 int n = 0;
                 foreach (var kv in _map) n += kv.Value.Count;

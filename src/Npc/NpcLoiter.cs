@@ -39,8 +39,8 @@ namespace JujutsuValheim.Npc
             if (boss) { if (boss.State != BossState.Idle || boss.IsAssist) return false; }
             if (GojoDialog.IsOpen || JujutsuValheim.Fingers.ItadoriDialog.IsOpen) return false;
             if (_hum.IsDead()) return false;
-            var sk = GetComponent<JujutsuValheim.Sukuna.BossModel>();
-            if (sk && sk.Ok && !sk.Settled) return false;
+            var model = GetComponent<JujutsuValheim.Sukuna.BossModel>();
+            if (model && model.Ok && !model.Settled) return false;
             var p = Player.m_localPlayer;
             if (p && Vector3.Distance(p.transform.position, transform.position) < 3.2f) return false;
             return true;

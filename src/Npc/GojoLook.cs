@@ -259,7 +259,7 @@ namespace JujutsuValheim.Npc
         /// <summary>
         /// Null or empty maps to 0, which means an empty slot.
         /// </summary>
-        static int H(string name) { string n = name; return string.IsNullOrEmpty(n) ? 0 : n.GetStableHashCode(); }
+        static int H(string name) { return string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode(); }
     }
 
     public class HairCommand : ConsoleCommand
