@@ -14,7 +14,7 @@ namespace JujutsuValheim.Sukuna
         /// Each entry maps a vanilla bone name to a model bone name. Index [0][1] of each profile
         /// is its detection bone, the first model bone looked up when choosing a profile.
         /// </summary>
-        private static readonly string[][] MapFF = new[] {
+        private static readonly string[][] MapFreeFire = new[] {
             new[]{"Hips","bone_Hips"},                 new[]{"Spine","bone_Spine"},
             new[]{"Spine2","bone_Spine1"},             new[]{"Neck","bone_Neck"},
             new[]{"Head","bone_Head"},
@@ -81,7 +81,7 @@ namespace JujutsuValheim.Sukuna
             new[]{"RightFoot","R ankle"},new[]{"RightToeBase","R toe"},
         };
         // Mahoraga v3 rig (jjk_mahoraga_v3): '#' entries match bone names by suffix.
-        private static readonly string[][] MapMaho2 = new[] {
+        private static readonly string[][] MapMahoV3 = new[] {
             new[]{"Hips","#_69"},                 new[]{"Spine","#.002_48"},
             new[]{"Spine2","#.005_30"},           new[]{"Neck","#.004_31"},
             new[]{"Head","#.006_14"},
@@ -94,11 +94,11 @@ namespace JujutsuValheim.Sukuna
         };
         public static string GojoForce;
         /// <summary>
-        /// Tried in this order, and the first profile whose hips bone exists is used; MapFF is the
+        /// Tried in this order, and the first profile whose hips bone exists is used; MapFreeFire is the
         /// fallback.
         /// </summary>
-        private static readonly string[][][] Profiles = { MapFF, MapBip, MapMixamo, MapRigify };
-        private string[][] _map = MapFF;
+        private static readonly string[][][] Profiles = { MapFreeFire, MapBip, MapMixamo, MapRigify };
+        private string[][] _map = MapFreeFire;
 
         public string Label = "Sukuna";
         private string _variant = "normal";
@@ -122,7 +122,7 @@ namespace JujutsuValheim.Sukuna
         private readonly Dictionary<string, Vector3> _vRest = new Dictionary<string, Vector3>();
         private readonly Dictionary<string, Transform> _vBones = new Dictionary<string, Transform>();
         private readonly Dictionary<string, Quaternion> _vBindRel = new Dictionary<string, Quaternion>();
-        private float _leanLog;
+        private float _nextLeanLog;
         private int _leanLogs;
         private readonly Dictionary<string, Quaternion> _idleStore = new Dictionary<string, Quaternion>();
         public float SinkY;
@@ -157,9 +157,9 @@ namespace JujutsuValheim.Sukuna
             // gives over = 7, and the spine is pitched back by 7°.
             float over = lean > MaxLeanFwd ? lean - MaxLeanFwd : lean < -MaxLeanBack ? lean + MaxLeanBack : 0f;
             // Logging is limited to 8 lines, at most one every 1.5 s.
-            if (_leanLogs < 8 && Time.time > _leanLog)
+            if (_leanLogs < 8 && Time.time > _nextLeanLog)
             {
-                _leanLog = Time.time + 1.5f;
+                _nextLeanLog = Time.time + 1.5f;
                 _leanLogs++;
                 if (!_char) _char = GetComponent<Character>();
                 Core.Log.Info($"{Label} lean={lean:0.0} over={over:0.0} speed={(_char ? _char.GetVelocity().magnitude : 0f):0.0}");
@@ -235,7 +235,7 @@ namespace JujutsuValheim.Sukuna
             // hierarchy are ignored.
             foreach (var t in GetComponentsInChildren<Transform>(true))
                 if (!_vBones.ContainsKey(t.name)) _vBones[t.name] = t;
-            foreach (var e in MapFF)
+            foreach (var e in MapFreeFire)
                 if (_vBones.TryGetValue(e[0], out var v)) _vBindRel[e[0]] = Quaternion.Inverse(transform.rotation) * v.rotation;
             if (_vBones.TryGetValue("Hips", out var hips)) _vHipsLocal0 = transform.InverseTransformPoint(hips.position);
             foreach (var k in new[] { "LeftArm", "LeftForeArm", "LeftHand", "RightArm", "RightForeArm", "RightHand" })
@@ -267,9 +267,9 @@ namespace JujutsuValheim.Sukuna
                 GltfLoader.SkinDecimate = Label == "Itadori" ? 20000 : 0;
                 _res = GltfLoader.Build(path, transform);
                 var root = _res.Root.transform;
-                _map = MapFF;
+                _map = MapFreeFire;
                 if (Label == "Mahoraga")
-                    _map = FindM("COG") != null ? MapMaho : MapMaho2;
+                    _map = FindM("COG") != null ? MapMaho : MapMahoV3;
                 else
                     foreach (var prof in Profiles)
                         if (FindM(prof[0][1]) != null) { _map = prof; break; }
@@ -343,7 +343,7 @@ namespace JujutsuValheim.Sukuna
                 // written in LateUpdate is not undone by a later write to an ancestor.
                 _pairs.Sort((x, y) => x.Depth.CompareTo(y.Depth));   // parents before children
                 _pSpine = null; _pNeck = null;
-                _leanLogs = 0; _leanLog = 0f;
+                _leanLogs = 0; _nextLeanLog = 0f;
                 foreach (var p in _pairs)
                 {
                     if (p.Key == "Spine") _pSpine = p;
@@ -357,7 +357,7 @@ namespace JujutsuValheim.Sukuna
                 _bindSnap.Clear();
                 // Only the suffix-matched Mahoraga rig plays its own clips. A bind snapshot of
                 // every bone is taken first so the mesh can be restored when clip playback stops.
-                if (_map == MapMaho2)
+                if (_map == MapMahoV3)
                 {
                     foreach (var kv in _res.Bones)
                         if (kv.Value) _bindSnap[kv.Value] = new Pose(kv.Value.localPosition, kv.Value.localRotation);
@@ -381,9 +381,9 @@ namespace JujutsuValheim.Sukuna
                         float facePitch = 0f;
                         // Offsets smaller than 10° are treated as already facing forward, and the
                         // config yaw is then added on top.
-                        _headYawFix2 = (Mathf.Abs(faceYaw) > 10f ? -faceYaw : 0f) + SukunaConfig.MahoHeadYaw.Value;
+                        _spikeYawFix = (Mathf.Abs(faceYaw) > 10f ? -faceYaw : 0f) + SukunaConfig.MahoHeadYaw.Value;
                         _headPitchFix = 0f;
-                        Core.Log.Info($"Mahoraga face (from back-of-head spike): yaw={faceYaw:0} pitch={facePitch:0} -> fix yaw={_headYawFix2:0} pitch={_headPitchFix:0}");
+                        Core.Log.Info($"Mahoraga face (from back-of-head spike): yaw={faceYaw:0} pitch={facePitch:0} -> fix yaw={_spikeYawFix:0} pitch={_headPitchFix:0}");
                     }
                     var face = FindM("face");
                     if (hd && face)
@@ -443,7 +443,7 @@ namespace JujutsuValheim.Sukuna
         private Character _char;
         private Npc.GojoBoss _gb;
         private float _headYawFix;
-        private float _headYawFix2;
+        private float _spikeYawFix;
         private float _headPitchFix;
         private readonly Dictionary<Transform, Quaternion> _ovBind = new Dictionary<Transform, Quaternion>();
         private Quaternion _headLocal0;
@@ -840,14 +840,14 @@ namespace JujutsuValheim.Sukuna
                 {
                     var dHere = rg * dRot * inv;
                     var pel = transform.TransformPoint(_pelvisLocal);
-                    var mud = transform.TransformPoint(_mHipsBind);
+                    var mHipsWorld = transform.TransformPoint(_mHipsBind);
                     // hips offset from idle, clamped to 0.8m
-                    var delta2 = transform.InverseTransformPoint(p.V.position) - _vHipsIdle;   // local
-                    if (delta2.magnitude > 0.8f) delta2 = delta2.normalized * 0.8f;
+                    var hipsOffset = transform.InverseTransformPoint(p.V.position) - _vHipsIdle;   // local
+                    if (hipsOffset.magnitude > 0.8f) hipsOffset = hipsOffset.normalized * 0.8f;
                     // The model hips rotate about the pelvis anchor (midpoint of the upper legs)
                     // rather than their own pivot, then add the clamped vanilla hips offset.
                     // Example: an offset of (0, -1.2, 0) from idle is shortened to (0, -0.8, 0).
-                    p.M.position = pel + dHere * (mud - pel) + transform.TransformVector(delta2);
+                    p.M.position = pel + dHere * (mHipsWorld - pel) + transform.TransformVector(hipsOffset);
                 }
             }
             if (LegsIdle && _settled && Label != "Mahoraga") LimitLean(rg, inv);

@@ -44,7 +44,7 @@ namespace JujutsuValheim.Sukuna
         class PartInfo { public GameObject go; public Vector3 min, max; public int verts; }
 
         static byte[] _bin;
-        static GRoot _g;
+        static GRoot _gltf;
 
         public class Result
         {
@@ -67,7 +67,7 @@ namespace JujutsuValheim.Sukuna
                 var raw = File.ReadAllBytes(path);
                 int jsonLen = (int)BitConverter.ToUInt32(raw, 12);
                 var json = new MiniJson(Encoding.UTF8.GetString(raw, 20, jsonLen)).Parse() as Dictionary<string, object>;
-                _g = ToRoot(json);
+                _gltf = ToRoot(json);
                 int binOff = 20 + jsonLen + 8;
                 _bin = new byte[raw.Length - binOff];
                 Buffer.BlockCopy(raw, binOff, _bin, 0, _bin.Length);
@@ -85,12 +85,12 @@ namespace JujutsuValheim.Sukuna
                         var c = D(co); var tgt = D(Get(c, "target"));
                         int node = I(tgt, "node", -1);
                         string p = Get(tgt, "path") as string;
-                        int path2 = p == "translation" ? 0 : p == "rotation" ? 1 : p == "scale" ? 2 : -1;
-                        if (node < 0 || path2 < 0) continue;               // weights ignored
+                        int pathKind = p == "translation" ? 0 : p == "rotation" ? 1 : p == "scale" ? 2 : -1;
+                        if (node < 0 || pathKind < 0) continue;               // weights ignored
                         var sp = D(samplers[I(c, "sampler", 0)]);
                         var times = ReadFloats(I(sp, "input", 0), 1);
-                        var values = ReadFloats(I(sp, "output", 0), path2 == 1 ? 4 : 3);
-                        clip.Chans.Add(new GltfClip.Chan { Node = _g.nodes[node].name, Path = path2, T = times, V = values });
+                        var values = ReadFloats(I(sp, "output", 0), pathKind == 1 ? 4 : 3);
+                        clip.Chans.Add(new GltfClip.Chan { Node = _gltf.nodes[node].name, Path = pathKind, T = times, V = values });
                         if (times.Length > 0) clip.Length = Mathf.Max(clip.Length, times[times.Length - 1]);
                     }
                     list.Add(clip);
@@ -98,7 +98,7 @@ namespace JujutsuValheim.Sukuna
                 Log.Info("glb animations: " + string.Join(", ", list.ConvertAll(c => $"{c.Name}({c.Length:0.0}s,{c.Chans.Count}ch)")));
             }
             catch (Exception e) { Log.Warn("glb animations failed: " + e.Message); }
-            finally { _g = null; _bin = null; }
+            finally { _gltf = null; _bin = null; }
             return list;
         }
 
@@ -174,29 +174,29 @@ namespace JujutsuValheim.Sukuna
             // The JSON chunk length sits after the 12-byte file header. The JSON text itself
             // starts at byte 20, after the chunk's own length and type fields.
             int jsonLen = (int)BitConverter.ToUInt32(raw, 12);
-            _g = ToRoot(new MiniJson(Encoding.UTF8.GetString(raw, 20, jsonLen)).Parse() as Dictionary<string, object>);
-            Log.Info($"glb parsed: nodes={_g.nodes?.Length} meshes={_g.meshes?.Length} skins={_g.skins?.Length} accessors={_g.accessors?.Length} materials={_g.materials?.Length} images={_g.images?.Length}");
+            _gltf = ToRoot(new MiniJson(Encoding.UTF8.GetString(raw, 20, jsonLen)).Parse() as Dictionary<string, object>);
+            Log.Info($"glb parsed: nodes={_gltf.nodes?.Length} meshes={_gltf.meshes?.Length} skins={_gltf.skins?.Length} accessors={_gltf.accessors?.Length} materials={_gltf.materials?.Length} images={_gltf.images?.Length}");
             // The BIN chunk follows the JSON chunk, and its 8-byte header is skipped. For example,
             // jsonLen 1000 puts the binary data at byte 1028.
             int binOff = 20 + jsonLen + 8;
             _bin = new byte[raw.Length - binOff];
-            // Every accessor and image offset is relative to _bin, so _g and _bin must both be set
+            // Every accessor and image offset is relative to _bin, so _gltf and _bin must both be set
             // before any ReadFloats or LoadTexture call.
             Buffer.BlockCopy(raw, binOff, _bin, 0, _bin.Length);
 
             // Only skinned models are accepted here. Static models go through BuildStatic.
-            if (_g.skins == null || _g.skins.Length == 0) throw new Exception("model has no skin");
+            if (_gltf.skins == null || _gltf.skins.Length == 0) throw new Exception("model has no skin");
             var res = new Result { MinY = float.MaxValue, MaxY = float.MinValue };
             res.Root = new GameObject("JJK_SukunaModel");
             res.Root.transform.SetParent(parent, false);
 
             // every glTF node becomes a Transform
-            var nodeTf = new Transform[_g.nodes.Length];
-            for (int i = 0; i < nodeTf.Length; i++) nodeTf[i] = new GameObject(_g.nodes[i].name ?? "n" + i).transform;
+            var nodeTf = new Transform[_gltf.nodes.Length];
+            for (int i = 0; i < nodeTf.Length; i++) nodeTf[i] = new GameObject(_gltf.nodes[i].name ?? "n" + i).transform;
             var parented = new bool[nodeTf.Length];
             for (int i = 0; i < nodeTf.Length; i++)
             {
-                var n = _g.nodes[i];
+                var n = _gltf.nodes[i];
                 // Children are attached without keeping world placement, so each node's local TRS
                 // from ApplyLocal stays as authored, whatever order the parents are processed in.
                 if (n.children != null) foreach (int c in n.children) { nodeTf[c].SetParent(nodeTf[i], false); parented[c] = true; }
@@ -209,7 +209,7 @@ namespace JujutsuValheim.Sukuna
             // reachable only through the hierarchy.
             for (int i = 0; i < nodeTf.Length; i++) if (!res.Bones.ContainsKey(nodeTf[i].name)) res.Bones[nodeTf[i].name] = nodeTf[i];
 
-            var skin = _g.skins[0];                                   // one armature is enough for this model
+            var skin = _gltf.skins[0];                                   // one armature is enough for this model
             var joints = new Transform[skin.joints.Length];
             for (int i = 0; i < joints.Length; i++) joints[i] = nodeTf[skin.joints[i]];
 
@@ -227,11 +227,11 @@ namespace JujutsuValheim.Sukuna
 
             // Each joint is placed at its bind pose under the root, then re-parented to its nearest
             // ancestor that is itself a joint (non-joint nodes in between are skipped).
-            var jparent = new int[_g.nodes.Length];
+            var jparent = new int[_gltf.nodes.Length];
             for (int i = 0; i < jparent.Length; i++) jparent[i] = -1;
             // Only the last parent listing a node is kept. A node that is nobody's child stays -1
             // and ends the ancestor walk.
-            for (int i = 0; i < _g.nodes.Length; i++) if (_g.nodes[i].children != null) foreach (int c in _g.nodes[i].children) jparent[c] = i;
+            for (int i = 0; i < _gltf.nodes.Length; i++) if (_gltf.nodes[i].children != null) foreach (int c in _gltf.nodes[i].children) jparent[c] = i;
             var jidx = new Dictionary<int, int>();
             for (int i = 0; i < skin.joints.Length; i++) jidx[skin.joints[i]] = i;
 
@@ -274,12 +274,12 @@ namespace JujutsuValheim.Sukuna
 
             // pass 1: build every part and its skinned bounds
             var built = new List<PartInfo>();
-            foreach (var m in _g.meshes)
+            foreach (var m in _gltf.meshes)
             foreach (var pr in m.primitives)
             {
                 // Parts whose material is skipped are never built, so they do not count in
                 // Triangles or in the bounds.
-                if (pr.material >= 0 && _g.materials != null && pr.material < _g.materials.Length && ShouldSkip(_g.materials[pr.material].name ?? "")) continue;
+                if (pr.material >= 0 && _gltf.materials != null && pr.material < _gltf.materials.Length && ShouldSkip(_gltf.materials[pr.material].name ?? "")) continue;
                 var pos = ReadFloats(pr.attributes.POSITION, 3);
                 var nrm = ReadFloats(pr.attributes.NORMAL, 3);
                 var uv  = ReadFloats(pr.attributes.TEXCOORD_0, 2);
@@ -312,7 +312,7 @@ namespace JujutsuValheim.Sukuna
                     // NaN positions are left out so a single bad vertex cannot poison the bounds.
                     if (!float.IsNaN(p.x + p.y + p.z)) { bmin = Vector3.Min(bmin, p); bmax = Vector3.Max(bmax, p); }
                 }
-                var mt = _g.materials != null && pr.material < _g.materials.Length ? _g.materials[pr.material] : null;
+                var mt = _gltf.materials != null && pr.material < _gltf.materials.Length ? _gltf.materials[pr.material] : null;
                 bool dbl = mt != null && mt.doubleSided;
                 // double-sided: the faces are added a second time with the original winding
                 var tris = new List<int>(idx.Length * (dbl ? 2 : 1));
@@ -320,7 +320,6 @@ namespace JujutsuValheim.Sukuna
                 // faces facing out.
                 for (int i = 0; i + 2 < idx.Length; i += 3) { tris.Add((int)idx[i]); tris.Add((int)idx[i + 2]); tris.Add((int)idx[i + 1]); }
                 if (dbl) { for (int i = 0; i + 2 < idx.Length; i += 3) { tris.Add((int)idx[i]); tris.Add((int)idx[i + 1]); tris.Add((int)idx[i + 2]); } }
-                var vf = v; var nf = nm; var tf = uvv; var wf = bw;
                 // This counts source triangles before any doubling or decimation.
                 res.Triangles += idx.Length / 3;
 
@@ -328,26 +327,26 @@ namespace JujutsuValheim.Sukuna
                 int cap = SkinDecimate * (dbl ? 2 : 1);
                 if (SkinDecimate > 0 && tris.Count / 3 > cap)
                 {
-                    DecimateSkinned(ref vf, ref nf, ref tf, ref wf, ref tris, cap);
+                    DecimateSkinned(ref v, ref nm, ref uvv, ref bw, ref tris, cap);
                     // The vertex count is refreshed because decimation replaces the vertex arrays,
                     // and the index format below depends on it.
-                    n = vf.Length;
+                    n = v.Length;
                 }
 
                 var mesh = new Mesh { name = m.primitives.Length != 0 ? "sukuna" : "m",
                                       indexFormat = n > 65000 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16 };
-                mesh.vertices = vf; mesh.normals = nf; mesh.uv = tf; mesh.boneWeights = wf; mesh.bindposes = bindposes;
+                mesh.vertices = v; mesh.normals = nm; mesh.uv = uvv; mesh.boneWeights = bw; mesh.bindposes = bindposes;
                 mesh.SetTriangles(tris, 0);
                 mesh.RecalculateBounds();
 
                 var mat = new Material(shader);
                 int texIdx = mt?.pbrMetallicRoughness?.baseColorTexture?.index ?? -1;
-                if (texIdx >= 0 && _g.textures != null && texIdx < _g.textures.Length)
+                if (texIdx >= 0 && _gltf.textures != null && texIdx < _gltf.textures.Length)
                 {
-                    int src = _g.textures[texIdx].source;
+                    int src = _gltf.textures[texIdx].source;
                     // The cache is keyed by image index, so materials sharing an image load it
                     // only once.
-                    if (!texCache.TryGetValue(src, out var tex)) texCache[src] = tex = LoadTexture(_g.images[src]);
+                    if (!texCache.TryGetValue(src, out var tex)) texCache[src] = tex = LoadTexture(_gltf.images[src]);
                     mat.mainTexture = tex;
                 }
                 else
@@ -434,8 +433,8 @@ namespace JujutsuValheim.Sukuna
             res.Min = gmin; res.Max = gmax;
             res.Shader = shader ? shader.name : "(none)";
             // The shared static state is cleared so the next load starts fresh. Builds must not
-            // run concurrently because they share _g and _bin.
-            _bin = null; _g = null;
+            // run concurrently because they share _gltf and _bin.
+            _bin = null; _gltf = null;
             return res;
         }
 
@@ -466,7 +465,7 @@ namespace JujutsuValheim.Sukuna
             var raw = File.ReadAllBytes(path);
             if (raw.Length < 32 || BitConverter.ToUInt32(raw, 0) != 0x46546C67u) throw new Exception("not a glb file");
             int jsonLen = (int)BitConverter.ToUInt32(raw, 12);
-            _g = ToRoot(new MiniJson(Encoding.UTF8.GetString(raw, 20, jsonLen)).Parse() as Dictionary<string, object>);
+            _gltf = ToRoot(new MiniJson(Encoding.UTF8.GetString(raw, 20, jsonLen)).Parse() as Dictionary<string, object>);
             int binOff = 20 + jsonLen + 8;
             _bin = new byte[raw.Length - binOff];
             Buffer.BlockCopy(raw, binOff, _bin, 0, _bin.Length);
@@ -475,12 +474,12 @@ namespace JujutsuValheim.Sukuna
             // The root is not parented, so the renderer bounds below are world bounds with the
             // root at the origin.
             res.Root = new GameObject("JJK_StaticModel");
-            var nodeTf = new Transform[_g.nodes.Length];
-            for (int i = 0; i < nodeTf.Length; i++) nodeTf[i] = new GameObject(_g.nodes[i].name ?? "n" + i).transform;
+            var nodeTf = new Transform[_gltf.nodes.Length];
+            for (int i = 0; i < nodeTf.Length; i++) nodeTf[i] = new GameObject(_gltf.nodes[i].name ?? "n" + i).transform;
             var parented = new bool[nodeTf.Length];
             for (int i = 0; i < nodeTf.Length; i++)
             {
-                var n = _g.nodes[i];
+                var n = _gltf.nodes[i];
                 if (n.children != null) foreach (int c in n.children) { nodeTf[c].SetParent(nodeTf[i], false); parented[c] = true; }
                 ApplyLocal(nodeTf[i], n);
             }
@@ -491,10 +490,10 @@ namespace JujutsuValheim.Sukuna
             int inTris = 0, outTris = 0;
             for (int ni = 0; ni < nodeTf.Length; ni++)
             {
-                int mi = _g.nodes[ni].mesh;
+                int mi = _gltf.nodes[ni].mesh;
                 // Nodes without a mesh keep only their Transform.
-                if (mi < 0 || mi >= _g.meshes.Length) continue;
-                foreach (var pr in _g.meshes[mi].primitives)
+                if (mi < 0 || mi >= _gltf.meshes.Length) continue;
+                foreach (var pr in _gltf.meshes[mi].primitives)
                 {
                     var pos = ReadFloats(pr.attributes.POSITION, 3);
                     var nrm = ReadFloats(pr.attributes.NORMAL, 3);
@@ -515,7 +514,7 @@ namespace JujutsuValheim.Sukuna
                     // file.
                     if (maxTrisPerPart > 0 && tris.Count / 3 > maxTrisPerPart) Decimate(ref v, ref nm, ref uvv, ref tris, maxTrisPerPart);
                     outTris += tris.Count / 3;
-                    var mt = _g.materials != null && pr.material < _g.materials.Length ? _g.materials[pr.material] : null;
+                    var mt = _gltf.materials != null && pr.material < _gltf.materials.Length ? _gltf.materials[pr.material] : null;
                     // Double-sided: each face is added again with the opposite winding, as its back.
                     if (mt != null && mt.doubleSided && tris.Count / 3 <= 30000)
                         for (int i = tris.Count, j = 0; j + 2 < i; j += 3) { tris.Add(tris[j]); tris.Add(tris[j + 2]); tris.Add(tris[j + 1]); }
@@ -523,10 +522,10 @@ namespace JujutsuValheim.Sukuna
                     mesh.vertices = v; mesh.normals = nm; mesh.uv = uvv; mesh.SetTriangles(tris, 0); mesh.RecalculateBounds();
                     var mat = new Material(shader);
                     int texIdx = mt?.pbrMetallicRoughness?.baseColorTexture?.index ?? -1;
-                    if (texIdx >= 0 && _g.textures != null && texIdx < _g.textures.Length)
+                    if (texIdx >= 0 && _gltf.textures != null && texIdx < _gltf.textures.Length)
                     {
-                        int src = _g.textures[texIdx].source;
-                        if (!texCache.TryGetValue(src, out var tex)) texCache[src] = tex = LoadTexture(_g.images[src]);
+                        int src = _gltf.textures[texIdx].source;
+                        if (!texCache.TryGetValue(src, out var tex)) texCache[src] = tex = LoadTexture(_gltf.images[src]);
                         mat.mainTexture = tex;
                     }
                     else { var f = mt?.pbrMetallicRoughness?.baseColorFactor; mat.color = f != null && f.Length >= 3 ? new Color(f[0], f[1], f[2]) : new Color(.85f, .82f, .75f); }
@@ -545,7 +544,7 @@ namespace JujutsuValheim.Sukuna
             res.Min = bb.min; res.Max = bb.max; res.MinY = bb.min.y; res.MaxY = bb.max.y;
             res.Triangles = outTris; res.Shader = shader ? shader.name : "(none)";
             Log.Info($"static glb: {Path.GetFileName(path)} tris {inTris} -> {outTris}, textures={texCache.Count}, size={bb.size}");
-            _bin = null; _g = null;
+            _bin = null; _gltf = null;
             return res;
         }
 
@@ -675,7 +674,7 @@ namespace JujutsuValheim.Sukuna
 
         static Texture2D LoadTexture(GImage im)
         {
-            var bv = _g.bufferViews[im.bufferView];
+            var bv = _gltf.bufferViews[im.bufferView];
             var bytes = new byte[bv.byteLength];
             // The image bytes are copied out of the BIN chunk, using an offset relative to _bin.
             Buffer.BlockCopy(_bin, bv.byteOffset, bytes, 0, bytes.Length);
@@ -722,8 +721,8 @@ namespace JujutsuValheim.Sukuna
 
         static float[] ReadFloats(int accessor, int comps)
         {
-            var a = _g.accessors[accessor];
-            var bv = _g.bufferViews[a.bufferView];
+            var a = _gltf.accessors[accessor];
+            var bv = _gltf.bufferViews[a.bufferView];
             // Element width is 4, 2 or 1 bytes by component type. Unknown types read as 0.
             int comp = a.componentType == 5126 || a.componentType == 5125 ? 4 : (a.componentType == 5123 || a.componentType == 5122 ? 2 : 1);
             // A byteStride of 0 means tightly packed. For example, 3 floats give a stride of 12.

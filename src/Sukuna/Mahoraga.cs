@@ -163,7 +163,7 @@ namespace JujutsuValheim.Sukuna
         private float _stuckSample, _stuckHold, _leashAt;
         private Vector3 _stuckPos;
         // dynamic adaptation: damage per type decays back to normal
-        private readonly float[] _adapt = new float[11];
+        private readonly float[] _adapt = new float[SukunaBoss.TypeCount];
         private int _lastType = -1;
         private readonly List<KeyValuePair<float, Action>> _queue = new List<KeyValuePair<float, Action>>();
 
@@ -211,7 +211,7 @@ namespace JujutsuValheim.Sukuna
                 () => { return !Dead; });
             Player nearby = Player.m_localPlayer;
             if (nearby && Vector3.Distance(nearby.transform.position, transform.position) < 160f)
-                JJKHud.Callout(L.T("魔虛羅"), new Color(1f, 0.78f, 0.28f), BodyScale);
+                JJKHud.Callout(L.T("魔虛羅"), new Color(1f, 0.78f, 0.28f), 2.4f);
         }
 
         /// <summary>Fallback static Mahoraga model when no rigged model is active. Visual only.</summary>
@@ -233,7 +233,7 @@ namespace JujutsuValheim.Sukuna
                 _vis.transform.SetParent(transform, false);
                 // Scales the mesh to 1.85 units tall in local space before the body scale.
                 // Example: a proto 3.7 tall gives s = 0.5; the 0.01 floor avoids division by zero.
-                float s = 1.85f / Mathf.Max(0.01f, MahoragaVisual.ProtoHeight);
+                float s = BossModel.TargetHeight / Mathf.Max(0.01f, MahoragaVisual.ProtoHeight);
                 _vis.transform.localScale = Vector3.one * s;
                 _vis.transform.localPosition = Vector3.zero;
                 _vis.transform.localRotation = Quaternion.identity;
@@ -494,9 +494,9 @@ namespace JujutsuValheim.Sukuna
             // Raises the raw hit so that damage left after armor stays near total: below armor it
             // uses 2·√(armor·total), otherwise total + armor. Example: armor 50, total 20 gives
             // about 63.
-            float durScale = armor <= 1f ? total : (total <= armor ? 2f * Mathf.Sqrt(armor * total) : total + armor);
+            float rawDamage = armor <= 1f ? total : (total <= armor ? 2f * Mathf.Sqrt(armor * total) : total + armor);
             HitData hd = new HitData();
-            hd.m_damage.m_blunt = durScale;
+            hd.m_damage.m_blunt = rawDamage;
             hd.m_point = p.GetCenterPoint();
             hd.m_dir = (p.transform.position - transform.position).normalized;
             hd.m_pushForce = 30f;

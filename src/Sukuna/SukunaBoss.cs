@@ -556,7 +556,7 @@ namespace JujutsuValheim.Sukuna
 
         private static Vector3 Ground(Vector3 p)
         {
-            p.y = (bool)ZoneSystem.instance ? GroundUtil.Height(p) : p.y;
+            p.y = ZoneSystem.instance ? GroundUtil.Height(p) : p.y;
             p.y += 0.3f;
             return p;
         }
@@ -881,8 +881,8 @@ namespace JujutsuValheim.Sukuna
             int dom = DominantType(hit.m_damage, out _);
             // Full adaptation to a type removes 85% of that type's damage. The clamp keeps at
             // least 15%. Example: adapt 0.6 gives 1 - 0.51 = 0.49 of the hit.
-            float frac2 = 1f - 0.85f * _adapt[dom];
-            HitScale.Scale(hit, Mathf.Clamp(frac2, 0.15f, 1f));
+            float keepFrac = 1f - 0.85f * _adapt[dom];
+            HitScale.Scale(hit, Mathf.Clamp(keepFrac, 0.15f, 1f));
             // Adaptation gain is measured against AdaptPerHp times max health, so a higher setting
             // adapts more slowly. The value is kept within 0..1.
             _adapt[dom] = Mathf.Clamp01(_adapt[dom] + dmg0 / Mathf.Max(1f, _hum.GetMaxHealth() * SukunaConfig.AdaptPerHp.Value));
@@ -1210,8 +1210,7 @@ namespace JujutsuValheim.Sukuna
                 foreach (Character c in Victims())
                     if (c && !c.IsDead() && Vector3.Distance(Flat(c.transform.position), Flat(transform.position)) < 3.2f && !Dodged(c))
                     {
-                        float frac = SukunaConfig.Cleave.Value;
-                        Hurt(c, frac, false);
+                        Hurt(c, SukunaConfig.Cleave.Value, false);
                         connected = true;
                         TechniqueNetwork.BroadcastVfx(VfxKind.Cleave, c.transform.position + Vector3.up * 1.1f, 1f, 0.5f);
                     }
@@ -1435,12 +1434,12 @@ namespace JujutsuValheim.Sukuna
             if (Time.time < _nextDedupe) return;
             _nextDedupe = Time.time + 1f;
             if (!Owner || _hum.IsDead()) return;
-            uint myId = (uint)(_nv.GetZDO() != null ? _nv.GetZDO().m_uid.ID : 0);
+            uint myId = _nv.GetZDO() != null ? _nv.GetZDO().m_uid.ID : 0;
             foreach (SukunaBoss other in Live<SukunaBoss>.Snapshot())
             {
                 if (!other || other == this || other._hum == null || other._hum.IsDead() || !other._nv || !other._nv.IsValid()) continue;
                 ZDO z = other._nv.GetZDO();
-                uint otherId = (uint)(z != null ? z.m_uid.ID : 0);
+                uint otherId = z != null ? z.m_uid.ID : 0;
                 // the copy awake longest wins (lower ZDO id on a tie), so restored and
                 // freshly-spawned copies can't both survive (they'd fight each other)
                 bool otherWins = other._awakeT < _awakeT - 0.01f || (Mathf.Abs(other._awakeT - _awakeT) <= 0.01f && otherId < myId);
@@ -1463,7 +1462,7 @@ namespace JujutsuValheim.Sukuna
             Vector3 dest = CityArena.SukunaSpawn;
             // Near the arena height, the boss is only moved when he is idle, not started and more
             // than 5 units from the spawn point. This stops a live fight from being teleported.
-            if (Mathf.Abs(transform.position.y - 600f) < 100f)
+            if (Mathf.Abs(transform.position.y - CityArena.ArenaY) < 100f)
             {
                 if (Fighting || _started || new Vector2(transform.position.x - dest.x, transform.position.z - dest.z).magnitude < 5f) return;
             }
@@ -1623,7 +1622,7 @@ namespace JujutsuValheim.Sukuna
             catch { }
             // With all 20 fingers the opening is extended to 10 seconds, and the assist plus
             // Mahoraga are queued.
-            if (FingerWorld.Collected >= 20)
+            if (FingerWorld.Collected >= FingerWorld.Total)
             {
                 SummonGojo();
                 _mahoPending = true;
@@ -1635,8 +1634,8 @@ namespace JujutsuValheim.Sukuna
         public string BarName()
         {
             float strength = FingerWorld.Strength;
-            string extra = FingerWorld.Collected >= 20 ? "" :
-                L.F("（{0}/{1} 根手指・強度 {2}%）", FingerWorld.Collected, 20, Mathf.RoundToInt(strength * 100f));
+            string extra = FingerWorld.Collected >= FingerWorld.Total ? "" :
+                L.F("（{0}/{1} 根手指・強度 {2}%）", FingerWorld.Collected, FingerWorld.Total, Mathf.RoundToInt(strength * 100f));
             return L.T("兩面宿儺") + extra;
         }
 
@@ -1651,7 +1650,7 @@ namespace JujutsuValheim.Sukuna
             SukunaSpawner.NoRespawnUntil = Time.time + 40f;
             JujutsuValheim.Fingers.ItadoriGuide.SpawnNear(transform.position);
             float strength = FingerWorld.Strength;
-            bool full = FingerWorld.Collected >= 20;
+            bool full = FingerWorld.Collected >= FingerWorld.Total;
             Vector3 pos = transform.position + Vector3.up * 1.2f;
             if (_nv && _nv.IsValid())
                 _nv.InvokeRPC(ZNetView.Everybody, "JJK_SukunaSay", "", L.T("意外地讓我盡興了一番啊。"), 1f);
