@@ -82,16 +82,16 @@ namespace JujutsuValheim.VFX
         public void Init(float radius, float dur, ZDOID owner)
         {
             _radius = radius; _dur = dur; _t0 = Time.time;
-            var owner_go = ZNetScene.instance ? ZNetScene.instance.FindInstance(owner) : null;
+            var ownerGo = ZNetScene.instance ? ZNetScene.instance.FindInstance(owner) : null;
             // Caster test: the owner's Player component has to be the local player. It is false
             // when the owner instance can't be found on this client.
-            _local = owner_go && owner_go.GetComponent<Player>() == Player.m_localPlayer;
+            _local = ownerGo && ownerGo.GetComponent<Player>() == Player.m_localPlayer;
             // Any failure while adding the aura is swallowed, so the rest of the effect still
             // plays.
             try
             {
-                if (owner_go && !owner_go.GetComponent<JujutsuValheim.Npc.GojoAura>())
-                    owner_go.gameObject.AddComponent<JujutsuValheim.Npc.GojoAura>().Lifetime = dur;
+                if (ownerGo && !ownerGo.GetComponent<JujutsuValheim.Npc.GojoAura>())
+                    ownerGo.gameObject.AddComponent<JujutsuValheim.Npc.GojoAura>().Lifetime = dur;
             }
             catch { }
             _inside = Player.m_localPlayer != null &&
@@ -122,7 +122,7 @@ namespace JujutsuValheim.VFX
             var sh = stars.shape; sh.enabled = true; sh.shapeType = ParticleSystemShapeType.Sphere; sh.radius = 240f; sh.radiusThickness = 0f;
             var m = stars.main; m.startSize = new ParticleSystem.MinMaxCurve(0.8f, 2.8f);
             m.startColor = new ParticleSystem.MinMaxGradient(Color.white, new Color(0.6f, 0.85f, 1f));
-            var er = stars.emission; er.rateOverTime = 0f; er.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)1300) });
+            var er = stars.emission; er.rateOverTime = 0f; er.SetBursts(new[] { new ParticleSystem.Burst(0f, 1300) });
 
             var galaxy = JJKVfx.MakePS(_sky.transform, "Galaxy", false, _dur + 2f, 3f, new Color(0.55f, 0.45f, 1f), 2500, 0f, false);
             galaxy.transform.localRotation = Quaternion.Euler(35f, 20f, 25f);
@@ -131,7 +131,7 @@ namespace JujutsuValheim.VFX
             var m2 = galaxy.main;
             m2.startSize = new ParticleSystem.MinMaxCurve(1.2f, 4f);
             m2.startColor = new ParticleSystem.MinMaxGradient(new Color(0.35f, 0.8f, 1f), new Color(0.8f, 0.35f, 1f));
-            var er2 = galaxy.emission; er2.rateOverTime = 0f; er2.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)2200) });
+            var er2 = galaxy.emission; er2.rateOverTime = 0f; er2.SetBursts(new[] { new ParticleSystem.Burst(0f, 2200) });
             stars.Play(); galaxy.Play();
         }
 
@@ -149,7 +149,7 @@ namespace JujutsuValheim.VFX
             // star particles on the shell surface
             var dust = JJKVfx.MakePS(_shell.transform, "ShellStars", false, _dur + 1f, 0.22f, Color.white, 900, 0f, false);
             var sh2 = dust.shape; sh2.enabled = true; sh2.shapeType = ParticleSystemShapeType.Sphere; sh2.radius = 0.5f; sh2.radiusThickness = 0f;
-            var er = dust.emission; er.rateOverTime = 0f; er.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)800) });
+            var er = dust.emission; er.rateOverTime = 0f; er.SetBursts(new[] { new ParticleSystem.Burst(0f, 800) });
             dust.Play();
         }
 

@@ -46,7 +46,7 @@ namespace JujutsuValheim.VFX
         /// Builds additive options with fade and loop count only, leaving tint, facing and frame
         /// range at their FlipOpts defaults.
         /// </summary>
-        private static FlipOpts Add(float fadeIn = 0.08f, float fadeOut = 0.25f, float loops = 1f)
+        private static FlipOpts Additive(float fadeIn = 0.08f, float fadeOut = 0.25f, float loops = 1f)
         {
             return new FlipOpts { Additive = true, FadeIn = fadeIn, FadeOut = fadeOut, Loops = loops };
         }
@@ -123,7 +123,7 @@ namespace JujutsuValheim.VFX
                     NativeImpact.Sphere(pos, Mathf.Clamp(radius * 0.7f, 3f, 12f),
                         new Color(0.10f, 0.20f, 0.60f, 0.35f), Mathf.Max(0.6f, duration * 0.8f), true);
                     FlipVfx.Spawn("portal", pos, Mathf.Clamp(radius * 0.9f, 3f, 11f), duration,
-                        Add(0.30f, 0.50f, Mathf.Max(1f, duration / 5f)));
+                        Additive(0.30f, 0.50f, Mathf.Max(1f, duration / 5f)));
                     break;
 
                 // BlueOrb, RedOrb, FireOrb, FireBurst and the orb cases end with return instead of
@@ -302,7 +302,7 @@ namespace JujutsuValheim.VFX
                     SfxGlobal("bass_drop", mid, 150f, 0.8f);
                     SfxGlobal("rock" + UnityEngine.Random.Range(1, 6).ToString(), mid, 150f, 0.9f);
                     // A camera shake at the point of the cut line nearest the player.
-                    { var gs = Player.m_localPlayer; if (gs != null) { Vector3 d = target - pos; float u = Mathf.Clamp01(Vector3.Dot(gs.transform.position - pos, d) / Mathf.Max(0.01f, d.sqrMagnitude)); CamShake.KickAt(pos + d * u, 0.5f); } }
+                    { var player = Player.m_localPlayer; if (player != null) { Vector3 d = target - pos; float u = Mathf.Clamp01(Vector3.Dot(player.transform.position - pos, d) / Mathf.Max(0.01f, d.sqrMagnitude)); CamShake.KickAt(pos + d * u, 0.5f); } }
                     break;
                 }
 

@@ -111,12 +111,12 @@ namespace JujutsuValheim.VFX
         public static Material SheetMaterial(string name, bool additive, out int cols, out int rows)
         {
             Shaders();
-            var sh = Load(name);
-            Shader sha = additive ? _add : _alpha;
-            cols = sh != null ? sh.Cols : 1; rows = sh != null ? sh.Rows : 1;
+            var sheet = Load(name);
+            Shader shader = additive ? _add : _alpha;
+            cols = sheet != null ? sheet.Cols : 1; rows = sheet != null ? sheet.Rows : 1;
             // Cols and rows are still set to 1 on a miss, so callers always get a usable grid.
-            if (sh == null || !sha) return null;
-            return new Material(sha) { mainTexture = sh.Tex };
+            if (sheet == null || !shader) return null;
+            return new Material(shader) { mainTexture = sheet.Tex };
         }
 
         // ---- quad + player --------------------------------------------------

@@ -75,10 +75,10 @@ namespace JujutsuValheim.VFX
                     float lv = (v - 0.32f) * Mathf.PI * 0.5f;
                     // The longitude distance is shrunk by cos of the latitude, so the eye stays
                     // round as it climbs the dome.
-                    float lon = Mathf.Sqrt(lu * lu * Mathf.Cos(v * Mathf.PI * 0.5f) * Mathf.Cos(v * Mathf.PI * 0.5f) + lv * lv);
+                    float dist = Mathf.Sqrt(lu * lu * Mathf.Cos(v * Mathf.PI * 0.5f) * Mathf.Cos(v * Mathf.PI * 0.5f) + lv * lv);
                     // A hard edge about 0.015 wide at distance 0.19.
-                    float iris = Mathf.Clamp01((0.19f - lon) / 0.015f);
-                    float eyePool = Mathf.Clamp01(1f - lon / 0.6f); eyePool *= eyePool;
+                    float iris = Mathf.Clamp01((0.19f - dist) / 0.015f);
+                    float eyePool = Mathf.Clamp01(1f - dist / 0.6f); eyePool *= eyePool;
                     var gold = Color.Lerp(new Color(1f, 0.55f, 0.2f), new Color(0.75f, 0.08f, 0.04f), Mathf.PerlinNoise(x * 0.09f, y * 0.09f) * 0.8f);   // gold with patches of ember red
                     c = Color.Lerp(c, new Color(0.9f, 0.1f, 0.04f), eyePool * 0.55f);  // red sclera
                     c = Color.Lerp(c, gold, iris);                  // golden iris breaks the red

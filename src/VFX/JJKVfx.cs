@@ -261,8 +261,7 @@ namespace JujutsuValheim.VFX
             foreach (var p in new ParticleSystem[] { spark, inflow, ink, ground, hand, shell, core, ring }) p.Play();
             // The charge grows 30% larger when maxed.
             g.AddComponent<ChargeGrow>().Init(l, spark, inflow, ink, ground, hand, shell, core, maxSecs, max);
-            var cc = _red ? "red_charge" : "blue_charge";
-            AudioBank.Attach(g, cc, false, 1f);
+            AudioBank.Attach(g, _red ? "red_charge" : "blue_charge", false, 1f);
             _charges[owner] = g;
             // This is a backstop so the charge disappears 30 s after its maximum time even if no
             // ChargeStop arrives.
@@ -365,11 +364,11 @@ namespace JujutsuValheim.VFX
             wave.Play();
             // Red fire: dense embers dissolving from red-hot to black.
             var embers = MakePS(g.transform, "Motes", true, 0.55f, 0.05f, red, 160, 0f);
-            var em = embers.shape; em.enabled = true; em.shapeType = ParticleSystemShapeType.Sphere; em.radius = 0.45f;
+            var es = embers.shape; es.enabled = true; es.shapeType = ParticleSystemShapeType.Sphere; es.radius = 0.45f;
             var emm = embers.main;
             emm.startSpeed = new ParticleSystem.MinMaxCurve(0.6f, 2.2f);
             emm.startSize = new ParticleSystem.MinMaxCurve(0.025f, 0.07f);
-            var bsE = embers.emission; bsE.SetBursts(new[] { new ParticleSystem.Burst(0f, 55) });
+            var ee = embers.emission; ee.SetBursts(new[] { new ParticleSystem.Burst(0f, 55) });
             var ev = embers.velocityOverLifetime; ev.enabled = true; ev.space = ParticleSystemSimulationSpace.World;
             ev.x = 0f; ev.z = 0f; ev.y = new ParticleSystem.MinMaxCurve(0.5f, 1.6f);
             FadeCurve(embers, White, red, 0.15f);
@@ -530,8 +529,8 @@ namespace JujutsuValheim.VFX
             Stretch(rays, 0.1f, 6f);
             // Dark counter-lines riding the same inward vectors.
             var inkRays = MakePS(g.transform, "InkLines", true, 0.8f, 0.045f, Black, 150, 50f);
-            var int_ = inkRays.shape; int_.enabled = true; int_.shapeType = ParticleSystemShapeType.Sphere;
-            int_.radius = radius * 0.9f; int_.radiusThickness = 0f;
+            var inkShape = inkRays.shape; inkShape.enabled = true; inkShape.shapeType = ParticleSystemShapeType.Sphere;
+            inkShape.radius = radius * 0.9f; inkShape.radiusThickness = 0f;
             var im = inkRays.main; im.startSpeed = -(radius / 0.8f);
             FadeCurve(inkRays, Black, Black, 0.25f);
             Stretch(inkRays, 0.1f, 7f);
@@ -563,12 +562,12 @@ namespace JujutsuValheim.VFX
         private class ChargeGrow : MonoBehaviour
         {
             private Light _l;
-            private ParticleSystem _a, _b, _c, _d, _e, _sh, _co;
+            private ParticleSystem _spark, _inflow, _ink, _groundRing, _handRing, _shell, _core;
             private float _max, _t0;
             private bool _big;
-            public void Init(Light l, ParticleSystem a, ParticleSystem b, ParticleSystem c, ParticleSystem d, ParticleSystem e,
-                ParticleSystem sh, ParticleSystem co, float max, bool big)
-            { _l = l; _a = a; _b = b; _c = c; _d = d; _e = e; _sh = sh; _co = co; _max = max; _big = big; _t0 = Time.time; }
+            public void Init(Light l, ParticleSystem spark, ParticleSystem inflow, ParticleSystem ink, ParticleSystem groundRing, ParticleSystem handRing,
+                ParticleSystem shell, ParticleSystem core, float max, bool big)
+            { _l = l; _spark = spark; _inflow = inflow; _ink = ink; _groundRing = groundRing; _handRing = handRing; _shell = shell; _core = core; _max = max; _big = big; _t0 = Time.time; }
             void Update()
             {
                 // k goes from 0 to 1 over the maximum charge time and then holds at 1.
@@ -577,13 +576,13 @@ namespace JujutsuValheim.VFX
                 // A maxed charge scales the end values by 1.3. For example, at k = 0.5 the
                 // intensity is lerp(1.2, 6.5, 0.5), which is 3.85.
                 _l.intensity = Mathf.Lerp(1.2f, 5f * s, k); _l.range = Mathf.Lerp(5f, 14f * s, k);
-                { var m = _a.emission; m.rateOverTime = Mathf.Lerp(24f, 160f * s, k); }
-                { var m = _b.emission; m.rateOverTime = Mathf.Lerp(32f, 130f * s, k); }
-                { var m = _c.emission; m.rateOverTime = Mathf.Lerp(12f, 55f * s, k); }
-                { var m = _d.emission; m.rateOverTime = Mathf.Lerp(1.7f, 3.2f, k); }
-                { var m = _e.emission; m.rateOverTime = Mathf.Lerp(2.2f, 4.4f, k); }
-                var g1 = _sh.main; g1.startSize = Mathf.Lerp(0.35f, 0.9f * s, k);
-                var g2 = _co.main; g2.startSize = Mathf.Lerp(0.16f, 0.42f * s, k);
+                { var m = _spark.emission; m.rateOverTime = Mathf.Lerp(24f, 160f * s, k); }
+                { var m = _inflow.emission; m.rateOverTime = Mathf.Lerp(32f, 130f * s, k); }
+                { var m = _ink.emission; m.rateOverTime = Mathf.Lerp(12f, 55f * s, k); }
+                { var m = _groundRing.emission; m.rateOverTime = Mathf.Lerp(1.7f, 3.2f, k); }
+                { var m = _handRing.emission; m.rateOverTime = Mathf.Lerp(2.2f, 4.4f, k); }
+                var g1 = _shell.main; g1.startSize = Mathf.Lerp(0.35f, 0.9f * s, k);
+                var g2 = _core.main; g2.startSize = Mathf.Lerp(0.16f, 0.42f * s, k);
             }
         }
         private class Mover : MonoBehaviour

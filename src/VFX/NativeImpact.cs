@@ -141,13 +141,13 @@ namespace JujutsuValheim.VFX
         public static void CracksAlong(Vector3 a, Vector3 b, float spacing, int maxStars = 14)
         {
             var root = new GameObject("JJK_CracksLine");
-            var seg = b - a; float L = seg.magnitude;
+            var seg = b - a; float len = seg.magnitude;
             // Segments shorter than half a unit produce nothing. The empty root is destroyed at
             // once.
-            if (L < 0.5f) { Object.Destroy(root); return; }
+            if (len < 0.5f) { Object.Destroy(root); return; }
             // One crack star per spacing step, kept between 1 and maxStars. A 20-unit line at
             // spacing 3.2 gives 7.
-            int stars = Mathf.Clamp(Mathf.CeilToInt(L / spacing), 1, maxStars);
+            int stars = Mathf.Clamp(Mathf.CeilToInt(len / spacing), 1, maxStars);
             for (int i = 0; i < stars; i++)
             {
                 Vector3 p = Vector3.Lerp(a, b, (i + 0.5f) / stars);
@@ -359,8 +359,8 @@ namespace JujutsuValheim.VFX
             go.transform.rotation = Quaternion.LookRotation(nrm, Vector3.up);
 
             // telegraph: energy rises off the path
-            var rainbow = new Color(1f, 0.12f, 0.1f);
-            var rain = MakePS(go.transform, 0.9f, 0.16f, rainbow, 900);
+            var red = new Color(1f, 0.12f, 0.1f);
+            var rain = MakePS(go.transform, 0.9f, 0.16f, red, 900);
             // The box spans the path length along the object's forward axis. The object's rotation
             // aligns that axis with the path.
             var rsh = rain.shape; rsh.shapeType = ParticleSystemShapeType.Box; rsh.scale = new Vector3(0.8f, 0.2f, len);
@@ -373,7 +373,7 @@ namespace JujutsuValheim.VFX
             var re = rain.emission; re.rateOverTime = new ParticleSystem.MinMaxCurve(1f, new AnimationCurve(new Keyframe(0, 20f), new Keyframe(1, 420f)));
             var rc = rain.colorOverLifetime; rc.enabled = true;
             var rg = new Gradient();
-            rg.SetKeys(new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(rainbow, 0.4f) },
+            rg.SetKeys(new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(red, 0.4f) },
                 new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0.8f, 0.5f), new GradientAlphaKey(0f, 1f) });
             rc.color = rg;
             rain.Play();
@@ -387,12 +387,12 @@ namespace JujutsuValheim.VFX
 
             // bright core line along the cut
             var core = new GameObject("JJK_WorldCore");
-            var core2 = core.AddComponent<LineRenderer>(); core2.useWorldSpace = true; core2.positionCount = 2;
-            core2.SetPosition(0, a + Vector3.up * 0.5f); core2.SetPosition(1, b + Vector3.up * 0.5f);
-            var mm = Mat(); if (mm) core2.material = mm;
-            core2.startColor = core2.endColor = Color.white;
-            core2.widthMultiplier = 2.4f;
-            core.AddComponent<CoreFade>().Init(core2, 0.55f);
+            var coreLine = core.AddComponent<LineRenderer>(); coreLine.useWorldSpace = true; coreLine.positionCount = 2;
+            coreLine.SetPosition(0, a + Vector3.up * 0.5f); coreLine.SetPosition(1, b + Vector3.up * 0.5f);
+            var mm = Mat(); if (mm) coreLine.material = mm;
+            coreLine.startColor = coreLine.endColor = Color.white;
+            coreLine.widthMultiplier = 2.4f;
+            core.AddComponent<CoreFade>().Init(coreLine, 0.55f);
             Object.Destroy(core, 0.7f);
 
             // One strike point per 7 units, kept between 6 and 26. Shockwaves go on every other
@@ -464,11 +464,11 @@ namespace JujutsuValheim.VFX
             var gap = new GameObject("JJK_CutGap");
             var gl = gap.AddComponent<LineRenderer>(); gl.useWorldSpace = true; gl.numCapVertices = 2;
             // One gap vertex per 4 units, kept between 4 and 60.
-            int stps = Mathf.Clamp(Mathf.CeilToInt(l / 4f), 4, 60);
-            gl.positionCount = stps + 1;
-            for (int i = 0; i <= stps; i++)
+            int steps = Mathf.Clamp(Mathf.CeilToInt(l / 4f), 4, 60);
+            gl.positionCount = steps + 1;
+            for (int i = 0; i <= steps; i++)
             {
-                var pp = Vector3.Lerp(a, b, (float)i / stps); pp.y = Ground(pp) + 0.12f;
+                var pp = Vector3.Lerp(a, b, (float)i / steps); pp.y = Ground(pp) + 0.12f;
                 gl.SetPosition(i, pp);
             }
             var m = Mat(); if (m) gl.material = m;
@@ -478,14 +478,14 @@ namespace JujutsuValheim.VFX
             // red edge highlight
             var hl = new GameObject("edge");
             hl.transform.SetParent(gap.transform, false);
-            var hl2 = hl.AddComponent<LineRenderer>(); hl2.useWorldSpace = true; hl2.positionCount = stps + 1; hl2.numCapVertices = 2;
+            var edgeLine = hl.AddComponent<LineRenderer>(); edgeLine.useWorldSpace = true; edgeLine.positionCount = steps + 1; edgeLine.numCapVertices = 2;
             // The edge line reuses the gap vertices, set 0.03 units lower, so it appears as a rim
             // around the dark gap.
-            for (int i = 0; i <= stps; i++) hl2.SetPosition(i, gl.GetPosition(i) - Vector3.up * 0.03f);
-            if (m) hl2.material = m;
-            hl2.startColor = hl2.endColor = new Color(1f, 0.15f, 0.1f, 1f);
-            hl2.widthMultiplier = 0f;
-            gap.AddComponent<GapAnim>().Init(gl, hl2);
+            for (int i = 0; i <= steps; i++) edgeLine.SetPosition(i, gl.GetPosition(i) - Vector3.up * 0.03f);
+            if (m) edgeLine.material = m;
+            edgeLine.startColor = edgeLine.endColor = new Color(1f, 0.15f, 0.1f, 1f);
+            edgeLine.widthMultiplier = 0f;
+            gap.AddComponent<GapAnim>().Init(gl, edgeLine);
             Object.Destroy(gap, 4.2f);
         }
 
@@ -705,7 +705,7 @@ namespace JujutsuValheim.VFX
             Flash(b + Vector3.up * 1f, new Color(1f, 0.1f, 0.08f), 16f, 3f, 0.3f);
         }
 
-        // Technique 2: recursive lightning fork
+        // Recursive lightning fork
         static void ForkBolt(Vector3 from, Vector3 to, float width, int depth, Color glow, Color core)
         {
             // One segment per 5 units, kept between 5 and 22.
@@ -838,7 +838,7 @@ namespace JujutsuValheim.VFX
             }
 
             // triple wavy helix
-            var rt = Vector3.Cross(d, Vector3.up); var right = rt.normalized;
+            var right = Vector3.Cross(d, Vector3.up).normalized;
             if (right.sqrMagnitude < 0.01f) right = Vector3.right;
             var up2 = Vector3.Cross(d, right);
             for (int s = 0; s < 3; s++)
@@ -892,7 +892,7 @@ namespace JujutsuValheim.VFX
             var fm = fine.main; fm.startSpeed = 0f; fm.gravityModifier = 1.4f; fm.loop = false;
             var fren = fine.GetComponent<ParticleSystemRenderer>(); fren.renderMode = ParticleSystemRenderMode.Stretch; fren.velocityScale = 0.06f; fren.lengthScale = 5f;
             var fe = fine.emission; fe.rateOverTime = 0f;
-            fe.SetBursts(new[] { new ParticleSystem.Burst(0.2f, (short)500), new ParticleSystem.Burst(0.7f, (short)300), new ParticleSystem.Burst(1.2f, (short)200) });
+            fe.SetBursts(new[] { new ParticleSystem.Burst(0.2f, 500), new ParticleSystem.Burst(0.7f, 300), new ParticleSystem.Burst(1.2f, 200) });
             fine.Play();
             Object.Destroy(mistGo, 4f);
 
@@ -1004,7 +1004,7 @@ namespace JujutsuValheim.VFX
                 transform.localScale = Vector3.one * Mathf.Max(0.01f, s);
                 // Accessing .material creates a per-renderer copy, so each sphere's colour changes
                 // independently.
-                if (_r) { var m = _m = _r.material; var cc = _c; cc.a = a; m.color = cc; }
+                if (_r) { _m = _r.material; var cc = _c; cc.a = a; _m.color = cc; }
             }
             void OnDestroy() { if (_m) Destroy(_m); }
         }
@@ -1232,10 +1232,10 @@ namespace JujutsuValheim.VFX
                 // Each frame the caster is looked up by ZDOID, and the band is re-centred under
                 // the caster when it is found. If the caster is missing, the last known centre is
                 // kept.
-                var zdo = ZNetScene.instance ? ZNetScene.instance.FindInstance(_owner) : null;
-                if (zdo)
+                var caster = ZNetScene.instance ? ZNetScene.instance.FindInstance(_owner) : null;
+                if (caster)
                 {
-                    var p = zdo.transform.position;
+                    var p = caster.transform.position;
                     // y is zeroed here because every point below takes its height from Ground()
                     // separately.
                     _center = new Vector3(p.x, 0f, p.z);
@@ -1572,7 +1572,6 @@ namespace JujutsuValheim.VFX
                 {
                     var c = _c; c.a *= flick;
                     _lr.startColor = _lr.endColor = c;
-                    _lr.widthMultiplier = _lr.widthMultiplier;
                 }
             }
         }
